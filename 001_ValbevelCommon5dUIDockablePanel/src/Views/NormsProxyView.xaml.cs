@@ -1,0 +1,21 @@
+using Valbevel.Common5d.Distance;
+using Valbevel.Common5d.Norms;
+using Valbevel.Common5d.TSerie;
+using Valbevel.Common5d.UI.DockablePanel.ViewModels;
+using Valbevel.CommonUI.Mvvm;
+using System.Windows.Controls;
+
+namespace Valbevel.Common5d.UI.DockablePanel.Views
+{
+    public partial class NormsProxyView : UserControl
+    {
+        /// <summary>
+        /// Holds no logic; the tglNorms toggle and ParamsView come from the XAML.
+        /// </summary>
+        public NormsProxyView()
+        {
+            InitializeComponent();
+        }
+     
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Windows;
+using Valbevel.RalraVia.Utils;
+using Valbevel.RalraVia.ViewModels;
+
+namespace Valbevel.RalraVia.Windows
+{
+    /// <summary>
+    ///   Логика взаимодействия для SelectSchedulesWindow.xaml
+    /// </summary>
+    public partial class SelectSchedulesWindow : Window
+    {
+        public SelectSchedulesWindow(SelectSchedulesViewModel vm)
+        {
+            this.InitializeComponent();
+            this.SetOwner();
+            this.DataContext = vm;
+        }
+
+        private void OnButtonOkClick(object sender, RoutedEventArgs e)
+        {
+            CloseSuccess();
+        }
+
+        /// <summary>
+        /// Swallows any exception from setting DialogResult, which throws when the window was not
+        /// shown modally.
+        /// </summary>
+        private void CloseSuccess()
+        {
+            try
+            {
+                this.DialogResult = true;
+                this.Close();
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}
