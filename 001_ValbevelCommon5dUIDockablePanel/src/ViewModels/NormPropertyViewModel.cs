@@ -1,4 +1,3 @@
-using Valbevel.Common5d.Mvvm;
 using System.Windows.Controls;
 
 namespace Valbevel.Common5d.UI.DockablePanel.ViewModels

@@ -1,5 +1,3 @@
-using Valbevel.Common5d.App;
-using Valbevel.Common5d.Mvvm;
 using System.Windows.Controls;
 
 namespace Valbevel.Common5d.UI.DockablePanel.Views

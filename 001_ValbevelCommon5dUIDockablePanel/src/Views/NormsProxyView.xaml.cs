@@ -1,6 +1,3 @@
-using Valbevel.Common5d.Distance;
-using Valbevel.Common5d.Norms;
-using Valbevel.Common5d.TSerie;
 using Valbevel.Common5d.UI.DockablePanel.ViewModels;
 using Valbevel.CommonUI.Mvvm;
 using System.Windows.Controls;
