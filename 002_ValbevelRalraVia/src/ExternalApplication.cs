@@ -1,0 +1,77 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using System;
+using System.Collections.Generic;
+
+namespace Valbevel.RalraVia
+{
+    /// <summary>
+    /// The start class the host calls when it loads the plug-in. It holds the ribbon items that
+    /// Tools.BuildUI hands over and the state the commands share.
+    /// </summary>
+    public class ExternalApplication : IExternalApplication
+    {
+        public static ExternalApplication Instance { get; private set; }
+
+        /// <summary>
+        /// The ribbon tab of the plug-in; every command's resources name it in _Ribbon_tab_name.
+        /// </summary>
+        public static string NormsTabName => "5D Смета";
+
+        public static RibbonPanel ContextWarningPanel { get; set; }
+        public static RibbonPanel ContextModePanel { get; set; }
+        public static PulldownButton ChangeWarningPulldown { get; set; }
+        public static PulldownButton ReexportWarningPulldown { get; set; }
+        public static PushButton NormsExportWButton { get; set; }
+        public static PushButton NormsPanelButton { get; set; }
+        public static PushButton ExitViewModeButton { get; set; }
+        public static PushButton NormsExportButton { get; set; }
+        public static PushButton ElementsExportButton { get; set; }
+        public static PushButton ElementsImportButton { get; set; }
+        public static string ElementsExportButtonDbText { get; set; }
+        public static string ElementsExportButtonFileText { get; set; }
+        public static string ElementsImportButtonDbText { get; set; }
+        public static string ElementsImportButtonFileText { get; set; }
+
+        /// <summary>
+        /// Id of the document whose elements the norms module works on; empty when it is not running.
+        /// </summary>
+        public static string DocumentIdModuleSetNorms { get; set; } = string.Empty;
+
+        /// <summary>
+        /// The selection last shown in view mode, restored by ViewModeSelectionResetCommand.
+        /// </summary>
+        public static ICollection<ElementId> ActiveSelectionInViewMode { get; set; }
+        public static IList<Reference> ActiveReferenceSelectionInViewMode { get; set; }
+
+        /// <summary>
+        /// Switches the export and import captions between database and file exchange; buttons
+        /// not created yet are skipped.
+        /// </summary>
+        public static void UpdateButtonsCaptions(bool isDbInterop)
+        {
+            if (ElementsExportButton != null)
+            {
+                ElementsExportButton.ItemText = isDbInterop ? ElementsExportButtonDbText : ElementsExportButtonFileText;
+            }
+
+            if (ElementsImportButton != null)
+            {
+                ElementsImportButton.ItemText = isDbInterop ? ElementsImportButtonDbText : ElementsImportButtonFileText;
+            }
+        }
+
+        public Result OnStartup(UIControlledApplication application)
+        {
+            Instance = this;
+            Logger.Info("ExternalApplication.OnStartup", "Запуск плагина");
+            return Result.Succeeded;
+        }
+
+        public Result OnShutdown(UIControlledApplication application)
+        {
+            Logger.Info("ExternalApplication.OnShutdown", "Завершение работы плагина");
+            return Result.Succeeded;
+        }
+    }
+}
