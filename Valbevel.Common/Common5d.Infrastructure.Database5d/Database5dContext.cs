@@ -14,6 +14,7 @@ namespace Valbevel.Common5d.Infrastructure.Database5d
     /// estimate's exchange XML of a document with its estimate number, description and date, in a table
     /// created when absent.
     /// </summary>
+    [DbConfigurationType(typeof(DbConfig5d))]
     public class Database5dContext : DbContext
     {
         private const string CreateMsSql = "IF OBJECT_ID(N'Exchange5d', N'U') IS NULL CREATE TABLE Exchange5d ("
