@@ -1,0 +1,116 @@
+// Stand-in for the host's API (in-memory): the UI application as an external application sees it
+// at startup - ribbon tabs and panels, dockable panes, application events.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Events;
+using Autodesk.Windows;
+
+namespace Autodesk.Revit.UI
+{
+    public partial class UIControlledApplication
+    {
+        private readonly UIApplication _uiApplication;
+
+        public ControlledApplication ControlledApplication { get; }
+
+        public AddInId ActiveAddInId { get; }
+
+        public event EventHandler<IdlingEventArgs> Idling
+        {
+            add
+            {
+                _uiApplication.Idling += value;
+            }
+            remove
+            {
+                _uiApplication.Idling -= value;
+            }
+        }
+
+        public event EventHandler<SelectionChangedEventArgs> SelectionChanged
+        {
+            add
+            {
+                _uiApplication.SelectionChanged += value;
+            }
+            remove
+            {
+                _uiApplication.SelectionChanged -= value;
+            }
+        }
+
+        /// <summary>
+        /// Throws when a tab of that name already exists.
+        /// </summary>
+        public void CreateRibbonTab(string tabName)
+        {
+            if (string.IsNullOrEmpty(tabName))
+            {
+                throw new Exceptions.ArgumentException("The tab name is empty.", nameof(tabName));
+            }
+            if (FindTab(tabName) != null)
+            {
+                throw new Exceptions.ArgumentException("A tab with this name already exists.", nameof(tabName));
+            }
+            ComponentManager.Ribbon.Tabs.Add(new RibbonTab { Id = tabName, Title = tabName, AutomationName = tabName });
+        }
+
+        /// <summary>
+        /// Throws when the tab does not exist or already has a panel of that name.
+        /// </summary>
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
+        {
+            var tab = GetTab(tabName);
+            if (string.IsNullOrEmpty(panelName))
+            {
+                throw new Exceptions.ArgumentException("The panel name is empty.", nameof(panelName));
+            }
+            if (tab.Panels.Any(p => p.Source.AutomationName == panelName))
+            {
+                throw new Exceptions.ArgumentException("The tab already has a panel with this name.", nameof(panelName));
+            }
+            var windowsPanel = new Windows.RibbonPanel
+            {
+                Source = new RibbonPanelSource { Id = tabName + "%" + panelName, Title = panelName, AutomationName = panelName }
+            };
+            tab.Panels.Add(windowsPanel);
+            var panel = new RibbonPanel(panelName, windowsPanel);
+            windowsPanel.RevitPanel = panel;
+            return panel;
+        }
+
+        public List<RibbonPanel> GetRibbonPanels(string tabName)
+        {
+            return GetTab(tabName).Panels.Select(p => p.RevitPanel).Where(p => p != null).ToList();
+        }
+
+        /// <summary>
+        /// Registers the pane; the provider sets it up at once.
+        /// </summary>
+        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
+        {
+            if (id == null)
+            {
+                throw new Exceptions.ArgumentNullException(nameof(id));
+            }
+            if (provider == null)
+            {
+                throw new Exceptions.ArgumentNullException(nameof(provider));
+            }
+            _uiApplication.RegisterDockablePane(id, provider);
+        }
+
+        private static RibbonTab FindTab(string tabName)
+        {
+            return ComponentManager.Ribbon.Tabs.FirstOrDefault(t => t.AutomationName == tabName);
+        }
+
+        private static RibbonTab GetTab(string tabName)
+        {
+            return FindTab(tabName) ?? throw new Exceptions.ArgumentException("There is no tab with this name.", nameof(tabName));
+        }
+    }
+}

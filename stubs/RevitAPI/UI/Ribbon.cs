@@ -1,0 +1,344 @@
+// Stand-in for the host's API (in-memory): ribbon panels, buttons and the data they are made
+// from. They keep what they are given; a panel and its items are also shown in the
+// Autodesk.Windows ribbon (ComponentManager.Ribbon). Images are WPF objects, kept as objects.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Media;
+
+namespace Autodesk.Revit.UI
+{
+    public enum ContextualHelpType
+    {
+        Url,
+        ChmFile
+    }
+
+    public class ContextualHelp
+    {
+        public ContextualHelp(ContextualHelpType helpType, string helpPath)
+        {
+            HelpType = helpType;
+            HelpPath = helpPath;
+        }
+
+        public ContextualHelpType HelpType { get; }
+
+        public string HelpPath { get; }
+
+        public string HelpTopicUrl { get; set; }
+    }
+
+    public abstract class RibbonItemData
+    {
+        private ContextualHelp _contextualHelp;
+
+        internal RibbonItemData(string name, string text)
+        {
+            if (string.IsNullOrEmpty(name))
+            {
+                throw new Exceptions.ArgumentException("The item name is empty.", nameof(name));
+            }
+            Name = name;
+            Text = text;
+        }
+
+        public string Name { get; }
+
+        public string Text { get; set; }
+
+        public string ToolTip { get; set; }
+
+        public string LongDescription { get; set; }
+
+        public void SetContextualHelp(ContextualHelp contextualHelp)
+        {
+            _contextualHelp = contextualHelp;
+        }
+
+        internal ContextualHelp ContextualHelp => _contextualHelp;
+    }
+
+    public abstract class ButtonData : RibbonItemData
+    {
+        private object _image;
+        private object _largeImage;
+
+        internal ButtonData(string name, string text)
+            : base(name, text)
+        {
+        }
+
+        public ImageSource Image
+        {
+            get
+            {
+                return (ImageSource)_image;
+            }
+            set
+            {
+                _image = value;
+            }
+        }
+
+        public ImageSource LargeImage
+        {
+            get
+            {
+                return (ImageSource)_largeImage;
+            }
+            set
+            {
+                _largeImage = value;
+            }
+        }
+
+        internal object ImageObject => _image;
+
+        internal object LargeImageObject => _largeImage;
+    }
+
+    public class PushButtonData : ButtonData
+    {
+        public PushButtonData(string name, string text, string assemblyName, string className)
+            : base(name, text)
+        {
+            AssemblyName = assemblyName;
+            ClassName = className;
+        }
+
+        public string AssemblyName { get; }
+
+        public string ClassName { get; }
+
+        public string AvailabilityClassName { get; set; }
+    }
+
+    public class PulldownButtonData : ButtonData
+    {
+        public PulldownButtonData(string name, string text)
+            : base(name, text)
+        {
+        }
+    }
+
+    public class SplitButtonData : PulldownButtonData
+    {
+        public SplitButtonData(string name, string text)
+            : base(name, text)
+        {
+        }
+    }
+
+    /// <summary>
+    /// An item on a panel (or in a pulldown), made from its data.
+    /// </summary>
+    public abstract class RibbonItem
+    {
+        internal RibbonItem(RibbonItemData data)
+        {
+            Name = data.Name;
+            ItemText = data.Text;
+            ToolTip = data.ToolTip;
+            LongDescription = data.LongDescription;
+            ContextualHelp = data.ContextualHelp;
+        }
+
+        public string Name { get; }
+
+        public string ItemText { get; set; }
+
+        public string ToolTip { get; set; }
+
+        public string LongDescription { get; set; }
+
+        public bool Enabled { get; set; } = true;
+
+        public bool Visible { get; set; } = true;
+
+        internal ContextualHelp ContextualHelp { get; }
+
+        internal static RibbonItem Create(RibbonItemData data)
+        {
+            switch (data)
+            {
+                case PushButtonData push:
+                    return new PushButton(push);
+                case SplitButtonData split:
+                    return new SplitButton(split);
+                case PulldownButtonData pulldown:
+                    return new PulldownButton(pulldown);
+                default:
+                    throw new Exceptions.ArgumentException("This kind of item cannot be added.", nameof(data));
+            }
+        }
+    }
+
+    public abstract class RibbonButton : RibbonItem
+    {
+        private object _image;
+        private object _largeImage;
+
+        internal RibbonButton(ButtonData data)
+            : base(data)
+        {
+            _image = data.ImageObject;
+            _largeImage = data.LargeImageObject;
+        }
+
+        public ImageSource Image
+        {
+            get
+            {
+                return (ImageSource)_image;
+            }
+            set
+            {
+                _image = value;
+            }
+        }
+
+        public ImageSource LargeImage
+        {
+            get
+            {
+                return (ImageSource)_largeImage;
+            }
+            set
+            {
+                _largeImage = value;
+            }
+        }
+    }
+
+    public class PushButton : RibbonButton
+    {
+        internal PushButton(PushButtonData data)
+            : base(data)
+        {
+            AssemblyName = data.AssemblyName;
+            ClassName = data.ClassName;
+            AvailabilityClassName = data.AvailabilityClassName;
+        }
+
+        public string AssemblyName { get; }
+
+        public string ClassName { get; }
+
+        public string AvailabilityClassName { get; }
+    }
+
+    public class PulldownButton : RibbonButton
+    {
+        private readonly List<PushButton> _items = new List<PushButton>();
+
+        internal PulldownButton(PulldownButtonData data)
+            : base(data)
+        {
+        }
+
+        public PushButton AddPushButton(PushButtonData buttonData)
+        {
+            if (buttonData == null)
+            {
+                throw new Exceptions.ArgumentNullException(nameof(buttonData));
+            }
+            if (_items.Any(i => i.Name == buttonData.Name))
+            {
+                throw new Exceptions.ArgumentException("An item with this name already exists.", nameof(buttonData));
+            }
+            var button = new PushButton(buttonData);
+            _items.Add(button);
+            return button;
+        }
+
+        public IList<PushButton> GetItems()
+        {
+            return _items.ToList();
+        }
+    }
+
+    public class SplitButton : PulldownButton
+    {
+        internal SplitButton(SplitButtonData data)
+            : base(data)
+        {
+        }
+
+        public bool IsSynchronizedWithCurrentItem { get; set; } = true;
+    }
+
+    public class RibbonPanel
+    {
+        private readonly Windows.RibbonPanel _windowsPanel;
+        private readonly List<RibbonItem> _items = new List<RibbonItem>();
+
+        internal RibbonPanel(string name, Windows.RibbonPanel windowsPanel)
+        {
+            Name = name;
+            _windowsPanel = windowsPanel;
+        }
+
+        public string Name { get; }
+
+        /// <summary>
+        /// The same as the visibility of the panel in the Autodesk.Windows ribbon.
+        /// </summary>
+        public bool Visible
+        {
+            get
+            {
+                return _windowsPanel.IsVisible;
+            }
+            set
+            {
+                _windowsPanel.IsVisible = value;
+            }
+        }
+
+        public RibbonItem AddItem(RibbonItemData itemData)
+        {
+            if (itemData == null)
+            {
+                throw new Exceptions.ArgumentNullException(nameof(itemData));
+            }
+            return Add(itemData);
+        }
+
+        public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2)
+        {
+            return AddStacked(item1, item2);
+        }
+
+        public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2, RibbonItemData item3)
+        {
+            return AddStacked(item1, item2, item3);
+        }
+
+        public IList<RibbonItem> GetItems()
+        {
+            return _items.ToList();
+        }
+
+        private IList<RibbonItem> AddStacked(params RibbonItemData[] items)
+        {
+            if (items.Any(i => i == null))
+            {
+                throw new Exceptions.ArgumentNullException("item");
+            }
+            return items.Select(Add).ToList();
+        }
+
+        private RibbonItem Add(RibbonItemData itemData)
+        {
+            if (_items.Any(i => i.Name == itemData.Name))
+            {
+                throw new Exceptions.ArgumentException("The panel already has an item with this name.", nameof(itemData));
+            }
+            var item = RibbonItem.Create(itemData);
+            _items.Add(item);
+            _windowsPanel.Source.Items.Add(new Windows.RibbonItem { Id = itemData.Name, AutomationName = itemData.Text });
+            return item;
+        }
+    }
+}
