@@ -131,22 +131,15 @@ namespace Autodesk.Revit.DB
     public class ElementCategoryFilter : ElementFilter
     {
         private readonly ElementId _categoryId;
-        private readonly bool _inverted;
 
         public ElementCategoryFilter(BuiltInCategory category)
-            : this(category, false)
-        {
-        }
-
-        public ElementCategoryFilter(BuiltInCategory category, bool inverted)
         {
             _categoryId = new ElementId((long)category);
-            _inverted = inverted;
         }
 
         internal override bool Passes(Element element)
         {
-            return (element.Category?.Id == _categoryId) != _inverted;
+            return element.Category?.Id == _categoryId;
         }
     }
 
@@ -188,13 +181,12 @@ namespace Autodesk.Revit.DB
         private readonly List<ElementFilter> _filters;
 
         public LogicalOrFilter(ElementFilter filter1, ElementFilter filter2)
-            : this(new List<ElementFilter> { filter1, filter2 })
         {
-        }
-
-        public LogicalOrFilter(IList<ElementFilter> filters)
-        {
-            _filters = filters.ToList();
+            _filters = new List<ElementFilter>
+            {
+                filter1 ?? throw new Exceptions.ArgumentNullException(nameof(filter1)),
+                filter2 ?? throw new Exceptions.ArgumentNullException(nameof(filter2))
+            };
         }
 
         internal override bool Passes(Element element)
@@ -208,13 +200,12 @@ namespace Autodesk.Revit.DB
         private readonly List<ElementFilter> _filters;
 
         public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2)
-            : this(new List<ElementFilter> { filter1, filter2 })
         {
-        }
-
-        public LogicalAndFilter(IList<ElementFilter> filters)
-        {
-            _filters = filters.ToList();
+            _filters = new List<ElementFilter>
+            {
+                filter1 ?? throw new Exceptions.ArgumentNullException(nameof(filter1)),
+                filter2 ?? throw new Exceptions.ArgumentNullException(nameof(filter2))
+            };
         }
 
         internal override bool Passes(Element element)

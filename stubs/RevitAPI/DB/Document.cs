@@ -198,8 +198,6 @@ namespace Autodesk.Revit.DB
             _documents = documents.ToList();
         }
 
-        public int Size => _documents.Count;
-
         public IEnumerator GetEnumerator()
         {
             return _documents.GetEnumerator();

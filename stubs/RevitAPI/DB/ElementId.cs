@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
     /// A long-based element id, compared by value. Built-in ids (categories, built-in parameters,
     /// the project information element) are negative; elements made in a document get positive ids.
     /// </summary>
-    public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+    public class ElementId : IEquatable<ElementId>
     {
         public static ElementId InvalidElementId { get; } = new ElementId(-1L);
 
@@ -31,11 +31,6 @@ namespace Autodesk.Revit.DB
         public override int GetHashCode()
         {
             return Value.GetHashCode();
-        }
-
-        public int CompareTo(ElementId other)
-        {
-            return other is null ? 1 : Value.CompareTo(other.Value);
         }
 
         public override string ToString()

@@ -89,19 +89,7 @@ namespace Autodesk.Revit.DB
 
         public bool IsReadOnly { get; }
 
-        public bool IsShared => SharedGuid.HasValue;
-
-        public Guid GUID
-        {
-            get
-            {
-                if (!SharedGuid.HasValue)
-                {
-                    throw new Exceptions.InvalidOperationException("The parameter is not a shared parameter.");
-                }
-                return SharedGuid.Value;
-            }
-        }
+        internal bool IsShared => SharedGuid.HasValue;
 
         public string AsString()
         {
@@ -222,10 +210,6 @@ namespace Autodesk.Revit.DB
         {
             _parameters = parameters.ToList();
         }
-
-        public int Size => _parameters.Count;
-
-        public bool IsEmpty => _parameters.Count == 0;
 
         public IEnumerator GetEnumerator()
         {

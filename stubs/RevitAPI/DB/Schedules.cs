@@ -284,12 +284,12 @@ namespace Autodesk.Revit.DB
 
     public class ScheduleFieldId : IEquatable<ScheduleFieldId>
     {
-        public ScheduleFieldId(int id)
+        internal ScheduleFieldId(int id)
         {
             IntegerValue = id;
         }
 
-        public int IntegerValue { get; }
+        internal int IntegerValue { get; }
 
         public bool Equals(ScheduleFieldId other)
         {
@@ -327,7 +327,7 @@ namespace Autodesk.Revit.DB
 
         public ScheduleFieldId FieldId { get; }
 
-        public ElementId ParameterId => _source.ParameterId;
+        internal ElementId ParameterId => _source.ParameterId;
 
         public string ColumnHeading { get; private set; }
 
@@ -454,7 +454,7 @@ namespace Autodesk.Revit.DB
             FieldId = fieldId ?? throw new Exceptions.ArgumentNullException(nameof(fieldId));
         }
 
-        public ScheduleFieldId FieldId { get; set; }
+        public ScheduleFieldId FieldId { get; }
 
         public bool ShowHeader { get; set; }
 

@@ -32,11 +32,6 @@ namespace Autodesk.Revit.DB
             _guid = updaterGuid;
         }
 
-        public AddInId GetAddInId()
-        {
-            return _addInId;
-        }
-
         public Guid GetGUID()
         {
             return _guid;
@@ -239,11 +234,6 @@ namespace Autodesk.Revit.DB
             Get(id).Triggers.Add((filter, change));
         }
 
-        public static void RemoveAllTriggers(UpdaterId id)
-        {
-            Get(id).Triggers.Clear();
-        }
-
         public static void EnableUpdater(UpdaterId id)
         {
             Get(id).IsEnabled = true;
@@ -252,11 +242,6 @@ namespace Autodesk.Revit.DB
         public static void DisableUpdater(UpdaterId id)
         {
             Get(id).IsEnabled = false;
-        }
-
-        public static bool IsUpdaterEnabled(UpdaterId id)
-        {
-            return Get(id).IsEnabled;
         }
 
         /// <summary>

@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
     {
         FloorPlan,
         ThreeD,
-        Section,
         Legend,
         Schedule
     }

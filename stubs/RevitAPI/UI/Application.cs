@@ -87,7 +87,7 @@ namespace Autodesk.Revit.UI
                 {
                     throw new Exceptions.InvalidOperationException("No dockable pane with this id is registered.");
                 }
-                pane = new DockablePane(id, true);
+                pane = new DockablePane(true);
                 _dockablePanes[id] = pane;
             }
             return pane;
@@ -105,7 +105,7 @@ namespace Autodesk.Revit.UI
             }
             var data = new DockablePaneProviderData();
             provider.SetupDockablePane(data);
-            _dockablePanes[id] = new DockablePane(id, true);
+            _dockablePanes[id] = new DockablePane(true);
             return data;
         }
 

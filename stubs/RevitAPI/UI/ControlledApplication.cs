@@ -55,7 +55,7 @@ namespace Autodesk.Revit.UI
             {
                 throw new Exceptions.ArgumentException("A tab with this name already exists.", nameof(tabName));
             }
-            ComponentManager.Ribbon.Tabs.Add(new RibbonTab { Id = tabName, Title = tabName, AutomationName = tabName });
+            ComponentManager.Ribbon.Tabs.Add(new RibbonTab { Title = tabName, AutomationName = tabName });
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace Autodesk.Revit.UI
             }
             var windowsPanel = new Windows.RibbonPanel
             {
-                Source = new RibbonPanelSource { Id = tabName + "%" + panelName, Title = panelName, AutomationName = panelName }
+                Source = new RibbonPanelSource { Title = panelName, AutomationName = panelName }
             };
             tab.Panels.Add(windowsPanel);
             var panel = new RibbonPanel(panelName, windowsPanel);

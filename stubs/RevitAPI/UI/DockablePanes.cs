@@ -11,7 +11,7 @@ namespace Autodesk.Revit.UI
             Guid = value;
         }
 
-        public Guid Guid { get; }
+        internal Guid Guid { get; }
 
         public bool Equals(DockablePaneId other)
         {
@@ -40,10 +40,6 @@ namespace Autodesk.Revit.UI
     public enum DockPosition
     {
         Tabbed,
-        Left,
-        Right,
-        Top,
-        Bottom,
         Floating
     }
 
@@ -102,13 +98,10 @@ namespace Autodesk.Revit.UI
     {
         private bool _isShown;
 
-        internal DockablePane(DockablePaneId id, bool isShown)
+        internal DockablePane(bool isShown)
         {
-            Id = id;
             _isShown = isShown;
         }
-
-        public DockablePaneId Id { get; }
 
         public void Show()
         {

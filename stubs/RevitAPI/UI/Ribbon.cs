@@ -10,7 +10,6 @@ namespace Autodesk.Revit.UI
 {
     public enum ContextualHelpType
     {
-        Url,
         ChmFile
     }
 
@@ -22,9 +21,9 @@ namespace Autodesk.Revit.UI
             HelpPath = helpPath;
         }
 
-        public ContextualHelpType HelpType { get; }
+        internal ContextualHelpType HelpType { get; }
 
-        public string HelpPath { get; }
+        internal string HelpPath { get; }
 
         public string HelpTopicUrl { get; set; }
     }
@@ -45,7 +44,7 @@ namespace Autodesk.Revit.UI
 
         public string Name { get; }
 
-        public string Text { get; set; }
+        public string Text { get; }
 
         public string ToolTip { get; set; }
 
@@ -148,9 +147,9 @@ namespace Autodesk.Revit.UI
 
         public string ItemText { get; set; }
 
-        public string ToolTip { get; set; }
+        public string ToolTip { get; }
 
-        public string LongDescription { get; set; }
+        public string LongDescription { get; }
 
         public bool Enabled { get; set; } = true;
 
@@ -186,29 +185,9 @@ namespace Autodesk.Revit.UI
             _largeImage = data.LargeImageObject;
         }
 
-        public ImageSource Image
-        {
-            get
-            {
-                return (ImageSource)_image;
-            }
-            set
-            {
-                _image = value;
-            }
-        }
+        public ImageSource Image => (ImageSource)_image;
 
-        public ImageSource LargeImage
-        {
-            get
-            {
-                return (ImageSource)_largeImage;
-            }
-            set
-            {
-                _largeImage = value;
-            }
-        }
+        public ImageSource LargeImage => (ImageSource)_largeImage;
     }
 
     public class PushButton : RibbonButton
@@ -337,7 +316,7 @@ namespace Autodesk.Revit.UI
             }
             var item = RibbonItem.Create(itemData);
             _items.Add(item);
-            _windowsPanel.Source.Items.Add(new Windows.RibbonItem { Id = itemData.Name, AutomationName = itemData.Text });
+            _windowsPanel.Source.Items.Add(new Windows.RibbonItem { AutomationName = itemData.Text });
             return item;
         }
     }

@@ -25,7 +25,7 @@ namespace Autodesk.Windows
         {
             foreach (var name in new[] { "Архитектура", "Вставка", "Аннотации", "Вид", "Управление" })
             {
-                Tabs.Add(new RibbonTab { Id = name, Title = name, AutomationName = name });
+                Tabs.Add(new RibbonTab { Title = name, AutomationName = name });
             }
         }
 
@@ -50,8 +50,6 @@ namespace Autodesk.Windows
     public class RibbonTab
     {
         private bool _isActive;
-
-        public string Id { get; set; }
 
         public string Title { get; set; }
 
@@ -109,8 +107,6 @@ namespace Autodesk.Windows
 
     public class RibbonPanelSource
     {
-        public string Id { get; set; }
-
         public string Title { get; set; }
 
         public string AutomationName { get; set; }
@@ -120,8 +116,6 @@ namespace Autodesk.Windows
 
     public class RibbonItem
     {
-        public string Id { get; set; }
-
         public string AutomationName { get; set; }
     }
 }
