@@ -17,7 +17,7 @@ namespace Valbevel.RalraVia.RevitExtensions
         {
             // Ids that are not built-in values, as for user-made subcategories, map to INVALID
             // instead of an undefined enum value.
-            if (System.Enum.IsDefined(typeof(BuiltInCategory), category.Id.Value))
+            if (System.Enum.IsDefined(typeof(BuiltInCategory), (int)category.Id.Value))
             {
                 return (BuiltInCategory)category.Id.Value;
             }
