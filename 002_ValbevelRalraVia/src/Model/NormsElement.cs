@@ -282,25 +282,25 @@ namespace Valbevel.RalraVia.Model
 			if (Norms != null)
 			{
 				Field normsField = schema.GetField("Norms");
-				entity.Set(normsField, Norms.Select((NormModel e) => e.CreateExtensibleStorage()).ToList());
+				entity.Set<IList<Entity>>(normsField, Norms.Select((NormModel e) => e.CreateExtensibleStorage()).ToList());
 			}
 			NormsParameter.GetOrCreateSchema(-1);
 			if (Params != null)
 			{
 				Field paramsField = schema.GetField("Params");
-				entity.Set(paramsField, Params.Select((NormsParameter e) => e.CreateExtensibleStorage()).ToList());
+				entity.Set<IList<Entity>>(paramsField, Params.Select((NormsParameter e) => e.CreateExtensibleStorage()).ToList());
 			}
 			NormsStringParameter.GetOrCreateSchema(-1);
 			if (StringParams != null)
 			{
 				Field stringParamsField = schema.GetField("StringParams");
-				entity.Set(stringParamsField, StringParams.Select((NormsStringParameter e) => e.CreateExtensibleStorage()).ToList());
+				entity.Set<IList<Entity>>(stringParamsField, StringParams.Select((NormsStringParameter e) => e.CreateExtensibleStorage()).ToList());
 			}
 			NormsElementLayer.GetOrCreateSchema(-1);
 			if (Layers != null)
 			{
 				Field layersField = schema.GetField("Layers");
-				entity.Set(layersField, Layers.Select((NormsElementLayer e) => e.CreateExtensibleStorage()).ToList());
+				entity.Set<IList<Entity>>(layersField, Layers.Select((NormsElementLayer e) => e.CreateExtensibleStorage()).ToList());
 			}
 			// EstimateNo, Colors and SubElementsNorms are written with the current schema, which
 			// must contain these version-gated fields.

@@ -5,7 +5,7 @@ namespace Valbevel.RalraVia.Utils
 {
     public static class ListsComparer
     {
-        public static bool CheckListsEquality<T>(IList<T>? first, IList<T>? second)
+        public static bool CheckListsEquality<T>(this IList<T>? first, IList<T>? second)
         {
             if (first == null && second == null)
             {
@@ -24,7 +24,7 @@ namespace Valbevel.RalraVia.Utils
             return first.All(second.Contains);
         }
 
-        public static int GetListElementsHashCode<T>(IList<T>? list)
+        public static int GetListElementsHashCode<T>(this IList<T>? list)
         {
             if (list == null || list.Count == 0)
             {
