@@ -45,6 +45,11 @@ namespace Valbevel.RalraVia
         public static IList<Reference> ActiveReferenceSelectionInViewMode { get; set; }
 
         /// <summary>
+        /// The updater that keeps the added, changed and updated flags of stored norms.
+        /// </summary>
+        public NormsUpdater Updater { get; private set; }
+
+        /// <summary>
         /// Switches the export and import captions between database and file exchange; buttons
         /// not created yet are skipped.
         /// </summary>
@@ -65,12 +70,15 @@ namespace Valbevel.RalraVia
         {
             Instance = this;
             Logger.Info("ExternalApplication.OnStartup", "Запуск плагина");
+            Updater = new NormsUpdater(application.ActiveAddInId);
+            Updater.Register();
             return Result.Succeeded;
         }
 
         public Result OnShutdown(UIControlledApplication application)
         {
             Logger.Info("ExternalApplication.OnShutdown", "Завершение работы плагина");
+            Updater?.Unregister();
             return Result.Succeeded;
         }
     }

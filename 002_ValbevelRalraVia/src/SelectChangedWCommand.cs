@@ -53,7 +53,7 @@ namespace Valbevel.RalraVia
                 // проверим "Требуется обновить параметры для отправки отчёта на 5D.Модель"
                 if (res == Result.Succeeded && SelectionModel.HaveChangedNorms(doc, changedElementIds))
                 {
-                    doc.SetNeedReExportFlag();
+                    doc.SetNeedReExportFlag(true);
                 }
             }
             catch (Exception e)

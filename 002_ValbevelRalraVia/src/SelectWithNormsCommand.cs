@@ -22,7 +22,7 @@ namespace Valbevel.RalraVia
             {
                 // Called without the second argument; the without-norms command passes false to
                 // get the opposite set.
-                var elementIds = SelectionModel.SelectElementsNorms(uiDoc);
+                var elementIds = SelectionModel.SelectElementsNorms(uiDoc, true);
                 Logger.Info("SelectWithNormsCommand.Execute", $"Кол-во объектов в выборке: {elementIds.Count}");
                 // An empty result only shows a message; the command still returns Succeeded.
                 if (elementIds.Count == 0)

@@ -1,7 +1,5 @@
 using Autodesk.Revit.UI;
-using Valbevel.Common.Interact;
 using Valbevel.RalraVia.Model;
-using Valbevel.RalraVia.Services;
 using Valbevel.RalraVia.Utils;
 using System;
 using System.Collections.Generic;

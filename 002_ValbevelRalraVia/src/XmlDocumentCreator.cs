@@ -10,8 +10,6 @@ using Valbevel.Common;
 using Valbevel.Common.Xml;
 using Valbevel.Common5d.Norms.Extensions;
 using Valbevel.Common5d.Norms.Proxy;
-using Valbevel.Common5d.UI.Views;
-using Valbevel.RalraVia.CostManager;
 using Valbevel.RalraVia.Holders;
 using Valbevel.RalraVia.Model;
 using Valbevel.RalraVia.RevitExtensions;

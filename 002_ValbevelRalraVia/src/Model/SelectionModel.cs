@@ -713,6 +713,8 @@ namespace Valbevel.RalraVia.Model
                 return null;
 
             ICollection<ElementId> elementIds = SelectAllPhysicalElementIds(revitDoc);
+            if (elementIds.Count == 0)
+                return new List<ElementId>();
             ExtensibleStorageFilter filter = new(NormsSchemaRepository.GetSchemaGuid());
             FilteredElementCollector collector = new FilteredElementCollector(revitDoc, elementIds).WherePasses(filter);
             // Only ignored elements that still hold norms are returned.

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Collections.Generic;
 using System.Linq;
-using Valbevel.Common.LinqExtensions;
 using Valbevel.RalraVia.RevitExtensions;
 using Valbevel.RalraVia.Windows;
 using Autodesk.Revit.DB;

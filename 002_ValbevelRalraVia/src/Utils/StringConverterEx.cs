@@ -9,7 +9,7 @@ namespace Valbevel.RalraVia.Utils
         /// culture's separator, e.g. "1,5" and "1.5" both parse as 1.5. Thousands separators are
         /// not kept apart and sValue must not be null.
         /// </summary>
-        public static bool ToDouble(string sValue, out double value)
+        public static bool ToDouble(this string sValue, out double value)
         {
             var sValueSep = sValue;
             var sep = System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;

@@ -13,7 +13,7 @@ namespace Valbevel.RalraVia.Utils
         /// </summary>
         /// <param name="typeId"></param>
         /// <returns></returns>
-        public static string ConvertUnitTypeToString(ForgeTypeId typeId)
+        public static string ConvertUnitTypeToString(this ForgeTypeId typeId)
         {
             if (typeId == null || typeId.Empty())
             {
@@ -220,7 +220,7 @@ namespace Valbevel.RalraVia.Utils
         /// YesNo and text specs are split off here; everything else gets the numeric category
         /// names.
         /// </summary>
-        public static string ConvertSpecTypeIdToString(ForgeTypeId specTypeId)
+        public static string ConvertSpecTypeIdToString(this ForgeTypeId specTypeId)
         {
             if (specTypeId == null || specTypeId.Empty())
                 return "Invalid";
@@ -235,7 +235,7 @@ namespace Valbevel.RalraVia.Utils
             return ConvertSpecTypeIdToTypeString(specTypeId);
         }
 
-        public static string ConvertSpecTypeIdToTypeString(ForgeTypeId specTypeId)
+        public static string ConvertSpecTypeIdToTypeString(this ForgeTypeId specTypeId)
         {
             // Throws on null, unlike ConvertSpecTypeIdToString, which checks for null first.
             if (specTypeId.Empty())

@@ -849,10 +849,8 @@ namespace Valbevel.RalraVia.ViewModels
                                         .WhereElementIsNotElementType()
                                         .ToElementIds();
             // Temporary isolation is lifted before collecting, so the view collector returns every
-            // element the view can show, not only the isolated ones. This runs with
-            // makeTransaction false, so it relies on whatever transaction context the caller
-            // provides.
-            SelectionModel.CancelIsolateElements(_revitDoc, makeTransaction: false);
+            // element the view can show, not only the isolated ones.
+            SelectionModel.CancelIsolateElements(_revitDoc);
 
             var activeViewViewSpecificIds = new FilteredElementCollector(_revitDoc, activeViewId)
                                                 .WhereElementIsNotElementType()

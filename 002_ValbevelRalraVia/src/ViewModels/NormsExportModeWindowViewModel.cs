@@ -19,13 +19,14 @@ namespace Valbevel.RalraVia.ViewModels
         }
 
         /// <summary>
-        /// Every format except Srp counts as Arps, so a new enum value is treated as Arps here.
+        /// Every format except plain XML goes through the ARPS converter, so a new enum value is
+        /// treated as Arps here.
         /// </summary>
         public bool IsArpsNormsExportFormat
         {
             get
             {
-                return SelectedNormsExportFormat != NormsExportFormat.Srp;
+                return SelectedNormsExportFormat != NormsExportFormat.Xml;
             }
         }
 

@@ -10,6 +10,7 @@ using System.Collections.ObjectModel;
 using Valbevel.CommonUI.Mvvm;
 using Valbevel.Common5d.Norms.Proxy;
 using Valbevel.Common5d.Norms;
+using Parameter = Valbevel.Common5d.Norms.Parameter;
 using Valbevel.RalraVia.RevitExtensions;
 using Valbevel.RalraVia.Utils;
 
@@ -219,7 +220,7 @@ namespace Valbevel.RalraVia.ViewModels
                 ObservableCollection<NormViewModel> lnormsVms = new ObservableCollection<NormViewModel>();
                 foreach (NormModel norm in grp)
                 {
-                    lnormsVms.Add(new NormRevitViewModel(source: norm));
+                    lnormsVms.Add(new NormRevitViewModel(norm: norm));
                 }
 
                 // A negative key marks element-level norms. GroupBy yields at most one such group
@@ -324,7 +325,7 @@ namespace Valbevel.RalraVia.ViewModels
                 ObservableCollection<NormViewModel> lnormsVms = new ObservableCollection<NormViewModel>();
                 foreach (Norm norm in grp)
                 {
-                    lnormsVms.Add(new NormCommonViewModel(source: norm));
+                    lnormsVms.Add(new NormCommonViewModel(norm: norm));
                 }
 
                 if (grp.Key < 0)

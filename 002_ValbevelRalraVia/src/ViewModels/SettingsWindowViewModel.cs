@@ -12,7 +12,7 @@ using Valbevel.RalraVia.Holders;
 using Valbevel.RalraVia.Model;
 using Valbevel.RalraVia.RevitExtensions;
 using Valbevel.RalraVia.VMProxy;
-using Settings = Valbevel.RalraVia.Model.Settings;
+using Settings = Valbevel.RalraVia.Settings;
 
 namespace Valbevel.RalraVia.ViewModels
 {

@@ -51,6 +51,16 @@ namespace Autodesk.Revit.DB
 
         public Category Parent { get; }
 
+        /// <summary>
+        /// Model for the categories of building elements (walls, links and categories added by a
+        /// test or example), annotation for the other built-in ones; a subcategory takes its
+        /// parent's.
+        /// </summary>
+        public CategoryType CategoryType => Parent?.CategoryType
+            ?? (Id.Value == (long)BuiltInCategory.OST_Walls || Id.Value == (long)BuiltInCategory.OST_RvtLinks || !LabelUtils.LabelledCategories.Any(c => (long)c == Id.Value)
+                ? CategoryType.Model
+                : CategoryType.Annotation);
+
         public Material Material { get; internal set; }
 
         public static Category GetCategory(Document document, ElementId categoryId)
@@ -62,6 +72,12 @@ namespace Autodesk.Revit.DB
         {
             return document.Settings.Categories.Find(new ElementId((long)categoryId));
         }
+    }
+
+    public enum CategoryType
+    {
+        Model = 1,
+        Annotation = 2
     }
 
     /// <summary>

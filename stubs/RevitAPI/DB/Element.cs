@@ -38,7 +38,7 @@ namespace Autodesk.Revit.DB
 
         public ElementId AssemblyInstanceId { get; internal set; } = ElementId.InvalidElementId;
 
-        internal ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+        public ElementId OwnerViewId { get; internal set; } = ElementId.InvalidElementId;
 
         public bool IsValidObject => _isValid;
 
@@ -141,6 +141,11 @@ namespace Autodesk.Revit.DB
         public static ChangeType GetChangeTypeElementDeletion()
         {
             return ChangeType.ElementDeletion;
+        }
+
+        public static ChangeType GetChangeTypeGeometry()
+        {
+            return ChangeType.Geometry;
         }
 
         public static ChangeType GetChangeTypeParameter(ElementId parameterId)

@@ -234,6 +234,11 @@ namespace Autodesk.Revit.DB
         /// </summary>
         internal List<Element> Deleted => _deleted.Where(e => !e.IsValidObject && !_added.Contains(e)).Distinct().ToList();
 
+        internal bool WasAnyParameterChanged(ElementId elementId)
+        {
+            return _changedParameters.TryGetValue(elementId, out var parameters) && parameters.Count > 0;
+        }
+
         internal bool WasParameterChanged(ElementId elementId, ElementId parameterId)
         {
             return _changedParameters.TryGetValue(elementId, out var parameters) && parameters.Contains(parameterId);

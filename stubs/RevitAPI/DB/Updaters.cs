@@ -64,7 +64,8 @@ namespace Autodesk.Revit.DB
             Any,
             Addition,
             Deletion,
-            Parameter
+            Parameter,
+            Geometry
         }
 
         private readonly Kind _kind;
@@ -82,6 +83,12 @@ namespace Autodesk.Revit.DB
 
         internal static ChangeType ElementDeletion { get; } = new ChangeType(Kind.Deletion, null);
 
+        /// <summary>
+        /// The stand-in keeps no geometry: a change of any parameter value stands for a change of
+        /// the element's shape, while storage entities alone do not count.
+        /// </summary>
+        internal static ChangeType Geometry { get; } = new ChangeType(Kind.Geometry, null);
+
         internal static ChangeType ForParameter(ElementId parameterId)
         {
             return new ChangeType(Kind.Parameter, parameterId ?? throw new Exceptions.ArgumentNullException(nameof(parameterId)));
@@ -93,7 +100,8 @@ namespace Autodesk.Revit.DB
 
         internal bool MatchesModification(ChangeLog log, ElementId elementId)
         {
-            return _kind == Kind.Any || (_kind == Kind.Parameter && log.WasParameterChanged(elementId, _parameterId));
+            return _kind == Kind.Any || (_kind == Kind.Parameter && log.WasParameterChanged(elementId, _parameterId))
+                   || (_kind == Kind.Geometry && log.WasAnyParameterChanged(elementId));
         }
 
         internal bool SameAs(ChangeType other)
