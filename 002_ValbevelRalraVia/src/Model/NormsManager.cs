@@ -415,6 +415,7 @@ namespace Valbevel.RalraVia.Model
 				{
 					_uiApp.ActiveUIDocument.Selection.SetElementIds(idsCollection);
 					ExternalApplication.ActiveSelectionInViewMode = idsCollection;
+					ExternalApplication.ActiveReferenceSelectionInViewMode = null;
 				}
 
 

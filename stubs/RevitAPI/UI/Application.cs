@@ -148,7 +148,7 @@ namespace Autodesk.Revit.UI
             Selection = new Selection.Selection(this);
         }
 
-        internal UIApplication Application { get; }
+        public UIApplication Application { get; }
 
         public Document Document { get; }
 
