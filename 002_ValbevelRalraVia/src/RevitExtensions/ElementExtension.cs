@@ -1,5 +1,8 @@
+using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
 using Valbevel.RalraVia.Model;
+using Valbevel.RalraVia.Utils;
 
 namespace Valbevel.RalraVia.RevitExtensions
 {
@@ -34,17 +37,55 @@ namespace Valbevel.RalraVia.RevitExtensions
         /// </summary>
         public static bool IsFindLevelInParam(this Element element, string levelName)
         {
-            foreach (Parameter parameter in element.Parameters)
-            {
-                if (parameter.StorageType == StorageType.ElementId
-                    && element.Document.GetElement(parameter.AsElementId()) is Level level
-                    && level.Name == levelName)
-                {
-                    return true;
-                }
-            }
+            return FindLevelsInParams(element).Any(level => level.Name == levelName);
+        }
 
-            return false;
+        /// <summary>
+        /// The element's level, or the first level one of its parameters refers to.
+        /// </summary>
+        public static ElementId GetLevelIdEx(this Element element)
+        {
+            return element.LevelId != ElementId.InvalidElementId
+                ? element.LevelId
+                : FindLevelsInParams(element).FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
+        }
+
+        private static IEnumerable<Level> FindLevelsInParams(Element element)
+        {
+            return element.Parameters.Cast<Parameter>()
+                .Where(parameter => parameter.StorageType == StorageType.ElementId)
+                .Select(parameter => element.Document.GetElement(parameter.AsElementId()) as Level)
+                .Where(level => level != null);
+        }
+
+        public static IEnumerable<Material> GetPaintedMaterials(this Element element)
+        {
+            return element.GetMaterialIds(true).Select(id => element.Document.GetElement(id)).OfType<Material>();
+        }
+
+        /// <summary>
+        /// Whether the host keeps material quantities for the element's category.
+        /// </summary>
+        public static bool CanContainsMaterials(this Element element)
+        {
+            return element.Category?.HasMaterialQuantities == true;
+        }
+
+        /// <summary>
+        /// The material a layer of this function takes when it has none of its own: the material of
+        /// the type's category.
+        /// </summary>
+        public static Material GetMaterial(this HostObjAttributes hostObjAttributes, MaterialFunctionAssignment function)
+        {
+            return hostObjAttributes.Category?.Material;
+        }
+
+        /// <summary>
+        /// Whether the parameter holds a measured value, shown in display units.
+        /// </summary>
+        public static bool HasDisplayUnitType(this Parameter parameter)
+        {
+            return UnitTypeConverter.MeasurableSpecs.Contains(parameter.Definition.GetDataType());
         }
 
         /// <summary>

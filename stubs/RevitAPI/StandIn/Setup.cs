@@ -445,6 +445,7 @@ namespace Autodesk.Revit.UI
             if (!Application.DocumentList.Contains(document))
             {
                 Application.DocumentList.Add(document);
+                document.Application = Application;
                 Application.RaiseDocumentOpened(document);
             }
             var uiDocument = GetUIDocument(document);
