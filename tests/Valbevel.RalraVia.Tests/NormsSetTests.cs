@@ -75,7 +75,8 @@ namespace Valbevel.RalraVia.Tests
                 Assert.Equal(new[] { "PC # user.xml", "4242", "Revit" }, File.ReadAllLines(Path.Combine(plugin.Root, "args.txt")));
 
                 // No module registered: nothing is started.
-                Registry.CurrentUser.CreateSubKey(@"Software\Valbevel\5D Смета").SetValue("Plugin", "");
+                using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Valbevel\5D Смета"))
+                    key.SetValue("Plugin", "");
                 Assert.False(NormsSetter.RunWaitExternalApp(IntPtr.Zero, "x.xml"));
             }
         }
