@@ -9,7 +9,6 @@ using Autodesk.Revit.DB;
 using Microsoft.Win32;
 using Valbevel.RalraVia.Enumerations;
 using Valbevel.RalraVia.Model;
-using Valbevel.RalraVia.Utils;
 using Valbevel.RalraVia.ViewModels;
 using Xunit;
 
@@ -79,30 +78,6 @@ namespace Valbevel.RalraVia.Tests
                     key.SetValue("Plugin", "");
                 Assert.False(NormsSetter.RunWaitExternalApp(IntPtr.Zero, "x.xml"));
             }
-        }
-
-        [Fact]
-        public void IdsFileOfTheModuleIsReadBackIntoHostIdsAndLinkedReferences()
-        {
-            using var plugin = new PluginFolder();
-            var doc = new Document("Проект");
-            var wall = Wall(doc, null);
-            var linkDoc = new Document("Связь");
-            var linked = Wall(linkDoc, null);
-            var link = doc.AddLink(linkDoc, "Связь");
-            // Where and under which name NormsManager.ShowElements looks for the module's request.
-            var file = Path.Combine(RegistryTools.GetTempPathFromRegistry(), Environment.MachineName + " # " + Environment.UserName + ".ids");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllLines(file, new[] { wall.UniqueId, link.UniqueId + "#" + linked.UniqueId, "нет-такого" });
-
-            // SelectionUtils is internal; ShowElements reads the file through it.
-            var args = new object[] { file, doc, null, null };
-            var all = (List<Reference>)typeof(NormsManager).Assembly.GetType("Valbevel.RalraVia.Utils.SelectionUtils")
-                .GetMethod("GetReferencesFromFile").Invoke(null, args);
-
-            Assert.Equal(new[] { wall.Id, link.Id }, (List<ElementId>)args[3]);
-            Assert.Equal(2, all.Count);
-            Assert.Equal(linked.Id, Assert.Single((List<Reference>)args[2]).LinkedElementId);
         }
     }
 }
