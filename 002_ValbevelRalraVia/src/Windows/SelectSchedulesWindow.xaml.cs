@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Input;
 using Valbevel.RalraVia.Utils;
 using Valbevel.RalraVia.ViewModels;
 
@@ -20,6 +21,17 @@ namespace Valbevel.RalraVia.Windows
         private void OnButtonOkClick(object sender, RoutedEventArgs e)
         {
             CloseSuccess();
+        }
+
+        // Shift held while ticking extends the choice over a range; the view model reads the keys.
+        private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            (DataContext as SelectSchedulesViewModel)?.PreviewKeyDownCommand.Execute(e);
+        }
+
+        private void OnPreviewKeyUp(object sender, KeyEventArgs e)
+        {
+            (DataContext as SelectSchedulesViewModel)?.PreviewKeyUpCommand.Execute(e);
         }
 
         /// <summary>
