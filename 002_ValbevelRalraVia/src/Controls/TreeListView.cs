@@ -5,11 +5,7 @@ namespace Valbevel.RalraVia.Controls
 {
 	public class TreeListView : TreeView
 	{
-		/// <summary>
-		/// The default is null while the property type is bool, so the bool getter cannot unbox the
-		/// default.
-		/// </summary>
-		public static readonly DependencyProperty AllowsColumnReorderProperty = DependencyProperty.Register("AllowsColumnReorder", typeof(bool), typeof(TreeListView), new UIPropertyMetadata(null));
+		public static readonly DependencyProperty AllowsColumnReorderProperty = DependencyProperty.Register("AllowsColumnReorder", typeof(bool), typeof(TreeListView), new UIPropertyMetadata(false));
 		public static readonly DependencyProperty ColumnsProperty = DependencyProperty.Register("Columns", typeof(GridViewColumnCollection), typeof(TreeListView), new UIPropertyMetadata(null));
 
 		static TreeListView()

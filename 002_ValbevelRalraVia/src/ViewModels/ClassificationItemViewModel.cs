@@ -76,7 +76,7 @@ namespace Valbevel.RalraVia.ViewModels
             {
                 // Ids that are not BuiltInCategory values give an empty name, which matches only
                 // an empty category filter.
-                if (Enum.IsDefined(typeof(BuiltInCategory), this.Model.CategoryId))
+                if (Enum.IsDefined(typeof(BuiltInCategory), (int)this.Model.CategoryId))
                 {
                     var category = (BuiltInCategory)this.Model.CategoryId;
 
