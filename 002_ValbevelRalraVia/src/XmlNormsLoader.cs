@@ -436,10 +436,7 @@ namespace Valbevel.RalraVia
                 foreach (var elemNode in kp)
                 {
                     var normsElement = ProcessXmlNode(elemNode, revitDoc, getOnlyUserParams);
-                    // This checks elemNode, not normsElement, so a node without an Id attribute
-                    // adds a null entry. The save loop would then throw on it, and the whole
-                    // import would end as failed.
-                    if (elemNode != null)
+                    if (normsElement != null)
                     {
                         normsElements.Add(normsElement);
                         if (!UpdateProgress(progressDialog, ref counter))
@@ -1055,11 +1052,6 @@ namespace Valbevel.RalraVia
             return resources;
         }
 
-        /// <summary>
-        /// The loop walks the Resources children but reads attributes from the norm node itself. As
-        /// a result it yields one identical parameter per resource child, or none if the norm has
-        /// no Name, MinValue or MaxValue.
-        /// </summary>
         private List<NormFormulaParameter> GetFormulaParametersFromNormNode(XmlNode nodeNorm)
         {
             var formulaParameters = new List<NormFormulaParameter>();
@@ -1072,14 +1064,14 @@ namespace Valbevel.RalraVia
 
             foreach (XmlNode node in resourcesNode.ChildNodes)
             {
-                if (nodeNorm.NodeType != XmlNodeType.Element)
+                if (node.NodeType != XmlNodeType.Element)
                 {
                     continue;
                 }
 
                 var formulaParameter = new NormFormulaParameter();
 
-                if (!nodeNorm.TryGetAttributeValue("Name", out string name))
+                if (!node.TryGetAttributeValue("Name", out string name))
                 {
                     Logger.Error(
                         $"{nameof(XmlNormsLoader)}.{nameof(GetFormulaParametersFromNormNode)}",
@@ -1088,7 +1080,7 @@ namespace Valbevel.RalraVia
                 }
                 formulaParameter.Name = name;
 
-                if (!nodeNorm.TryGetAttributeValue("MinValue", out double minvalue))
+                if (!node.TryGetAttributeValue("MinValue", out double minvalue))
                 {
                     Logger.Error(
                         $"{nameof(XmlNormsLoader)}.{nameof(GetFormulaParametersFromNormNode)}",
@@ -1097,7 +1089,7 @@ namespace Valbevel.RalraVia
                 }
                 formulaParameter.MinValue = minvalue;
 
-                if (!nodeNorm.TryGetAttributeValue("MaxValue", out double maxvalue))
+                if (!node.TryGetAttributeValue("MaxValue", out double maxvalue))
                 {
                     Logger.Error(
                         $"{nameof(XmlNormsLoader)}.{nameof(GetFormulaParametersFromNormNode)}",

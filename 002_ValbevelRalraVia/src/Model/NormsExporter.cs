@@ -25,8 +25,8 @@ namespace Valbevel.RalraVia.Model
         public static Result ExportNorms(Document revitDoc, ICollection<ElementId> selectedIds = null)
         {
             // Export is refused when elements used in specifications have changed, because their
-            // norms must be recalculated first.
-            if (SelectionModel.HasInvalidSpecNorms(revitDoc, selectedIds))
+            // norms must be recalculated first. Without a selection the whole model is checked.
+            if (SelectionModel.HasInvalidSpecNorms(revitDoc, selectedIds ?? SelectionModel.SelectAllPhysicalElementIds(revitDoc)))
             {
                 _ = MessageBox.Show(
                     "Изменены конструктивные элементы, использумые в спецификациях. " +
@@ -42,7 +42,7 @@ namespace Valbevel.RalraVia.Model
             CommandAvailabilityLocker.Lock();
 
             bool bHaveNorms = SelectionModel.HaveElementsNorms(revitDoc, selectedIds, false);
-            _ = SelectionModel.HaveElementsWithoutNorms(revitDoc);
+            bool bHaveWithoutNorms = SelectionModel.HaveElementsWithoutNorms(revitDoc);
             // Checks every element whose norms need resetting, not only the selection.
             bool bHaveErrors = SelectionModel.GetNeededToResetNormsElementIds(revitDoc).Any(id => revitDoc.GetElement(id).GetNormsElement()?.HaveInvalidNorms ?? false);
 
@@ -69,7 +69,7 @@ namespace Valbevel.RalraVia.Model
             var vm = new NormsExportModeWindowViewModel()
             {
                 HaveSelected = bHaveNorms,
-                HaveWithoutNorms = bHaveErrors,
+                HaveWithoutNorms = bHaveWithoutNorms,
                 HaveWithoutNormsInSelection = bHaveWithoutNormsInSelection,
                 HaveErrorNorms = bHaveErrors,
                 HaveErrorNormsInSelection = bHaveErrorsInSelection,

@@ -212,11 +212,13 @@ namespace Valbevel.RalraVia.XmlInterop
                         // the original state.
                         field.IsHidden = false;
 
-                        ScheduleSortGroupField groupField = schedule.Definition.GetSortGroupField(groupIndex);
-                        if (groupField.ShowHeader)
+                        // Sort/group fields are copies; the change takes effect when set back.
+                        var groupFields = schedule.Definition.GetSortGroupFields();
+                        if (groupFields[groupIndex].ShowHeader)
                         {
                             colNode.AddAttribute("Header", 1);
-                            groupField.ShowHeader = false;
+                            groupFields[groupIndex].ShowHeader = false;
+                            schedule.Definition.SetSortGroupFields(groupFields);
                         }
                     }
                 }

@@ -351,9 +351,12 @@ namespace Autodesk.Revit.DB
             return _source.Name;
         }
 
+        /// <summary>
+        /// Empty when the field does not show a number with units (text, Yes/No, plain numbers).
+        /// </summary>
         public ForgeTypeId GetSpecTypeId()
         {
-            return _source.Spec ?? new ForgeTypeId();
+            return UnitTable.GetSpecDimension(_source.Spec) != null ? _source.Spec : new ForgeTypeId();
         }
 
         public FormatOptions GetFormatOptions()
@@ -377,8 +380,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public bool CanTotal()
         {
-            var spec = GetSpecTypeId();
-            if (spec == SpecTypeId.Boolean.YesNo)
+            if (_source.Spec == SpecTypeId.Boolean.YesNo)
             {
                 return false;
             }
