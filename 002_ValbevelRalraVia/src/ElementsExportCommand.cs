@@ -6,6 +6,7 @@ using Autodesk.Revit.UI;
 using Microsoft.Win32;
 using Valbevel.Common5d.Infrastructure.Enums;
 using Valbevel.RalraVia.Model;
+using Valbevel.RalraVia.RevitExtensions;
 
 namespace Valbevel.RalraVia
 {
@@ -30,9 +31,17 @@ namespace Valbevel.RalraVia
                 Logger.Info("ElementsExportCommand.Execute", $"Кол-во объектов в выборке: {elementIds.Count}");
 
                 bool exportToDb = XmlSettings.Settings?.Interop5dType == NormsInteropType.Interop5dEMK;
-                XmlDocument xmlDoc = new XmlDocumentCreator().ParseElementsToXml(elementIds, doc, exportToDb);
+                var creator = new XmlDocumentCreator();
+                XmlDocument xmlDoc = creator.ParseElementsToXml(elementIds, doc, exportToDb);
                 if (xmlDoc == null)
                     return Result.Cancelled;
+
+                if (exportToDb)
+                {
+                    using (var context = Database5dExchange.Open(XmlSettings.Settings))
+                        context.SaveExchange(doc.GetOrCreateDocumentId(), creator.EstimateNo, creator.Description, xmlDoc.OuterXml);
+                    return Result.Succeeded;
+                }
 
                 var dlg = new SaveFileDialog
                 {

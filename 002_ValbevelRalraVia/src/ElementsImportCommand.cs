@@ -4,6 +4,9 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Microsoft.Win32;
+using Valbevel.Common5d.Infrastructure.Enums;
+using Valbevel.RalraVia.RevitExtensions;
+using Valbevel.RalraVia.Windows;
 
 namespace Valbevel.RalraVia
 {
@@ -20,16 +23,29 @@ namespace Valbevel.RalraVia
 
             try
             {
-                var dlg = new OpenFileDialog
-                {
-                    Filter = "Файлы Xml (*.xml)|*.xml",
-                    Title = "Файл сметных норм из сметной программы"
-                };
-                if (!dlg.ShowDialog().GetValueOrDefault())
-                    return Result.Cancelled;
-
                 var xmlDoc = new XmlDocument();
-                xmlDoc.Load(dlg.FileName);
+                if (XmlSettings.Settings?.Interop5dType == NormsInteropType.Interop5dEMK)
+                {
+                    using (var context = Database5dExchange.Open(XmlSettings.Settings))
+                    {
+                        var window = new LoadFromDbWindow { Exchanges = context.GetExchanges(doc.GetOrCreateDocumentId()) };
+                        if (!window.ShowDialog().GetValueOrDefault())
+                            return Result.Cancelled;
+                        xmlDoc.LoadXml(context.GetExchangeXml(window.SelectedExchange.Id));
+                    }
+                }
+                else
+                {
+                    var dlg = new OpenFileDialog
+                    {
+                        Filter = "Файлы Xml (*.xml)|*.xml",
+                        Title = "Файл сметных норм из сметной программы"
+                    };
+                    if (!dlg.ShowDialog().GetValueOrDefault())
+                        return Result.Cancelled;
+
+                    xmlDoc.Load(dlg.FileName);
+                }
 
                 var loader = new XmlNormsLoader();
                 if (!loader.CheckOutDocumentStatus(xmlDoc))

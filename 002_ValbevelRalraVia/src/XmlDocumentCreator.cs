@@ -64,6 +64,8 @@ namespace Valbevel.RalraVia
 
         public string Description => _description;
 
+        public string EstimateNo => _estimateNo;
+
         #endregion
 
         #region Public methods

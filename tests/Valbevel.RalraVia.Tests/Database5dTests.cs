@@ -11,8 +11,8 @@ namespace Valbevel.RalraVia.Tests
 {
     /// <summary>
     /// The 5D database mode against a real PostgreSQL server, reached through RALRAVIA_PG (a Npgsql connection
-    /// string without a database; bash .ci/run starts a server and sets it). The connection string is the one
-    /// DbConnectionSettingsViewModel builds, with the password appended as its connection check does.
+    /// string without a database; bash .ci/run starts a server and sets it). The settings are the ones
+    /// DbConnectionSettingsViewModel builds, opened as the export and import jobs open them.
     /// </summary>
     public class Database5dTests
     {
@@ -21,12 +21,12 @@ namespace Valbevel.RalraVia.Tests
         [Fact]
         public void DatabaseExistsOnlyForAnExistingDatabase()
         {
-            var connectionString = ConnectionString();
-            var missing = connectionString.Replace(Database5dConstants.Database5dName, "ralravia_missing");
+            var settings = DbSettings();
 
-            using (var context = new Database5dContext(connectionString, Database5dType.PostgreSql, Constants.ContextKey))
+            using (var context = Database5dExchange.Open(settings))
                 Assert.True(context.Database.Exists());
-            using (var context = new Database5dContext(missing, Database5dType.PostgreSql, Constants.ContextKey))
+            settings.Db5dConnectionString = settings.Db5dConnectionString.Replace(Database5dConstants.Database5dName, "ralravia_missing");
+            using (var context = Database5dExchange.Open(settings))
                 Assert.False(context.Database.Exists());
         }
 
@@ -36,7 +36,7 @@ namespace Valbevel.RalraVia.Tests
             var documentId = Guid.NewGuid().ToString();
             const string xml = "<Elements><Element Name=\"Стена\" /></Elements>";
 
-            using (var context = new Database5dContext(ConnectionString(), Database5dType.PostgreSql, Constants.ContextKey))
+            using (var context = Database5dExchange.Open(DbSettings()))
             {
                 context.SaveExchange(documentId, "12-3", "Первая выгрузка", xml);
                 var exchange = Assert.Single(context.GetExchanges(documentId));
@@ -62,9 +62,10 @@ namespace Valbevel.RalraVia.Tests
         }
 
         /// <summary>
-        /// The view model's connection string to the server of RALRAVIA_PG, whose 5D database is made when absent.
+        /// The plug-in's settings for the server of RALRAVIA_PG, as the view model writes them; the 5D database is
+        /// made when absent.
         /// </summary>
-        private static string ConnectionString()
+        private static Settings DbSettings()
         {
             var server = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("RALRAVIA_PG")
                 ?? throw new InvalidOperationException("RALRAVIA_PG is not set: run bash .ci/run"));
@@ -81,7 +82,13 @@ namespace Valbevel.RalraVia.Tests
             }
             var settings = new DbConnectionSettingsViewModel(Database5dType.PostgreSql,
                 $"Server={server.Host};Port={server.Port};Uid={server.Username};Pwd={StringEncryptor.Encrypt(server.Password, PwdKey)}");
-            return settings.GetConnectionString(out var encrPwd) + "password=" + StringEncryptor.Decrypt(encrPwd, PwdKey);
+            return new Settings
+            {
+                Interop5dType = NormsInteropType.Interop5dEMK,
+                Db5dType = Database5dType.PostgreSql,
+                Db5dConnectionString = settings.GetConnectionString(out var encrPwd),
+                Db5dPwd = encrPwd
+            };
         }
     }
 }

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Windows;
+using Valbevel.Common5d.Infrastructure.Database5d;
 
 namespace Valbevel.RalraVia.Windows
 {
@@ -13,6 +15,19 @@ namespace Valbevel.RalraVia.Windows
         public LoadFromDbWindow()
         {
             this.InitializeComponent();
+            DataContext = this;
+        }
+
+        /// <summary>
+        /// The document's stored exchanges, newest first.
+        /// </summary>
+        public List<Exchange5d> Exchanges { get; set; }
+
+        public Exchange5d SelectedExchange { get; set; }
+
+        private void OnButtonOkClick(object sender, RoutedEventArgs e)
+        {
+            DialogResult = SelectedExchange != null;
         }
     }
 }
