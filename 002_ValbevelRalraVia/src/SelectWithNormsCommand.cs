@@ -20,8 +20,7 @@ namespace Valbevel.RalraVia
             var rm = new System.Resources.ResourceManager(GetType());
             try
             {
-                // Called without the second argument; the without-norms command passes false to
-                // get the opposite set.
+                // With norms; the without-norms command passes false to get the opposite set.
                 var elementIds = SelectionModel.SelectElementsNorms(uiDoc, true);
                 Logger.Info("SelectWithNormsCommand.Execute", $"Кол-во объектов в выборке: {elementIds.Count}");
                 // An empty result only shows a message; the command still returns Succeeded.
