@@ -1,7 +1,12 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
+using Valbevel.RalraVia.Model;
+using Valbevel.RalraVia.RevitExtensions;
+using Valbevel.RalraVia.Utils;
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace Valbevel.RalraVia
 {
@@ -66,20 +71,75 @@ namespace Valbevel.RalraVia
             }
         }
 
+        /// <summary>
+        /// Shows the warning panel with the pulldown of each warning the document has: elements
+        /// that need norms set again or were added, or norms to export again. With no document
+        /// both are hidden.
+        /// </summary>
+        public void UpdateUI(Document doc)
+        {
+            bool needNorms = doc != null && (SelectionModel.HaveNeededToResetNorms(doc) || SelectionModel.HaveAddedNorms(doc));
+            bool needReExport = doc != null && doc.IsNeedReExport();
+            // The ribbon items are missing when BuildUI failed at start-up.
+            if (ChangeWarningPulldown != null)
+            {
+                ChangeWarningPulldown.Visible = needNorms;
+            }
+
+            if (ReexportWarningPulldown != null)
+            {
+                ReexportWarningPulldown.Visible = needReExport;
+            }
+
+            if (ContextWarningPanel != null)
+            {
+                ContextWarningPanel.Visible = needNorms || needReExport;
+            }
+        }
+
         public Result OnStartup(UIControlledApplication application)
         {
             Instance = this;
             Logger.Info("ExternalApplication.OnStartup", "Запуск плагина");
             Updater = new NormsUpdater(application.ActiveAddInId);
             Updater.Register();
+            try
+            {
+                Tools.BuildUI(application, Assembly.GetExecutingAssembly(), typeof(Properties.Resources));
+            }
+            catch (Exception ex)
+            {
+                // The registry path helpers throw when the plug-in's key is missing.
+                Logger.ErrorException("ExternalApplication.OnStartup", ex);
+            }
+
+            UpdateUI(null);
+            application.ControlledApplication.DocumentOpened += OnDocumentOpened;
             return Result.Succeeded;
         }
 
         public Result OnShutdown(UIControlledApplication application)
         {
             Logger.Info("ExternalApplication.OnShutdown", "Завершение работы плагина");
+            application.ControlledApplication.DocumentOpened -= OnDocumentOpened;
             Updater?.Unregister();
+            NormsManager.Instance.Dispose();
             return Result.Succeeded;
+        }
+
+        /// <summary>
+        /// Brings the document's stored settings and norms to the current schemas; the norms are
+        /// upgraded only when the settings could be.
+        /// </summary>
+        private void OnDocumentOpened(object sender, DocumentOpenedEventArgs e)
+        {
+            var upgrader = new NormsUpgrader(e.Document, Updater);
+            if (upgrader.UpgradeSettings())
+            {
+                upgrader.UpgradeNorms();
+            }
+
+            UpdateUI(e.Document);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.IO;
 using System.Windows;
@@ -103,6 +104,19 @@ namespace Valbevel.RalraVia.Help
 				return topicId.HasValue ? topicId : FindTopicId(VisualTreeHelper.GetParent(sender));
 			}
 			return null;
+		}
+
+		/// <summary>
+		/// Opens the help file at the topic a ribbon command's resources name, the help its button
+		/// gives on F1.
+		/// </summary>
+		internal static void ShowHelp(Type cmdType)
+		{
+			var filename = Tools.GetResourceString(cmdType, typeof(Properties.Resources), "_Help_file_name");
+			var topicId = Tools.GetResourceString(cmdType, typeof(Properties.Resources), "_Help_topic_Id");
+			var form = new Form();
+			form.CreateControl();
+			System.Windows.Forms.Help.ShowHelp(form, GetFullPath(filename), HelpNavigator.TopicId, topicId);
 		}
 
 		private static string GetFullPath(string fileName)
