@@ -74,7 +74,7 @@ namespace Valbevel.RalraVia
         /// <summary>
         /// Shows the warning panel with the pulldown of each warning the document has: elements
         /// that need norms set again or were added, or norms to export again. With no document
-        /// both are hidden.
+        /// all are hidden.
         /// </summary>
         public void UpdateUI(Document doc)
         {
@@ -133,13 +133,21 @@ namespace Valbevel.RalraVia
         /// </summary>
         private void OnDocumentOpened(object sender, DocumentOpenedEventArgs e)
         {
-            var upgrader = new NormsUpgrader(e.Document, Updater);
-            if (upgrader.UpgradeSettings())
+            try
             {
-                upgrader.UpgradeNorms();
-            }
+                var upgrader = new NormsUpgrader(e.Document, Updater);
+                if (upgrader.UpgradeSettings())
+                {
+                    upgrader.UpgradeNorms();
+                }
 
-            UpdateUI(e.Document);
+                UpdateUI(e.Document);
+            }
+            catch (Exception ex)
+            {
+                // The category settings behind UpdateUI are found through the registry.
+                Logger.ErrorException("ExternalApplication.OnDocumentOpened", ex);
+            }
         }
     }
 }

@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Valbevel.RalraVia.Model;
+using Valbevel.RalraVia.RevitExtensions;
+using Xunit;
+
+namespace Valbevel.RalraVia.Tests
+{
+    [Collection("Registry")]
+    public class StartTests
+    {
+        private static readonly Assembly AddIn = typeof(ExternalApplication).Assembly;
+
+        // Tools and the default resources are internal to the add-in.
+        private static string Resource(Type cmd, string key) =>
+            (string)AddIn.GetType("Valbevel.RalraVia.Tools").GetMethod("GetResourceString")
+                .Invoke(null, new object[] { cmd, AddIn.GetType("Valbevel.RalraVia.Properties.Resources"), key });
+
+        private static RibbonPanel NewPanel(string name)
+        {
+            var app = new UIControlledApplication(new UIApplication(new Autodesk.Revit.ApplicationServices.Application()));
+            var tab = Guid.NewGuid().ToString("N");
+            app.CreateRibbonTab(tab);
+            return app.CreateRibbonPanel(tab, name);
+        }
+
+        [Fact]
+        public void WarningsShowForElementsNeedingNormsOrAddedAndForReExport()
+        {
+            using (new PluginFolder())
+            {
+                var panel = NewPanel("Предупреждение");
+                var change = (PulldownButton)panel.AddItem(new PulldownButtonData("Change", "Переназначение"));
+                var reexport = (PulldownButton)panel.AddItem(new PulldownButtonData("Reexport", "Выгрузка"));
+                ExternalApplication.ContextWarningPanel = panel;
+                ExternalApplication.ChangeWarningPulldown = change;
+                ExternalApplication.ReexportWarningPulldown = reexport;
+                var app = new ExternalApplication();
+                var doc = new Document("Проект");
+                var wall = doc.AddElement<Wall>(BuiltInCategory.OST_Walls, "Стена");
+                bool[] Shown(NormsElement norms)
+                {
+                    StoredNormsTests.Store(wall, norms);
+                    app.UpdateUI(doc);
+                    return new[] { panel.Visible, change.Visible, reexport.Visible };
+                }
+
+                Assert.Equal(new[] { false, false, false }, Shown(new NormsElement { Norms = new List<NormModel> { StoredNormsTests.Norm(1) } }));
+                Assert.Equal(new[] { true, true, false }, Shown(new NormsElement(true) { Norms = new List<NormModel> { StoredNormsTests.Norm(1) } }));
+                Assert.Equal(new[] { true, true, false }, Shown(new NormsElement()));
+
+                doc.UpdateElementExportDate();
+                doc.SetNeedReExportFlag(true);
+                Assert.Equal(new[] { true, false, true }, Shown(new NormsElement { Norms = new List<NormModel> { StoredNormsTests.Norm(1) } }));
+
+                app.UpdateUI(null);
+                Assert.False(panel.Visible || change.Visible || reexport.Visible);
+            }
+        }
+
+        [Fact]
+        public void AnOpenedDocumentShowsItsWarningsUntilShutdown()
+        {
+            using (new PluginFolder())
+            {
+                var uiApp = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
+                var host = new UIControlledApplication(uiApp);
+                var app = new ExternalApplication();
+                // Without WPF the ribbon is not built; the failure is logged.
+                Assert.Equal(Result.Succeeded, app.OnStartup(host));
+                var panel = NewPanel("Предупреждение");
+                ExternalApplication.ContextWarningPanel = panel;
+                ExternalApplication.ChangeWarningPulldown = null;
+                ExternalApplication.ReexportWarningPulldown = null;
+                Document NeedingNorms()
+                {
+                    // Stored data already at the current versions needs no upgrade (which shows WPF dialogs).
+                    var doc = new Document("Проект");
+                    doc.SetSettingsVersion((int)AddIn.GetType("Valbevel.RalraVia.Utils.SettingsSchemaRepository").GetProperty("CurrentVersion").GetValue(null));
+                    doc.SetNormsVersion((int)AddIn.GetType("Valbevel.RalraVia.Utils.NormsSchemaRepository").GetProperty("CurrentVersion").GetValue(null));
+                    StoredNormsTests.Store(doc.AddElement<Wall>(BuiltInCategory.OST_Walls, "Стена"), new NormsElement());
+                    return doc;
+                }
+
+                uiApp.OpenDocument(NeedingNorms());
+                Assert.True(panel.Visible);
+
+                app.OnShutdown(host);
+                panel.Visible = false;
+                uiApp.OpenDocument(NeedingNorms());
+                Assert.False(panel.Visible);
+            }
+        }
+
+        [Fact]
+        public void ExportAndImportCaptionsSwitchBetweenFileAndDatabase()
+        {
+            ExternalApplication.ElementsExportButton = null;
+            ExternalApplication.ElementsImportButton = null;
+            ExternalApplication.UpdateButtonsCaptions(true);
+
+            // Set up as Tools.BuildUI does from the commands' resources.
+            var export = AddIn.GetType("Valbevel.RalraVia.ElementsExportCommand");
+            var import = AddIn.GetType("Valbevel.RalraVia.ElementsImportCommand");
+            var panel = NewPanel("Сметные нормы");
+            ExternalApplication.ElementsExportButton = (PushButton)panel.AddItem(new PushButtonData(export.Name, "", "", export.FullName));
+            ExternalApplication.ElementsImportButton = (PushButton)panel.AddItem(new PushButtonData(import.Name, "", "", import.FullName));
+            ExternalApplication.ElementsExportButtonDbText = Resource(export, "_Button_caption_alternative");
+            ExternalApplication.ElementsExportButtonFileText = Resource(export, "_Button_caption");
+            ExternalApplication.ElementsImportButtonDbText = Resource(import, "_Button_caption_alternative");
+            ExternalApplication.ElementsImportButtonFileText = Resource(import, "_Button_caption");
+
+            ExternalApplication.UpdateButtonsCaptions(true);
+            Assert.Equal(new[] { "Экспорт элементов в БД", "Импорт норм из БД" }, new[] { ExternalApplication.ElementsExportButton.ItemText, ExternalApplication.ElementsImportButton.ItemText });
+            ExternalApplication.UpdateButtonsCaptions(false);
+            Assert.Equal(new[] { "Экспорт элементов", "Импорт норм" }, new[] { ExternalApplication.ElementsExportButton.ItemText, ExternalApplication.ElementsImportButton.ItemText });
+        }
+
+        [Fact]
+        public void EveryCommandHasTheRibbonResourcesToolsReads()
+        {
+            Type[] types;
+            try
+            {
+                types = AddIn.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                // Under Mono the WPF windows do not load; the commands do.
+                types = e.Types;
+            }
+
+            var commands = types.Where(t => t?.GetInterface(typeof(IExternalCommand).FullName) != null).ToList();
+            Assert.NotEmpty(commands);
+            foreach (var cmd in commands)
+            {
+                Assert.False(string.IsNullOrEmpty(Resource(cmd, "_Button_caption")), cmd.Name);
+                Assert.False(string.IsNullOrEmpty(Resource(cmd, "_Ribbon_panel_name")), cmd.Name);
+                Assert.Equal(ExternalApplication.NormsTabName, Resource(cmd, "_Ribbon_tab_name"));
+                // Tools resolves the name with Type.GetType from the add-in assembly.
+                var availability = AddIn.GetType(Resource(cmd, "_aviability_type"));
+                Assert.True(availability?.GetInterface(typeof(IExternalCommandAvailability).FullName) != null, cmd.Name);
+            }
+        }
+    }
+}
