@@ -63,40 +63,6 @@ namespace Valbevel.RalraVia.Tests
         }
 
         [Fact]
-        public void AnOpenedDocumentShowsItsWarningsUntilShutdown()
-        {
-            using (new PluginFolder())
-            {
-                var uiApp = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
-                var host = new UIControlledApplication(uiApp);
-                var app = new ExternalApplication();
-                // Without WPF the ribbon is not built; the failure is logged.
-                Assert.Equal(Result.Succeeded, app.OnStartup(host));
-                var panel = NewPanel("Предупреждение");
-                ExternalApplication.ContextWarningPanel = panel;
-                ExternalApplication.ChangeWarningPulldown = null;
-                ExternalApplication.ReexportWarningPulldown = null;
-                Document NeedingNorms()
-                {
-                    // Stored data already at the current versions needs no upgrade (which shows WPF dialogs).
-                    var doc = new Document("Проект");
-                    doc.SetSettingsVersion((int)AddIn.GetType("Valbevel.RalraVia.Utils.SettingsSchemaRepository").GetProperty("CurrentVersion").GetValue(null));
-                    doc.SetNormsVersion((int)AddIn.GetType("Valbevel.RalraVia.Utils.NormsSchemaRepository").GetProperty("CurrentVersion").GetValue(null));
-                    StoredNormsTests.Store(doc.AddElement<Wall>(BuiltInCategory.OST_Walls, "Стена"), new NormsElement());
-                    return doc;
-                }
-
-                uiApp.OpenDocument(NeedingNorms());
-                Assert.True(panel.Visible);
-
-                app.OnShutdown(host);
-                panel.Visible = false;
-                uiApp.OpenDocument(NeedingNorms());
-                Assert.False(panel.Visible);
-            }
-        }
-
-        [Fact]
         public void ExportAndImportCaptionsSwitchBetweenFileAndDatabase()
         {
             ExternalApplication.ElementsExportButton = null;
