@@ -1,7 +1,15 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Events;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using Valbevel.Common5d.Norms.Proxy;
+using Valbevel.RalraVia.Model;
+using Valbevel.RalraVia.RevitExtensions;
+using Valbevel.RalraVia.ViewModels;
+using Valbevel.RalraVia.Windows;
 
 namespace Valbevel.RalraVia
 {
@@ -50,6 +58,11 @@ namespace Valbevel.RalraVia
         public NormsUpdater Updater { get; private set; }
 
         /// <summary>
+        /// The view model of the norms panel; the selection handler hands it the selected elements.
+        /// </summary>
+        private NormsPanelViewModel _normsPanelViewModel;
+
+        /// <summary>
         /// Switches the export and import captions between database and file exchange; buttons
         /// not created yet are skipped.
         /// </summary>
@@ -72,6 +85,7 @@ namespace Valbevel.RalraVia
             Logger.Info("ExternalApplication.OnStartup", "Запуск плагина");
             Updater = new NormsUpdater(application.ActiveAddInId);
             Updater.Register();
+            RegisterNormsPanel(application);
             return Result.Succeeded;
         }
 
@@ -79,7 +93,45 @@ namespace Valbevel.RalraVia
         {
             Logger.Info("ExternalApplication.OnShutdown", "Завершение работы плагина");
             Updater?.Unregister();
+            application.SelectionChanged -= OnSelectionChanged;
             return Result.Succeeded;
+        }
+
+        private void RegisterNormsPanel(UIControlledApplication application)
+        {
+            _normsPanelViewModel = new NormsPanelViewModel();
+            application.RegisterDockablePane(NormsPanel.PaneId, NormsPanel.PaneName, new NormsPanel(_normsPanelViewModel));
+            application.SelectionChanged += OnSelectionChanged;
+        }
+
+        /// <summary>
+        /// Hands the panel the selected elements with norms, and for elements picked in a linked
+        /// model the proxies their link instance keeps ("link instance UniqueId#element UniqueId").
+        /// </summary>
+        private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            Document doc = e.GetDocument();
+            var elements = new ObservableCollection<NormsElement>();
+            var proxies = new List<NormsElementProxy>();
+            foreach (Reference reference in new UIDocument(doc).Selection.GetReferences())
+            {
+                Element element = doc.GetElement(reference.ElementId);
+                NormsElement normsElement = element?.GetNormsElement();
+                if (reference.LinkedElementId == ElementId.InvalidElementId)
+                {
+                    if (normsElement?.HasNorms == true)
+                        elements.Add(normsElement);
+                }
+                else if (element is RevitLinkInstance link)
+                {
+                    string id = link.UniqueId + "#" + link.GetLinkDocument()?.GetElement(reference.LinkedElementId)?.UniqueId;
+                    NormsElementProxy proxy = normsElement?.GetNormsElementProxy()?.Elements.FirstOrDefault(p => p.Id == id);
+                    if (proxy != null)
+                        proxies.Add(proxy);
+                }
+            }
+
+            _normsPanelViewModel.Update(elements, proxies, doc);
         }
     }
 }
