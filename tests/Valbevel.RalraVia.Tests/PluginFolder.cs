@@ -14,6 +14,15 @@ namespace Valbevel.RalraVia.Tests
     {
         private const string KeyPath = @"Software\Valbevel\5D Смета";
 
+        /// <summary>
+        /// The plug-in's log is set up once per process from the registry; it is set up here,
+        /// before any test points the registry at a folder it later deletes.
+        /// </summary>
+        static PluginFolder()
+        {
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Logger).TypeHandle);
+        }
+
         public PluginFolder(string exeName = "bsm.exe")
         {
             Root = Path.Combine(Path.GetTempPath(), "ralravia-" + Guid.NewGuid().ToString("N"));
