@@ -1,11 +1,17 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Events;
+using Valbevel.Common5d.Norms.Proxy;
 using Valbevel.RalraVia.Model;
 using Valbevel.RalraVia.RevitExtensions;
 using Valbevel.RalraVia.Utils;
+using Valbevel.RalraVia.ViewModels;
+using Valbevel.RalraVia.Windows;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
 using System.Reflection;
 
 namespace Valbevel.RalraVia
@@ -53,6 +59,11 @@ namespace Valbevel.RalraVia
         /// The updater that keeps the added, changed and updated flags of stored norms.
         /// </summary>
         public NormsUpdater Updater { get; private set; }
+
+        /// <summary>
+        /// The view model of the norms panel; the selection handler hands it the selected elements.
+        /// </summary>
+        private NormsPanelViewModel _normsPanelViewModel;
 
         /// <summary>
         /// Switches the export and import captions between database and file exchange; buttons
@@ -106,6 +117,7 @@ namespace Valbevel.RalraVia
             try
             {
                 Tools.BuildUI(application, Assembly.GetExecutingAssembly(), typeof(Properties.Resources));
+                RegisterNormsPanel(application);
             }
             catch (Exception ex)
             {
@@ -122,6 +134,7 @@ namespace Valbevel.RalraVia
         {
             Logger.Info("ExternalApplication.OnShutdown", "Завершение работы плагина");
             application.ControlledApplication.DocumentOpened -= OnDocumentOpened;
+            application.SelectionChanged -= OnSelectionChanged;
             Updater?.Unregister();
             NormsManager.Instance.Dispose();
             return Result.Succeeded;
@@ -148,6 +161,43 @@ namespace Valbevel.RalraVia
                 // The category settings behind UpdateUI are found through the registry.
                 Logger.ErrorException("ExternalApplication.OnDocumentOpened", ex);
             }
+        }
+
+        private void RegisterNormsPanel(UIControlledApplication application)
+        {
+            _normsPanelViewModel = new NormsPanelViewModel();
+            application.RegisterDockablePane(NormsPanel.PaneId, NormsPanel.PaneName, new NormsPanel(_normsPanelViewModel));
+            application.SelectionChanged += OnSelectionChanged;
+        }
+
+        /// <summary>
+        /// Hands the panel the selected elements with norms, and for elements picked in a linked
+        /// model the proxies their link instance keeps ("link instance UniqueId#element UniqueId").
+        /// </summary>
+        private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            Document doc = e.GetDocument();
+            var elements = new ObservableCollection<NormsElement>();
+            var proxies = new List<NormsElementProxy>();
+            foreach (Reference reference in new UIDocument(doc).Selection.GetReferences())
+            {
+                Element element = doc.GetElement(reference.ElementId);
+                NormsElement normsElement = element?.GetNormsElement();
+                if (reference.LinkedElementId == ElementId.InvalidElementId)
+                {
+                    if (normsElement?.HasNorms == true)
+                        elements.Add(normsElement);
+                }
+                else if (element is RevitLinkInstance link)
+                {
+                    string id = link.UniqueId + "#" + link.GetLinkDocument()?.GetElement(reference.LinkedElementId)?.UniqueId;
+                    NormsElementProxy proxy = normsElement?.GetNormsElementProxy()?.Elements.FirstOrDefault(p => p.Id == id);
+                    if (proxy != null)
+                        proxies.Add(proxy);
+                }
+            }
+
+            _normsPanelViewModel.Update(elements, proxies, doc);
         }
     }
 }
