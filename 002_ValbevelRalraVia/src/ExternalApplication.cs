@@ -197,7 +197,7 @@ namespace Valbevel.RalraVia
                 }
             }
 
-            _normsPanelViewModel.Update(elements, proxies, doc);
+            _normsPanelViewModel.Update(elements.Count > 0 ? elements : null, proxies, doc);
         }
     }
 }

@@ -70,11 +70,19 @@ namespace Valbevel.RalraVia
         private static void Mark(Element element, Action<Model.NormsElement> setFlags)
         {
             var normsElement = element?.GetNormsElement();
-            if (normsElement == null || normsElement.IsIgnored)
+            if (normsElement == null)
             {
                 return;
             }
 
+            // IsIgnored clears IsNewlyAdded when the element has other than one norm.
+            var isNewlyAdded = normsElement.IsNewlyAdded;
+            if (normsElement.IsIgnored)
+            {
+                return;
+            }
+
+            normsElement.IsNewlyAdded = isNewlyAdded;
             setFlags(normsElement);
             element.SetEntity(normsElement.CreateExtensibleStorage());
         }

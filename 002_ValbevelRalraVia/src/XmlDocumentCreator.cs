@@ -1416,7 +1416,7 @@ namespace Valbevel.RalraVia
                 {
                     var parNode = paramsNode.AddNode("Parameter");
                     parNode.AddAttribute("Name", param.Name);
-                    parNode.AddAttribute("Type", param.NormUnitType);
+                    parNode.AddAttribute("Type", param.NormUnitType.ConvertSpecTypeIdToTypeString());
                     parNode.AddAttribute("Value", param.Value);
                     parNode.AddAttribute("Unit", param.NormUnit);
                     parNode.AddAttribute("User", 1);
@@ -1457,7 +1457,7 @@ namespace Valbevel.RalraVia
                         var parNode = layerNode.AddNode("Property");
                         parNode.AddAttribute("Name", param.Name);
                         parNode.AddAttribute("Value", param.Value);
-                        parNode.AddAttribute("Type", param.NormUnitType);
+                        parNode.AddAttribute("Type", param.NormUnitType.ConvertSpecTypeIdToTypeString());
                         parNode.AddAttribute("Unit", param.NormUnit);
                         parNode.AddAttribute("User", 1);
                     }

@@ -1,7 +1,12 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Reflection;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Events;
 using Valbevel.Common5d.Norms.Proxy;
 using Valbevel.RalraVia.Model;
 using Valbevel.RalraVia.RevitExtensions;
@@ -119,6 +124,22 @@ namespace Valbevel.RalraVia.Tests
 
                 vm.Update(new ObservableCollection<NormsElement>(), new List<NormsElementProxy>(), null);
                 Assert.Equal("Не выбрано элементов с нормами", vm.ElementDescription);
+
+                // Two elements picked in a linked model count through the link instance's proxies.
+                var doc = new Document("Проект");
+                var linkDoc = new Document("Связь");
+                var walls = new[] { linkDoc.AddElement<Wall>(BuiltInCategory.OST_Walls, "Стена 1"), linkDoc.AddElement<Wall>(BuiltInCategory.OST_Walls, "Стена 2") };
+                var link = doc.AddLink(linkDoc, "Связь");
+                var linkNorms = new NormsElement();
+                linkNorms.SaveNormsElementProxy(walls.Select(w => new NormsElementProxy(new CommonNorms.Element { Id = link.UniqueId + "#" + w.UniqueId })).ToList());
+                StoredNormsTests.Store(link, linkNorms);
+                var uiApp = new UIApplication(new Application());
+                var app = new ExternalApplication();
+                typeof(ExternalApplication).GetField("_normsPanelViewModel", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, vm);
+                new UIControlledApplication(uiApp).SelectionChanged += (EventHandler<SelectionChangedEventArgs>)Delegate.CreateDelegate(
+                    typeof(EventHandler<SelectionChangedEventArgs>), app, "OnSelectionChanged");
+                uiApp.OpenDocument(doc).Selection.SetReferences(walls.Select(w => new Reference(w).CreateLinkReference(link)).ToList());
+                Assert.Equal("Выбрано элементов с нормами: 2", vm.ElementDescription);
             }
         }
     }

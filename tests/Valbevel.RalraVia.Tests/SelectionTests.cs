@@ -105,7 +105,8 @@ namespace Valbevel.RalraVia.Tests
                     t.Start();
                     wall.LookupParameter("Высота").Set(4.0);
                     copy = _doc.AddElement<Wall>(BuiltInCategory.OST_Walls, "Копия");
-                    copy.SetEntity(WithNorms().CreateExtensibleStorage());
+                    copy.SetEntity(new NormsElement { Norms = new List<NormModel> { Norm(1), Norm(2) } }.CreateExtensibleStorage());
+                    copy.AddParameter("Высота", 3.0);
                     t.Commit();
                 }
 
@@ -115,6 +116,15 @@ namespace Valbevel.RalraVia.Tests
                 Assert.Equal(Ids(wall), Ids(SelectionModel.GetChangedElementIds(_doc)));
                 Assert.True(new HaveAddedNorms().IsCommandAvailable(_uiApp, null));
                 Assert.True(new HaveChangedNorms().IsCommandAvailable(_uiApp, null));
+
+                // An edited copy with two norms stays added.
+                using (var t = new Transaction(_doc, "Изменение копии"))
+                {
+                    t.Start();
+                    copy.LookupParameter("Высота").Set(4.0);
+                    t.Commit();
+                }
+                Assert.Equal(Ids(copy), Ids(SelectionModel.SelectAddedElementIds(_uiDoc)));
             }
             finally
             {
@@ -191,12 +201,17 @@ namespace Valbevel.RalraVia.Tests
             var doors = _doc.AddCategory((BuiltInCategory)(-2000023), "Двери");
             var door = _doc.AddElement<FamilyInstance>((BuiltInCategory)doors.Id.Value, "Дверь");
             var wall = Wall("Стена");
+            var note = _doc.AddElement(BuiltInCategory.OST_TextNotes, "Примечание");
             SettingsHolder.SaveSettings(new Dictionary<BuiltInCategory, string> { [BuiltInCategory.OST_Walls] = "Стены" },
-                SettingsHolder.LinkedSystemsSettings, false, false, null);
+                SettingsHolder.LinkedSystemsSettings, false, false, new List<BuiltInCategory> { BuiltInCategory.OST_TextNotes });
             SettingsHolder.DisabledCategories = null;
+            SettingsHolder.EnabledNonPhysicalCategories = null;
 
-            Assert.Equal(Ids(door), Ids(SelectionModel.SelectAllPhysicalElementIds(_doc)));
+            Assert.Equal(Ids(door, note), Ids(SelectionModel.SelectAllPhysicalElementIds(_doc)));
             Assert.Equal(Ids(door, wall), Ids(SelectionModel.SelectAllPhysicalElementIds(_doc, true)));
+            // An enabled non-physical category is taken from the selection only.
+            _uiDoc.Selection.SetElementIds(new List<ElementId> { door.Id });
+            Assert.Equal(Ids(door), Ids(SelectionModel.GetExistSelectionElementIds(_uiDoc)));
         }
     }
 }

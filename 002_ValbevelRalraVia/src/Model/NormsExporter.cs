@@ -116,7 +116,7 @@ namespace Valbevel.RalraVia.Model
             string estimateNo)
         {
             var docCreator = new XmlDocumentCreator();
-            XmlDocument file = docCreator.ParseElementsToXml(selectedIds, revitDoc, false, true, null, null);
+            XmlDocument file = docCreator.ParseElementsToXml(selectedIds, revitDoc, false, true, estimateNo, null);
             if (file == null)
                 return Result.Failed;
 

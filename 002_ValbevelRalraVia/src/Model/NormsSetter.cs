@@ -74,8 +74,9 @@ namespace Valbevel.RalraVia.Model
             _moduleProcess = process;
             try
             {
-                // Blocks until the module exits; .ids requests it makes meanwhile go to NormsManager's
-                // watcher, whose external event the host runs.
+                // Blocks the host until the module exits. An .ids request the module writes meanwhile
+                // is not served: only view mode's watcher (NormsManager) picks such files up, and its
+                // external event cannot run before this wait returns.
                 process.WaitForExit();
                 Logger.Info("NormsSetter.RunWaitExternalApp", string.Format("Работа с модулем назначения сметных норм завершена. Код выхода {0}", process.ExitCode));
             }

@@ -619,9 +619,7 @@ namespace Valbevel.RalraVia.Model
 
             if (SettingsHolder.IncludeNonPhysicalElements)
             {
-                // This collector runs over the whole document, not over elementIds, so enabled
-                // non-physical categories are added even when they were not among the given ids.
-                var nonPhysical = new FilteredElementCollector(doc)
+                var nonPhysical = new FilteredElementCollector(doc, elementIds)
                     .WhereElementIsNotElementType()
                     .Where(e => !e.IsPhysicalElement())
                     .Where(e => e.Category != null)

@@ -850,7 +850,7 @@ namespace Valbevel.RalraVia.ViewModels
                                         .ToElementIds();
             // Temporary isolation is lifted before collecting, so the view collector returns every
             // element the view can show, not only the isolated ones.
-            SelectionModel.CancelIsolateElements(_revitDoc);
+            SelectionModel.CancelIsolateElements(_revitDoc, ActiveViewOnly);
 
             var activeViewViewSpecificIds = new FilteredElementCollector(_revitDoc, activeViewId)
                                                 .WhereElementIsNotElementType()
