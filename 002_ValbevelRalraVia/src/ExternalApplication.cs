@@ -125,8 +125,16 @@ namespace Valbevel.RalraVia
                 Logger.ErrorException("ExternalApplication.OnStartup", ex);
             }
 
+            // The "Режим" panel has no buttons; view mode hides it too.
+            if (ContextModePanel != null)
+            {
+                ContextModePanel.Visible = false;
+            }
+
             UpdateUI(null);
             application.ControlledApplication.DocumentOpened += OnDocumentOpened;
+            application.ControlledApplication.DocumentChanged += OnDocumentChanged;
+            application.ViewActivated += OnViewActivated;
             return Result.Succeeded;
         }
 
@@ -134,6 +142,8 @@ namespace Valbevel.RalraVia
         {
             Logger.Info("ExternalApplication.OnShutdown", "Завершение работы плагина");
             application.ControlledApplication.DocumentOpened -= OnDocumentOpened;
+            application.ControlledApplication.DocumentChanged -= OnDocumentChanged;
+            application.ViewActivated -= OnViewActivated;
             application.SelectionChanged -= OnSelectionChanged;
             Updater?.Unregister();
             NormsManager.Instance.Dispose();
@@ -163,6 +173,42 @@ namespace Valbevel.RalraVia
             }
         }
 
+        /// <summary>
+        /// After each committed transaction: the warnings of that document, and the norms pane
+        /// fed again from its selection.
+        /// </summary>
+        private void OnDocumentChanged(object sender, DocumentChangedEventArgs e)
+        {
+            try
+            {
+                UpdateUI(e.GetDocument());
+                // The pane is missing when its registration failed at start-up.
+                if (_normsPanelViewModel != null)
+                {
+                    UpdateNormsPanel(e.GetDocument());
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.ErrorException("ExternalApplication.OnDocumentChanged", ex);
+            }
+        }
+
+        /// <summary>
+        /// A view of another document became active: the warnings are that document's.
+        /// </summary>
+        private void OnViewActivated(object sender, ViewActivatedEventArgs e)
+        {
+            try
+            {
+                UpdateUI(e.Document);
+            }
+            catch (Exception ex)
+            {
+                Logger.ErrorException("ExternalApplication.OnViewActivated", ex);
+            }
+        }
+
         private void RegisterNormsPanel(UIControlledApplication application)
         {
             _normsPanelViewModel = new NormsPanelViewModel();
@@ -170,13 +216,17 @@ namespace Valbevel.RalraVia
             application.SelectionChanged += OnSelectionChanged;
         }
 
+        private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            UpdateNormsPanel(e.GetDocument());
+        }
+
         /// <summary>
         /// Hands the panel the selected elements with norms, and for elements picked in a linked
         /// model the proxies their link instance keeps ("link instance UniqueId#element UniqueId").
         /// </summary>
-        private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void UpdateNormsPanel(Document doc)
         {
-            Document doc = e.GetDocument();
             var elements = new ObservableCollection<NormsElement>();
             var proxies = new List<NormsElementProxy>();
             foreach (Reference reference in new UIDocument(doc).Selection.GetReferences())

@@ -28,17 +28,22 @@ namespace Valbevel.RalraVia.Tests
             return app.CreateRibbonPanel(tab, name);
         }
 
+        // The warning panel as Tools.BuildUI sets it up (BuildUI needs WPF, which Mono lacks).
+        private static (RibbonPanel, PulldownButton, PulldownButton) WarningPanel()
+        {
+            var panel = NewPanel("Предупреждение");
+            ExternalApplication.ContextWarningPanel = panel;
+            ExternalApplication.ChangeWarningPulldown = (PulldownButton)panel.AddItem(new PulldownButtonData("Change", "Переназначение"));
+            ExternalApplication.ReexportWarningPulldown = (PulldownButton)panel.AddItem(new PulldownButtonData("Reexport", "Выгрузка"));
+            return (panel, ExternalApplication.ChangeWarningPulldown, ExternalApplication.ReexportWarningPulldown);
+        }
+
         [Fact]
         public void WarningsShowForElementsNeedingNormsOrAddedAndForReExport()
         {
             using (new PluginFolder())
             {
-                var panel = NewPanel("Предупреждение");
-                var change = (PulldownButton)panel.AddItem(new PulldownButtonData("Change", "Переназначение"));
-                var reexport = (PulldownButton)panel.AddItem(new PulldownButtonData("Reexport", "Выгрузка"));
-                ExternalApplication.ContextWarningPanel = panel;
-                ExternalApplication.ChangeWarningPulldown = change;
-                ExternalApplication.ReexportWarningPulldown = reexport;
+                var (panel, change, reexport) = WarningPanel();
                 var app = new ExternalApplication();
                 var doc = new Document("Проект");
                 var wall = doc.AddElement<Wall>(BuiltInCategory.OST_Walls, "Стена");
@@ -59,6 +64,49 @@ namespace Valbevel.RalraVia.Tests
 
                 app.UpdateUI(null);
                 Assert.False(panel.Visible || change.Visible || reexport.Visible);
+            }
+        }
+
+        [Fact]
+        public void TheStartFollowsCommittedTransactionsAndTheActiveDocumentWithTheWarnings()
+        {
+            using (new PluginFolder())
+            {
+                var (panel, change, _) = WarningPanel();
+                var uiApp = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
+                var host = new UIControlledApplication(uiApp);
+                var app = new ExternalApplication();
+                app.OnStartup(host);
+                try
+                {
+                    var doc = new Document("Проект");
+                    uiApp.OpenDocument(doc);
+                    var wall = doc.AddElement<Wall>(BuiltInCategory.OST_Walls, "Стена");
+                    StoredNormsTests.Store(wall, new NormsElement { Norms = new List<NormModel> { StoredNormsTests.Norm(1) } });
+                    Assert.False(panel.Visible);
+
+                    Wall copy;
+                    using (var t = new Transaction(doc, "Копия"))
+                    {
+                        t.Start();
+                        copy = doc.AddElement<Wall>(BuiltInCategory.OST_Walls, "Копия");
+                        copy.SetEntity(new NormsElement { Norms = new List<NormModel> { StoredNormsTests.Norm(1) } }.CreateExtensibleStorage());
+                        t.Commit();
+                    }
+                    Assert.True(panel.Visible && change.Visible);
+
+                    uiApp.OpenDocument(new Document("Другой проект"));
+                    Assert.False(panel.Visible);
+                    uiApp.OpenDocument(doc);
+                    Assert.True(panel.Visible);
+
+                    StoredNormsTests.Store(copy, new NormsElement { Norms = new List<NormModel> { StoredNormsTests.Norm(1) } });
+                    Assert.False(panel.Visible || change.Visible);
+                }
+                finally
+                {
+                    app.OnShutdown(host);
+                }
             }
         }
 

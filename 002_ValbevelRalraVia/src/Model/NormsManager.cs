@@ -2,6 +2,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Autodesk.Windows;
+using Valbevel.RalraVia.RevitExtensions;
 using Valbevel.RalraVia.Utils;
 
 using System;
@@ -194,6 +195,7 @@ namespace Valbevel.RalraVia.Model
 
 				// Запуск дочернего процесса
 				bRes = _smetaProcess.Start();
+				ExternalApplication.DocumentIdModuleSetNorms = _uiApp.ActiveUIDocument.Document.GetOrCreateDocumentId();
 
 				// Revit's main window is disabled while the estimating application runs; it is
 				// enabled again on exit, when view mode starts, or when startup throws.
@@ -212,6 +214,7 @@ namespace Valbevel.RalraVia.Model
 		/// </summary>
 		private void OnSmetaProcessExited(object sender, EventArgs e)
 		{
+			ExternalApplication.DocumentIdModuleSetNorms = string.Empty;
 			Helper.EnableWindow(_uiApp.MainWindowHandle, true);
 			UpdatePanelsForViewMode(false);
 			

@@ -1,5 +1,5 @@
 // Stand-in for the host's API (in-memory): the application (its open documents) and the
-// application as an add-in sees it at startup (document events).
+// application as an add-in sees it at startup (document events: opened, changed).
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
@@ -15,11 +15,18 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
 
+        internal event EventHandler<DocumentChangedEventArgs> DocumentChanged;
+
         internal IList<Document> DocumentList => _documents;
 
         internal void RaiseDocumentOpened(Document document)
         {
             DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(document));
+        }
+
+        internal void RaiseDocumentChanged(Document document)
+        {
+            DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(document));
         }
     }
 
@@ -43,6 +50,21 @@ namespace Autodesk.Revit.ApplicationServices
                 _application.DocumentOpened -= value;
             }
         }
+
+        /// <summary>
+        /// Raised after each committed transaction of an open document.
+        /// </summary>
+        public event EventHandler<DocumentChangedEventArgs> DocumentChanged
+        {
+            add
+            {
+                _application.DocumentChanged += value;
+            }
+            remove
+            {
+                _application.DocumentChanged -= value;
+            }
+        }
     }
 }
 
@@ -56,5 +78,20 @@ namespace Autodesk.Revit.DB.Events
         }
 
         public Document Document { get; }
+    }
+
+    public class DocumentChangedEventArgs : EventArgs
+    {
+        private readonly Document _document;
+
+        internal DocumentChangedEventArgs(Document document)
+        {
+            _document = document;
+        }
+
+        public Document GetDocument()
+        {
+            return _document;
+        }
     }
 }

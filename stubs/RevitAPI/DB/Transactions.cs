@@ -1,5 +1,6 @@
 // Stand-in for the host's API (in-memory): transactions and transaction groups. A transaction
-// logs what it changes; RollBack undoes it; Commit first hands the changes to the updaters.
+// logs what it changes; RollBack undoes it; Commit first hands the changes to the updaters and
+// then raises the application's DocumentChanged.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -79,6 +80,7 @@ namespace Autodesk.Revit.DB
             _document.OpenGroups.LastOrDefault()?.Absorb(Log);
             Log = null;
             _status = TransactionStatus.Committed;
+            _document.Application?.RaiseDocumentChanged(_document);
             return _status;
         }
 

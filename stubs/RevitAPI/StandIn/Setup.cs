@@ -451,7 +451,7 @@ namespace Autodesk.Revit.UI
             var uiDocument = GetUIDocument(document);
             if (activate)
             {
-                ActiveUIDocument = uiDocument;
+                Activate(uiDocument);
             }
             return uiDocument;
         }

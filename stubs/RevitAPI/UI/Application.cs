@@ -71,7 +71,7 @@ namespace Autodesk.Revit.UI
             {
                 throw new Exceptions.ArgumentException("No document with this path can be opened.", nameof(fileName));
             }
-            ActiveUIDocument = GetUIDocument(document);
+            Activate(GetUIDocument(document));
             return ActiveUIDocument;
         }
 
@@ -96,6 +96,21 @@ namespace Autodesk.Revit.UI
         internal static UIApplication Current { get; private set; }
 
         internal event EventHandler<SelectionChangedEventArgs> SelectionChanged;
+
+        internal event EventHandler<ViewActivatedEventArgs> ViewActivated;
+
+        /// <summary>
+        /// Makes the document the active one; a view of another document raises ViewActivated.
+        /// </summary>
+        internal void Activate(UIDocument uiDocument)
+        {
+            var previous = ActiveUIDocument;
+            ActiveUIDocument = uiDocument;
+            if (previous?.Document != uiDocument.Document)
+            {
+                ViewActivated?.Invoke(this, new ViewActivatedEventArgs(uiDocument.Document));
+            }
+        }
 
         internal DockablePaneProviderData RegisterDockablePane(DockablePaneId id, IDockablePaneProvider provider)
         {
@@ -245,6 +260,19 @@ namespace Autodesk.Revit.UI.Events
         internal IdlingEventArgs()
         {
         }
+    }
+
+    public class ViewActivatedEventArgs : EventArgs
+    {
+        internal ViewActivatedEventArgs(Document document)
+        {
+            Document = document;
+        }
+
+        /// <summary>
+        /// The document of the activated view.
+        /// </summary>
+        public Document Document { get; }
     }
 
     public class SelectionChangedEventArgs : EventArgs

@@ -43,6 +43,21 @@ namespace Autodesk.Revit.UI
         }
 
         /// <summary>
+        /// Raised when a view of another document becomes active.
+        /// </summary>
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated
+        {
+            add
+            {
+                _uiApplication.ViewActivated += value;
+            }
+            remove
+            {
+                _uiApplication.ViewActivated -= value;
+            }
+        }
+
+        /// <summary>
         /// Throws when a tab of that name already exists.
         /// </summary>
         public void CreateRibbonTab(string tabName)
