@@ -32,13 +32,7 @@ namespace Valbevel.Common5d.Infrastructure.Database5d
                 : new SqlConnection(connectionString), true)
         {
             _dbType = dbType;
-            ContextKey = contextKey;
         }
-
-        /// <summary>
-        /// The key of the program that opened the context.
-        /// </summary>
-        public string ContextKey { get; }
 
         public void SaveExchange(string documentId, string estimateNo, string description, string xml)
         {
