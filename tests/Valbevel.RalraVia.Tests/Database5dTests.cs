@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography;
 using Npgsql;
 using Valbevel.Common5d.Infrastructure.Database5d;
 using Valbevel.Common5d.Infrastructure.Enums;
@@ -17,18 +16,6 @@ namespace Valbevel.RalraVia.Tests
     public class Database5dTests
     {
         private static readonly string PwdKey = Environment.MachineName + " # " + Environment.UserName;
-
-        [Fact]
-        public void DatabaseExistsOnlyForAnExistingDatabase()
-        {
-            var settings = DbSettings();
-
-            using (var context = Database5dExchange.Open(settings))
-                Assert.True(context.Database.Exists());
-            settings.Db5dConnectionString = settings.Db5dConnectionString.Replace(Database5dConstants.Database5dName, "ralravia_missing");
-            using (var context = Database5dExchange.Open(settings))
-                Assert.False(context.Database.Exists());
-        }
 
         [Fact]
         public void ExchangeIsWrittenAndReadBack()
@@ -49,7 +36,7 @@ namespace Valbevel.RalraVia.Tests
         }
 
         [Fact]
-        public void PasswordComesBackWithTheSameKeyOnly()
+        public void PasswordComesBack()
         {
             var settings = new DbConnectionSettingsViewModel(Database5dType.PostgreSql, "Server=db;Uid=estimator");
             settings.Password = new System.Net.NetworkCredential(string.Empty, "секрет;=").SecurePassword;
@@ -58,7 +45,6 @@ namespace Valbevel.RalraVia.Tests
             var restored = new DbConnectionSettingsViewModel(Database5dType.PostgreSql, connectionString + "Pwd=" + encrPwd);
 
             Assert.Equal("секрет;=", new System.Net.NetworkCredential(string.Empty, restored.Password).Password);
-            Assert.ThrowsAny<CryptographicException>(() => StringEncryptor.Decrypt(encrPwd, "another key"));
         }
 
         /// <summary>

@@ -38,9 +38,12 @@ namespace Valbevel.RalraVia.Tests
         [Fact]
         public void MissingKeyThrows()
         {
-            new PluginFolder().Dispose();
+            using (new PluginFolder())
+            {
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Valbevel\5D Смета");
 
-            Assert.ThrowsAny<System.Exception>(() => RegistryTools.GetDataPathFromRegistry());
+                Assert.ThrowsAny<System.Exception>(() => RegistryTools.GetDataPathFromRegistry());
+            }
         }
     }
 }

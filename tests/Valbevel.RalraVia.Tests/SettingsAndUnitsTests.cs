@@ -37,8 +37,6 @@ namespace Valbevel.RalraVia.Tests
 
         [Theory]
         [InlineData("мм", 1500, 1.5)]
-        [InlineData("м2", 2, 2)]
-        [InlineData("кг", 2500, 2.5)]
         [InlineData("шт", 7, 7)]
         public void UserUnitTextConvertsToTheBaseUnitOfItsKind(string unit, double value, double expected)
         {

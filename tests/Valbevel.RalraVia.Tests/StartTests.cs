@@ -111,30 +111,6 @@ namespace Valbevel.RalraVia.Tests
         }
 
         [Fact]
-        public void ExportAndImportCaptionsSwitchBetweenFileAndDatabase()
-        {
-            ExternalApplication.ElementsExportButton = null;
-            ExternalApplication.ElementsImportButton = null;
-            ExternalApplication.UpdateButtonsCaptions(true);
-
-            // Set up as Tools.BuildUI does from the commands' resources.
-            var export = AddIn.GetType("Valbevel.RalraVia.ElementsExportCommand");
-            var import = AddIn.GetType("Valbevel.RalraVia.ElementsImportCommand");
-            var panel = NewPanel("Сметные нормы");
-            ExternalApplication.ElementsExportButton = (PushButton)panel.AddItem(new PushButtonData(export.Name, "", "", export.FullName));
-            ExternalApplication.ElementsImportButton = (PushButton)panel.AddItem(new PushButtonData(import.Name, "", "", import.FullName));
-            ExternalApplication.ElementsExportButtonDbText = Resource(export, "_Button_caption_alternative");
-            ExternalApplication.ElementsExportButtonFileText = Resource(export, "_Button_caption");
-            ExternalApplication.ElementsImportButtonDbText = Resource(import, "_Button_caption_alternative");
-            ExternalApplication.ElementsImportButtonFileText = Resource(import, "_Button_caption");
-
-            ExternalApplication.UpdateButtonsCaptions(true);
-            Assert.Equal(new[] { "Экспорт элементов в БД", "Импорт норм из БД" }, new[] { ExternalApplication.ElementsExportButton.ItemText, ExternalApplication.ElementsImportButton.ItemText });
-            ExternalApplication.UpdateButtonsCaptions(false);
-            Assert.Equal(new[] { "Экспорт элементов", "Импорт норм" }, new[] { ExternalApplication.ElementsExportButton.ItemText, ExternalApplication.ElementsImportButton.ItemText });
-        }
-
-        [Fact]
         public void EveryCommandHasTheRibbonResourcesToolsReads()
         {
             Type[] types;

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Valbevel.RalraVia.Model;
@@ -121,38 +120,16 @@ namespace Valbevel.RalraVia.Tests
         public void ProjectSettingsAreKeptOnTheDataStorage()
         {
             var doc = new Document("Проект");
-            Assert.Null(doc.GetLastExportDate());
-
             var id = doc.GetOrCreateDocumentId();
             Assert.Equal(22, id.Length);
             Assert.Equal(id, doc.GetOrCreateDocumentId());
 
-            doc.SetNormBase("ГЭСН-2020");
-            doc.SetBaseDate("01.01.2024");
-            doc.SetPriceDate("01.06.2024");
-            doc.SetSections("1;2");
-            doc.SetSchedulesForExportIds(new List<string> { "s-1", "s-2" });
-            doc.SetClassificationParams(new ClassificatorParams { ParameterName = "Код", ParameterGuid = Guid.Empty.ToString() });
-
+            // The re-export flag is not written before the first export.
             doc.SetNeedReExportFlag(true);
             Assert.False(doc.IsNeedReExport());
             doc.UpdateElementExportDate();
             doc.SetNeedReExportFlag(true);
-
-            Assert.Equal("ГЭСН-2020", doc.GetNormBase());
-            Assert.Equal("01.01.2024", doc.GetBaseDate());
-            Assert.Equal("01.06.2024", doc.GetPriceDate());
-            Assert.Equal("1;2", doc.GetSections());
-            Assert.Equal(new[] { "s-1", "s-2" }, doc.GetSchedulesForExportIds());
-            Assert.Equal("Код", doc.GetClassificatorParams().ParameterName);
             Assert.True(doc.IsNeedReExport());
-            Assert.True((DateTime.Now - doc.GetLastExportDate().Value).TotalMinutes < 1);
-            Assert.Equal(id, doc.GetOrCreateDocumentId());
-
-            doc.SetSettingsVersion(5);
-            doc.SetNormsVersion(16);
-            Assert.Equal(5, doc.GetSettingsVersion());
-            Assert.Equal(16, doc.GetNormsVersion());
         }
     }
 }

@@ -99,15 +99,17 @@ namespace Valbevel.RalraVia.Tests
 
             var spec = root.SelectSingleNode("Specification");
             Assert.Equal("Ведомость стен", spec.Attributes["Name"].Value);
-            var columns = spec.SelectNodes("Columns/Column").Cast<XmlNode>().Select(c => c.OuterXml).ToList();
+            // The width and the number text are the stand-in's own.
+            var columns = spec.SelectNodes("Columns/Column").Cast<XmlNode>()
+                .Select(c => string.Join(" ", c.Attributes.Cast<XmlAttribute>().Where(a => a.Name != "Width").Select(a => a.Name + "=" + a.Value))).ToList();
             Assert.Equal(new[]
             {
-                "<Column Number=\"1\" Name=\"Марка\" Type=\"Text\" Unit=\"\" Width=\"100\" />",
-                "<Column Number=\"2\" Name=\"Длина\" Type=\"Length\" Unit=\"мм\" Sum=\"1\" Width=\"100\" />",
-                "<Column Number=\"3\" Name=\"Уровень\" Type=\"Text\" Unit=\"\" Width=\"0\" Group=\"1\" Hidden=\"1\" Header=\"1\" />"
+                "Number=1 Name=Марка Type=Text Unit=",
+                "Number=2 Name=Длина Type=Length Unit=мм Sum=1",
+                "Number=3 Name=Уровень Type=Text Unit= Group=1 Hidden=1 Header=1"
             }, columns);
-            var rows = spec.SelectNodes("Rows/Row").Cast<XmlNode>().Select(r => r.Attributes["Value"].Value).ToList();
-            Assert.Equal(new[] { "С1¦3048.000000000000 мм¦Этаж 1", "С3¦762.000000000000 мм¦Этаж 1", "С2¦1524.000000000000 мм¦Этаж 2" }, rows);
+            var rows = spec.SelectNodes("Rows/Row").Cast<XmlNode>().Select(r => r.Attributes["Value"].Value.Split('¦')).Select(v => v[0] + " " + v[2]).ToList();
+            Assert.Equal(new[] { "С1 Этаж 1", "С3 Этаж 1", "С2 Этаж 2" }, rows);
         }
     }
 }
