@@ -61,7 +61,10 @@ namespace Autodesk.Revit.DB
                 ? CategoryType.Model
                 : CategoryType.Annotation);
 
-        public Material Material { get; internal set; }
+        /// <summary>
+        /// The stand-in gives no category a material.
+        /// </summary>
+        public Material Material { get; }
 
         public static Category GetCategory(Document document, ElementId categoryId)
         {

@@ -65,27 +65,6 @@ namespace Autodesk.Revit.DB
             return _units;
         }
 
-        /// <summary>
-        /// Deletes the element and the elements that belong to it (its members, sub-components,
-        /// the elements it owns as a view); returns the ids of all deleted elements.
-        /// </summary>
-        public ICollection<ElementId> Delete(ElementId elementId)
-        {
-            EnsureModifiable();
-            var element = GetElement(elementId);
-            if (element == null)
-            {
-                throw new Exceptions.ArgumentException("The element does not exist in the document.", nameof(elementId));
-            }
-            if (element.Id.Value < 0)
-            {
-                throw new Exceptions.ArgumentException("A built-in element cannot be deleted.", nameof(elementId));
-            }
-            var deleted = new List<ElementId>();
-            DeleteRecursively(element, deleted);
-            return deleted;
-        }
-
         #region Stand-in internals
 
         internal Guid DocumentGuid { get; } = Guid.NewGuid();
@@ -153,34 +132,6 @@ namespace Autodesk.Revit.DB
             _elementsById.Remove(element.Id);
             _elementsByUniqueId.Remove(element.UniqueId);
             element.SetValid(false);
-        }
-
-        private void DeleteRecursively(Element element, List<ElementId> deleted)
-        {
-            if (!element.IsValidObject)
-            {
-                return;
-            }
-            var index = _elements.IndexOf(element);
-            Remove(element);
-            deleted.Add(element.Id);
-            OpenTransaction.Log.RecordDeleted(element, () =>
-            {
-                _elements.Insert(Math.Min(index, _elements.Count), element);
-                _elementsById[element.Id] = element;
-                _elementsByUniqueId[element.UniqueId] = element;
-                element.SetValid(true);
-            });
-            var dependents = _elements.Where(e => e.GroupId == element.Id
-                                                  || e.AssemblyInstanceId == element.Id
-                                                  || e.OwnerViewId == element.Id
-                                                  || (e is FamilyInstance fi && fi.SuperComponentId == element.Id)
-                                                  || (e is Wall w && w.StackedWallOwnerId == element.Id))
-                                      .ToList();
-            foreach (var dependent in dependents)
-            {
-                DeleteRecursively(dependent, deleted);
-            }
         }
 
         #endregion

@@ -1,6 +1,6 @@
-// Stand-in for the host's API (in-memory): elements and their parameters, entities and material
-// quantities; element types, family instances, walls, groups, assemblies, levels, phases,
-// project information and link instances.
+// Stand-in for the host's API (in-memory): elements and their parameters and entities; element
+// types, family instances, walls, groups, assemblies, levels, phases, project information and
+// link instances.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,7 +15,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Parameter> _parameters = new List<Parameter>();
         private readonly Dictionary<Guid, Entity> _entities = new Dictionary<Guid, Entity>();
-        private readonly List<MaterialQuantity> _materialQuantities = new List<MaterialQuantity>();
         private bool _isValid;
 
         internal Element()
@@ -34,11 +33,15 @@ namespace Autodesk.Revit.DB
 
         public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
 
-        public ElementId GroupId { get; internal set; } = ElementId.InvalidElementId;
+        /// <summary>
+        /// The stand-in puts no element in a group, an assembly or a view of its own: these ids
+        /// are always the invalid id.
+        /// </summary>
+        public ElementId GroupId { get; } = ElementId.InvalidElementId;
 
-        public ElementId AssemblyInstanceId { get; internal set; } = ElementId.InvalidElementId;
+        public ElementId AssemblyInstanceId { get; } = ElementId.InvalidElementId;
 
-        public ElementId OwnerViewId { get; internal set; } = ElementId.InvalidElementId;
+        public ElementId OwnerViewId { get; } = ElementId.InvalidElementId;
 
         public bool IsValidObject => _isValid;
 
@@ -113,24 +116,22 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
+        /// <summary>
+        /// The stand-in keeps no material quantities: no materials, no area, no volume.
+        /// </summary>
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials)
         {
-            return _materialQuantities.Where(q => q.Painted == returnPaintMaterials).Select(q => q.MaterialId).ToList();
+            return new List<ElementId>();
         }
 
         public double GetMaterialArea(ElementId materialId, bool usePaintMaterial)
         {
-            return _materialQuantities.Where(q => q.Painted == usePaintMaterial && q.MaterialId == materialId).Sum(q => q.Area);
+            return 0;
         }
 
         public double GetMaterialVolume(ElementId materialId)
         {
-            return _materialQuantities.Where(q => !q.Painted && q.MaterialId == materialId).Sum(q => q.Volume);
-        }
-
-        public static ChangeType GetChangeTypeAny()
-        {
-            return ChangeType.Any;
+            return 0;
         }
 
         public static ChangeType GetChangeTypeElementAddition()
@@ -138,24 +139,9 @@ namespace Autodesk.Revit.DB
             return ChangeType.ElementAddition;
         }
 
-        public static ChangeType GetChangeTypeElementDeletion()
-        {
-            return ChangeType.ElementDeletion;
-        }
-
         public static ChangeType GetChangeTypeGeometry()
         {
             return ChangeType.Geometry;
-        }
-
-        public static ChangeType GetChangeTypeParameter(ElementId parameterId)
-        {
-            return ChangeType.ForParameter(parameterId);
-        }
-
-        public static ChangeType GetChangeTypeParameter(Parameter parameter)
-        {
-            return ChangeType.ForParameter(parameter.Id);
         }
 
         internal bool HasEntity(Guid schemaGuid)
@@ -185,11 +171,6 @@ namespace Autodesk.Revit.DB
             return parameter;
         }
 
-        internal void AddMaterialQuantityInternal(ElementId materialId, bool painted, double area, double volume)
-        {
-            _materialQuantities.Add(new MaterialQuantity { MaterialId = materialId, Painted = painted, Area = area, Volume = volume });
-        }
-
         private void RestoreEntity(Guid guid, Entity previous)
         {
             if (previous == null)
@@ -201,14 +182,6 @@ namespace Autodesk.Revit.DB
                 _entities[guid] = previous;
             }
         }
-
-        private sealed class MaterialQuantity
-        {
-            public ElementId MaterialId;
-            public bool Painted;
-            public double Area;
-            public double Volume;
-        }
     }
 
     public partial class ElementType : Element
@@ -218,65 +191,44 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    /// <summary>
+    /// The stand-in nests no instance in another, puts none in a room and gives none an MEP side.
+    /// </summary>
     public partial class FamilyInstance : Element
     {
-        private readonly Dictionary<ElementId, Room> _rooms = new Dictionary<ElementId, Room>();
-        private readonly Dictionary<ElementId, Room> _fromRooms = new Dictionary<ElementId, Room>();
-        private readonly Dictionary<ElementId, Room> _toRooms = new Dictionary<ElementId, Room>();
-        private MEPModel _mepModel;
-
         internal FamilyInstance()
         {
         }
 
-        internal ElementId SuperComponentId { get; set; } = ElementId.InvalidElementId;
-
-        public Element SuperComponent => Document.GetElement(SuperComponentId);
+        public Element SuperComponent => null;
 
         public ICollection<ElementId> GetSubComponentIds()
         {
-            return Document.ElementsInternal.OfType<FamilyInstance>()
-                           .Where(e => e.SuperComponentId == Id)
-                           .Select(e => e.Id)
-                           .ToList();
+            return new List<ElementId>();
         }
 
-        /// <summary>
-        /// The room in the last phase of the project.
-        /// </summary>
-        public Room Room => get_Room(LastPhase);
+        public Room Room => null;
 
-        public Room FromRoom => get_FromRoom(LastPhase);
+        public Room FromRoom => null;
 
-        public Room ToRoom => get_ToRoom(LastPhase);
+        public Room ToRoom => null;
 
         public Room get_Room(Phase phase)
         {
-            return RoomIn(_rooms, phase);
+            return null;
         }
 
         public Room get_FromRoom(Phase phase)
         {
-            return RoomIn(_fromRooms, phase);
+            return null;
         }
 
         public Room get_ToRoom(Phase phase)
         {
-            return RoomIn(_toRooms, phase);
+            return null;
         }
 
-        public MEPModel MEPModel => _mepModel;
-
-        private Phase LastPhase => Document.Phases.Cast<Phase>().LastOrDefault();
-
-        private static Room RoomIn(Dictionary<ElementId, Room> rooms, Phase phase)
-        {
-            if (phase == null)
-            {
-                return null;
-            }
-            return rooms.TryGetValue(phase.Id, out var room) && room.IsValidObject ? room : null;
-        }
+        public MEPModel MEPModel => null;
     }
 
     /// <summary>
@@ -284,41 +236,30 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public class MEPModel
     {
-        private readonly FamilyInstance _owner;
-        private readonly List<ElementId> _electricalSystemIds = new List<ElementId>();
-
-        internal MEPModel(FamilyInstance owner)
+        internal MEPModel()
         {
-            _owner = owner;
         }
 
         public ISet<ElectricalSystem> GetElectricalSystems()
         {
-            return new HashSet<ElectricalSystem>(_electricalSystemIds.Select(id => _owner.Document.GetElement(id)).OfType<ElectricalSystem>());
-        }
-
-        internal void AddElectricalSystemId(ElementId id)
-        {
-            _electricalSystemIds.Add(id);
+            return new HashSet<ElectricalSystem>();
         }
     }
 
+    /// <summary>
+    /// The stand-in has no stacked walls.
+    /// </summary>
     public partial class Wall : Element
     {
         internal Wall()
         {
         }
 
-        internal ElementId StackedWallOwnerId { get; set; } = ElementId.InvalidElementId;
-
-        public bool IsStackedWall => GetStackedWallMemberIds().Count > 0;
+        public bool IsStackedWall => false;
 
         public IList<ElementId> GetStackedWallMemberIds()
         {
-            return Document.ElementsInternal.OfType<Wall>()
-                           .Where(w => w.StackedWallOwnerId == Id)
-                           .Select(w => w.Id)
-                           .ToList();
+            return new List<ElementId>();
         }
     }
 

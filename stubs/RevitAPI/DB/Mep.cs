@@ -1,5 +1,5 @@
-// Stand-in for the host's API (in-memory): MEP systems and the curves (ducts, pipes, conduits)
-// that belong to them.
+// Stand-in for the host's API (in-memory): MEP systems and the curves (ducts, pipes, conduits),
+// which in the stand-in belong to no system.
 namespace Autodesk.Revit.DB
 {
     public partial class MEPSystem : Element
@@ -15,12 +15,10 @@ namespace Autodesk.Revit.DB
         {
         }
 
-        internal ElementId SystemId { get; set; } = ElementId.InvalidElementId;
-
         /// <summary>
-        /// The system the curve belongs to, or null.
+        /// The system the curve belongs to; null, as the stand-in's curves belong to none.
         /// </summary>
-        public MEPSystem MEPSystem => Document.GetElement(SystemId) as MEPSystem;
+        public MEPSystem MEPSystem => null;
     }
 }
 

@@ -329,7 +329,7 @@ namespace Autodesk.Revit.DB
 
         internal ElementId ParameterId => _source.ParameterId;
 
-        public string ColumnHeading { get; private set; }
+        public string ColumnHeading { get; }
 
         public ScheduleFieldDisplayType DisplayType { get; private set; } = ScheduleFieldDisplayType.Standard;
 

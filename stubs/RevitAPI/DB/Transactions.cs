@@ -182,8 +182,8 @@ namespace Autodesk.Revit.DB
         private readonly List<Action> _undo = new List<Action>();
         private readonly List<Element> _added = new List<Element>();
         private readonly List<Element> _modified = new List<Element>();
-        private readonly Dictionary<ElementId, HashSet<ElementId>> _changedParameters = new Dictionary<ElementId, HashSet<ElementId>>();
-        private readonly List<Element> _deleted = new List<Element>();
+        private readonly HashSet<ElementId> _modifiedIds = new HashSet<ElementId>();
+        private readonly HashSet<ElementId> _parameterChangedIds = new HashSet<ElementId>();
 
         internal void RecordAdded(Element element, Action undo)
         {
@@ -193,22 +193,14 @@ namespace Autodesk.Revit.DB
 
         internal void RecordModified(Element element, ElementId parameterId, Action undo)
         {
-            if (!_changedParameters.TryGetValue(element.Id, out var parameters))
+            if (_modifiedIds.Add(element.Id))
             {
-                parameters = new HashSet<ElementId>();
-                _changedParameters[element.Id] = parameters;
                 _modified.Add(element);
             }
             if (parameterId != null)
             {
-                parameters.Add(parameterId);
+                _parameterChangedIds.Add(element.Id);
             }
-            _undo.Add(undo);
-        }
-
-        internal void RecordDeleted(Element element, Action undo)
-        {
-            _deleted.Add(element);
             _undo.Add(undo);
         }
 
@@ -231,19 +223,9 @@ namespace Autodesk.Revit.DB
         /// </summary>
         internal List<Element> Modified => _modified.Where(e => e.IsValidObject && !_added.Contains(e)).ToList();
 
-        /// <summary>
-        /// Elements that existed before the transaction and were deleted in it.
-        /// </summary>
-        internal List<Element> Deleted => _deleted.Where(e => !e.IsValidObject && !_added.Contains(e)).Distinct().ToList();
-
         internal bool WasAnyParameterChanged(ElementId elementId)
         {
-            return _changedParameters.TryGetValue(elementId, out var parameters) && parameters.Count > 0;
-        }
-
-        internal bool WasParameterChanged(ElementId elementId, ElementId parameterId)
-        {
-            return _changedParameters.TryGetValue(elementId, out var parameters) && parameters.Contains(parameterId);
+            return _parameterChangedIds.Contains(elementId);
         }
     }
 }

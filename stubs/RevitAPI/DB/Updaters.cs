@@ -1,5 +1,5 @@
 // Stand-in for the host's API (in-memory): dynamic model updaters. A committed transaction hands
-// each registered, enabled updater the added, modified and deleted elements that match its triggers.
+// each registered, enabled updater the added and modified elements that match its triggers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -54,69 +54,42 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// The kind of change a trigger reacts to: any change, an addition, a deletion, or a change of
-    /// one parameter.
+    /// The kind of change a trigger reacts to: an addition, or a change of geometry.
     /// </summary>
     public class ChangeType
     {
         private enum Kind
         {
-            Any,
             Addition,
-            Deletion,
-            Parameter,
             Geometry
         }
 
         private readonly Kind _kind;
-        private readonly ElementId _parameterId;
 
-        private ChangeType(Kind kind, ElementId parameterId)
+        private ChangeType(Kind kind)
         {
             _kind = kind;
-            _parameterId = parameterId;
         }
 
-        internal static ChangeType Any { get; } = new ChangeType(Kind.Any, null);
-
-        internal static ChangeType ElementAddition { get; } = new ChangeType(Kind.Addition, null);
-
-        internal static ChangeType ElementDeletion { get; } = new ChangeType(Kind.Deletion, null);
+        internal static ChangeType ElementAddition { get; } = new ChangeType(Kind.Addition);
 
         /// <summary>
         /// The stand-in keeps no geometry: a change of any parameter value stands for a change of
         /// the element's shape, while storage entities alone do not count.
         /// </summary>
-        internal static ChangeType Geometry { get; } = new ChangeType(Kind.Geometry, null);
+        internal static ChangeType Geometry { get; } = new ChangeType(Kind.Geometry);
 
-        internal static ChangeType ForParameter(ElementId parameterId)
-        {
-            return new ChangeType(Kind.Parameter, parameterId ?? throw new Exceptions.ArgumentNullException(nameof(parameterId)));
-        }
-
-        internal bool MatchesAddition => _kind == Kind.Any || _kind == Kind.Addition;
-
-        internal bool MatchesDeletion => _kind == Kind.Any || _kind == Kind.Deletion;
+        internal bool MatchesAddition => _kind == Kind.Addition;
 
         internal bool MatchesModification(ChangeLog log, ElementId elementId)
         {
-            return _kind == Kind.Any || (_kind == Kind.Parameter && log.WasParameterChanged(elementId, _parameterId))
-                   || (_kind == Kind.Geometry && log.WasAnyParameterChanged(elementId));
-        }
-
-        internal bool SameAs(ChangeType other)
-        {
-            return _kind == other._kind && _parameterId == other._parameterId;
+            return _kind == Kind.Geometry && log.WasAnyParameterChanged(elementId);
         }
     }
 
     public enum ChangePriority
     {
-        Annotations,
-        FloorsRoofsStructuralWalls,
-        MEPFixtures,
-        Structure,
-        Views
+        FloorsRoofsStructuralWalls
     }
 
     public interface IUpdater
@@ -138,21 +111,14 @@ namespace Autodesk.Revit.DB
     public class UpdaterData
     {
         private readonly Document _document;
-        private readonly ChangeLog _log;
         private readonly List<ElementId> _added;
         private readonly List<ElementId> _modified;
-        private readonly List<ElementId> _deleted;
-        private readonly List<(ElementFilter Filter, ChangeType ChangeType)> _triggers;
 
-        internal UpdaterData(Document document, ChangeLog log, List<ElementId> added, List<ElementId> modified, List<ElementId> deleted,
-                             List<(ElementFilter, ChangeType)> triggers)
+        internal UpdaterData(Document document, List<ElementId> added, List<ElementId> modified)
         {
             _document = document;
-            _log = log;
             _added = added;
             _modified = modified;
-            _deleted = deleted;
-            _triggers = triggers;
         }
 
         public Document GetDocument()
@@ -169,31 +135,6 @@ namespace Autodesk.Revit.DB
         {
             return _modified.ToList();
         }
-
-        public ICollection<ElementId> GetDeletedElementIds()
-        {
-            return _deleted.ToList();
-        }
-
-        /// <summary>
-        /// Whether a trigger of this change type fired for the element.
-        /// </summary>
-        public bool IsChangeTriggered(ElementId id, ChangeType type)
-        {
-            if (type == null || !_triggers.Any(t => t.ChangeType.SameAs(type)))
-            {
-                return false;
-            }
-            if (_added.Contains(id))
-            {
-                return type.MatchesAddition;
-            }
-            if (_deleted.Contains(id))
-            {
-                return type.MatchesDeletion;
-            }
-            return _modified.Contains(id) && type.MatchesModification(_log, id);
-        }
     }
 
     public static class UpdaterRegistry
@@ -201,11 +142,6 @@ namespace Autodesk.Revit.DB
         private static readonly List<Registration> _registrations = new List<Registration>();
 
         public static void RegisterUpdater(IUpdater updater)
-        {
-            RegisterUpdater(updater, false);
-        }
-
-        public static void RegisterUpdater(IUpdater updater, bool isOptional)
         {
             if (updater == null)
             {
@@ -260,8 +196,7 @@ namespace Autodesk.Revit.DB
         {
             var added = log.Added;
             var modified = log.Modified;
-            var deleted = log.Deleted;
-            if (added.Count == 0 && modified.Count == 0 && deleted.Count == 0)
+            if (added.Count == 0 && modified.Count == 0)
             {
                 return;
             }
@@ -276,13 +211,11 @@ namespace Autodesk.Revit.DB
                                     .Select(e => e.Id).ToList();
                 var modifiedIds = modified.Where(e => triggers.Any(t => t.ChangeType.MatchesModification(log, e.Id) && t.Filter.Passes(e)))
                                           .Select(e => e.Id).ToList();
-                var deletedIds = deleted.Where(e => triggers.Any(t => t.ChangeType.MatchesDeletion && t.Filter.Passes(e)))
-                                        .Select(e => e.Id).ToList();
-                if (addedIds.Count == 0 && modifiedIds.Count == 0 && deletedIds.Count == 0)
+                if (addedIds.Count == 0 && modifiedIds.Count == 0)
                 {
                     continue;
                 }
-                registration.Updater.Execute(new UpdaterData(document, log, addedIds, modifiedIds, deletedIds, triggers));
+                registration.Updater.Execute(new UpdaterData(document, addedIds, modifiedIds));
             }
         }
 

@@ -7,9 +7,7 @@
 // internal units: feet, square feet, cubic feet, kilograms, watts.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Autodesk.Revit.ApplicationServices;
-using Autodesk.Revit.DB.Electrical;
 
 namespace Autodesk.Revit.DB
 {
@@ -58,10 +56,10 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>
-        /// An element of the class T (Element itself, FamilyInstance, Wall, Group, AssemblyInstance,
-        /// MEPCurve, an MEP system, Room, ...). BuiltInCategory.INVALID gives no category. With a
-        /// type, the element gets the type parameter (and the family parameter, when the type has
-        /// a family name). Inside an open transaction this counts as an addition.
+        /// An element of the class T (Element itself, FamilyInstance, Wall, ...).
+        /// BuiltInCategory.INVALID gives no category. With a type, the element gets the type
+        /// parameter (and the family parameter, when the type has a family name). Inside an open
+        /// transaction this counts as an addition.
         /// </summary>
         public T AddElement<T>(BuiltInCategory category, string name, ElementType type = null) where T : Element
         {
@@ -108,14 +106,6 @@ namespace Autodesk.Revit.DB
             return level;
         }
 
-        /// <summary>
-        /// A phase, after the existing ones.
-        /// </summary>
-        public Phase AddPhase(string name)
-        {
-            return AddElementInternal(new Phase(), null, name);
-        }
-
         public Material AddMaterial(string name)
         {
             var material = AddElementInternal(new Material(), null, name);
@@ -155,18 +145,6 @@ namespace Autodesk.Revit.DB
             var link = AddElementInternal(new RevitLinkInstance(), CategoryFor(BuiltInCategory.OST_RvtLinks), name);
             link.LinkDocument = linkDocument;
             return link;
-        }
-
-        /// <summary>
-        /// A shared parameter known to the document; give it to elements with
-        /// Element.AddParameter(SharedParameterElement, value).
-        /// </summary>
-        public SharedParameterElement AddSharedParameter(string name, Guid guid, ForgeTypeId dataType)
-        {
-            var parameter = AddElementInternal(new SharedParameterElement(), null, name);
-            parameter.GuidValue = guid;
-            parameter.DataType = dataType;
-            return parameter;
         }
 
         internal ElementId ProjectParameterId(string name)
@@ -220,23 +198,6 @@ namespace Autodesk.Revit.DB
         public void SetLevel(Level level)
         {
             LevelId = level?.Id ?? ElementId.InvalidElementId;
-        }
-
-        /// <summary>
-        /// Makes the element view-specific (owned by the view).
-        /// </summary>
-        public void SetOwnerView(View view)
-        {
-            OwnerViewId = view?.Id ?? ElementId.InvalidElementId;
-        }
-
-        /// <summary>
-        /// A material of the element with its area and volume (internal units); painted materials
-        /// have an area only.
-        /// </summary>
-        public void AddMaterialQuantity(Material material, double area, double volume, bool painted = false)
-        {
-            AddMaterialQuantityInternal(material.Id, painted, area, painted ? 0 : volume);
         }
 
         private Parameter AddParameterCore(Definition definition, ElementId id, object value, bool isReadOnly, Guid? sharedGuid)
@@ -301,87 +262,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class Category
-    {
-        public void SetMaterial(Material material)
-        {
-            Material = material;
-        }
-    }
-
-    public partial class FamilyInstance
-    {
-        public void SetRoom(Phase phase, Architecture.Room room)
-        {
-            _rooms[phase.Id] = room;
-        }
-
-        public void SetFromRoom(Phase phase, Architecture.Room room)
-        {
-            _fromRooms[phase.Id] = room;
-        }
-
-        public void SetToRoom(Phase phase, Architecture.Room room)
-        {
-            _toRooms[phase.Id] = room;
-        }
-
-        /// <summary>
-        /// Nests the instance in this one.
-        /// </summary>
-        public void AddSubComponent(FamilyInstance subComponent)
-        {
-            subComponent.SuperComponentId = Id;
-        }
-
-        /// <summary>
-        /// Connects the instance to an electrical system (through its MEP model).
-        /// </summary>
-        public void AddElectricalSystem(ElectricalSystem system)
-        {
-            if (_mepModel == null)
-            {
-                _mepModel = new MEPModel(this);
-            }
-            _mepModel.AddElectricalSystemId(system.Id);
-        }
-    }
-
-    public partial class Group
-    {
-        public void AddMember(Element member)
-        {
-            member.GroupId = Id;
-        }
-    }
-
-    public partial class AssemblyInstance
-    {
-        public void AddMember(Element member)
-        {
-            member.AssemblyInstanceId = Id;
-        }
-    }
-
-    public partial class Wall
-    {
-        /// <summary>
-        /// Makes this a stacked wall with the member wall.
-        /// </summary>
-        public void AddStackedMember(Wall member)
-        {
-            member.StackedWallOwnerId = Id;
-        }
-    }
-
-    public partial class MEPCurve
-    {
-        public void SetSystem(MEPSystem system)
-        {
-            SystemId = system?.Id ?? ElementId.InvalidElementId;
-        }
-    }
-
     public partial class HostObjAttributes
     {
         /// <summary>
@@ -399,12 +279,6 @@ namespace Autodesk.Revit.DB
 
     public partial class ScheduleField
     {
-        public ScheduleField WithColumnHeading(string columnHeading)
-        {
-            ColumnHeading = columnHeading;
-            return this;
-        }
-
         public ScheduleField WithDisplayType(ScheduleFieldDisplayType displayType)
         {
             DisplayType = displayType;
@@ -455,24 +329,6 @@ namespace Autodesk.Revit.UI
             }
             return uiDocument;
         }
-
-        public void RaiseIdling()
-        {
-            RaiseIdlingEvent();
-        }
-
-        public void SetMainWindowHandle(IntPtr handle)
-        {
-            MainWindowHandle = handle;
-        }
-    }
-
-    public partial class UIDocument
-    {
-        /// <summary>
-        /// The elements ShowElements was last asked to show.
-        /// </summary>
-        public ICollection<DB.ElementId> ShownElementIds { get; private set; } = new List<DB.ElementId>();
     }
 
     public partial class ExternalCommandData
@@ -490,39 +346,6 @@ namespace Autodesk.Revit.UI
             _uiApplication = uiApplication ?? throw new ArgumentNullException(nameof(uiApplication));
             ControlledApplication = new ControlledApplication(uiApplication.Application);
             ActiveAddInId = addInId ?? new DB.AddInId(Guid.NewGuid());
-        }
-    }
-
-    public static partial class TaskDialog
-    {
-        private static readonly List<string> _shown = new List<string>();
-
-        /// <summary>
-        /// "title: text" of every dialog shown so far.
-        /// </summary>
-        public static IList<string> ShownDialogs
-        {
-            get
-            {
-                lock (_shown)
-                {
-                    return _shown.ToList();
-                }
-            }
-        }
-    }
-}
-
-namespace Autodesk.Windows
-{
-    public static partial class ComponentManager
-    {
-        /// <summary>
-        /// A fresh ribbon with only the host's own tabs.
-        /// </summary>
-        public static void ResetRibbon()
-        {
-            _ribbon = new RibbonControl();
         }
     }
 }

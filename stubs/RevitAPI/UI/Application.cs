@@ -56,7 +56,10 @@ namespace Autodesk.Revit.UI
 
         public UIDocument ActiveUIDocument { get; private set; }
 
-        public IntPtr MainWindowHandle { get; internal set; }
+        /// <summary>
+        /// The stand-in has no main window: IntPtr.Zero.
+        /// </summary>
+        public IntPtr MainWindowHandle { get; }
 
         public event EventHandler<IdlingEventArgs> Idling;
 
@@ -129,11 +132,6 @@ namespace Autodesk.Revit.UI
             SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(document, selectedIds));
         }
 
-        internal void RaiseIdlingEvent()
-        {
-            Idling?.Invoke(this, new IdlingEventArgs());
-        }
-
         internal UIDocument GetUIDocument(Document document)
         {
             if (!_uiDocuments.TryGetValue(document, out var uiDocument))
@@ -172,20 +170,10 @@ namespace Autodesk.Revit.UI
         public View ActiveView => Document.ActiveView;
 
         /// <summary>
-        /// Zooms to the elements; the stand-in remembers what it was asked to show.
+        /// Zooms to the elements; the stand-in has no screen and does nothing.
         /// </summary>
         public void ShowElements(ICollection<ElementId> elementIds)
         {
-            if (elementIds == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(elementIds));
-            }
-            var existing = elementIds.Where(id => Document.GetElement(id) != null).ToList();
-            if (existing.Count == 0)
-            {
-                throw new Exceptions.ArgumentException("None of the elements can be shown.", nameof(elementIds));
-            }
-            ShownElementIds = existing;
         }
     }
 
@@ -237,16 +225,12 @@ namespace Autodesk.Revit.UI
     }
 
     /// <summary>
-    /// The stand-in has no screen; a shown dialog is written to the console and remembered.
+    /// The stand-in has no screen; a shown dialog is written to the console.
     /// </summary>
     public static partial class TaskDialog
     {
         public static TaskDialogResult Show(string title, string mainInstruction)
         {
-            lock (_shown)
-            {
-                _shown.Add(title + ": " + mainInstruction);
-            }
             Console.WriteLine("[TaskDialog] " + title + ": " + mainInstruction);
             return TaskDialogResult.Close;
         }

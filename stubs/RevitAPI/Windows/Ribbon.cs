@@ -11,9 +11,7 @@ namespace Autodesk.Windows
 {
     public static partial class ComponentManager
     {
-        private static RibbonControl _ribbon = new RibbonControl();
-
-        public static RibbonControl Ribbon => _ribbon;
+        public static RibbonControl Ribbon { get; } = new RibbonControl();
     }
 
     public class RibbonControl
