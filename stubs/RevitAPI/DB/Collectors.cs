@@ -70,12 +70,6 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
-        public FilteredElementCollector WhereElementIsElementType()
-        {
-            _filters.Add(e => e is ElementType);
-            return this;
-        }
-
         public FilteredElementCollector WhereElementIsViewIndependent()
         {
             _filters.Add(e => e.OwnerViewId == ElementId.InvalidElementId);
@@ -100,11 +94,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> ToElementIds()
         {
             return Evaluate().Select(e => e.Id).ToList();
-        }
-
-        public Element FirstElement()
-        {
-            return Evaluate().FirstOrDefault();
         }
 
         public IEnumerator<Element> GetEnumerator()
@@ -143,21 +132,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ElementMulticategoryFilter : ElementFilter
-    {
-        private readonly HashSet<ElementId> _categoryIds;
-
-        public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories)
-        {
-            _categoryIds = new HashSet<ElementId>(categories.Select(c => new ElementId((long)c)));
-        }
-
-        internal override bool Passes(Element element)
-        {
-            return element.Category != null && _categoryIds.Contains(element.Category.Id);
-        }
-    }
-
     /// <summary>
     /// Passes elements of the class or of a class derived from it.
     /// </summary>
@@ -173,44 +147,6 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element element)
         {
             return _type.IsInstanceOfType(element);
-        }
-    }
-
-    public class LogicalOrFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> _filters;
-
-        public LogicalOrFilter(ElementFilter filter1, ElementFilter filter2)
-        {
-            _filters = new List<ElementFilter>
-            {
-                filter1 ?? throw new Exceptions.ArgumentNullException(nameof(filter1)),
-                filter2 ?? throw new Exceptions.ArgumentNullException(nameof(filter2))
-            };
-        }
-
-        internal override bool Passes(Element element)
-        {
-            return _filters.Any(f => f.Passes(element));
-        }
-    }
-
-    public class LogicalAndFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> _filters;
-
-        public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2)
-        {
-            _filters = new List<ElementFilter>
-            {
-                filter1 ?? throw new Exceptions.ArgumentNullException(nameof(filter1)),
-                filter2 ?? throw new Exceptions.ArgumentNullException(nameof(filter2))
-            };
-        }
-
-        internal override bool Passes(Element element)
-        {
-            return _filters.All(f => f.Passes(element));
         }
     }
 

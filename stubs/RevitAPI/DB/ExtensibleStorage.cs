@@ -17,29 +17,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private static readonly Dictionary<Guid, Schema> _schemas = new Dictionary<Guid, Schema>();
         private readonly List<Field> _fields;
 
-        internal Schema(Guid guid, string name, AccessLevel readAccessLevel, AccessLevel writeAccessLevel, string vendorId, List<Field> fields)
+        internal Schema(Guid guid, List<Field> fields)
         {
             GUID = guid;
-            SchemaName = name;
-            ReadAccessLevel = readAccessLevel;
-            WriteAccessLevel = writeAccessLevel;
-            VendorId = vendorId;
             _fields = fields;
-            foreach (var field in fields)
-            {
-                field.Schema = this;
-            }
         }
 
         public Guid GUID { get; }
-
-        internal string SchemaName { get; }
-
-        internal AccessLevel ReadAccessLevel { get; }
-
-        internal AccessLevel WriteAccessLevel { get; }
-
-        internal string VendorId { get; }
 
         public bool IsValidObject => true;
 
@@ -102,8 +86,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         internal ForgeTypeId Spec { get; }
 
-        internal Schema Schema { get; set; }
-
         /// <summary>
         /// The exact type Set and Get accept: the value type, or IList of it for an array field.
         /// </summary>
@@ -131,20 +113,16 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         internal ForgeTypeId Spec { get; private set; }
 
-        internal string Documentation { get; private set; }
-
+        /// <summary>
+        /// The stand-in keeps no documentation.
+        /// </summary>
         public FieldBuilder SetDocumentation(string documentation)
         {
-            Documentation = documentation;
             return this;
         }
 
         public FieldBuilder SetSubSchemaGUID(Guid guid)
         {
-            if (ValueType != typeof(Entity))
-            {
-                throw new Exceptions.InvalidOperationException("Only a field of entities has a sub-schema.");
-            }
             SubSchemaGuid = guid;
             return this;
         }
@@ -154,14 +132,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         /// </summary>
         public FieldBuilder SetSpec(ForgeTypeId specTypeId)
         {
-            if (ValueType != typeof(double) && ValueType != typeof(float))
-            {
-                throw new Exceptions.InvalidOperationException("Only a floating-point field has a spec.");
-            }
-            if (specTypeId is null || !UnitTable.Specs.ContainsKey(specTypeId) || UnitTable.GetSpecDimension(specTypeId) == null)
-            {
-                throw new Exceptions.ArgumentException("The spec is not a spec with units.", nameof(specTypeId));
-            }
             Spec = specTypeId;
             return this;
         }
@@ -172,51 +142,37 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private static readonly HashSet<Type> _valueTypes = new HashSet<Type>
         {
             typeof(bool), typeof(byte), typeof(short), typeof(int), typeof(float), typeof(double),
-            typeof(string), typeof(Guid), typeof(ElementId), typeof(XYZ), typeof(Entity)
+            typeof(string), typeof(Guid), typeof(ElementId), typeof(Entity)
         };
 
         private readonly Guid _guid;
         private readonly List<FieldBuilder> _fields = new List<FieldBuilder>();
-        private string _schemaName;
-        private string _vendorId;
-        private AccessLevel _readAccessLevel = AccessLevel.Public;
-        private AccessLevel _writeAccessLevel = AccessLevel.Public;
-        private bool _finished;
 
         public SchemaBuilder(Guid guid)
         {
-            if (guid == Guid.Empty)
-            {
-                throw new Exceptions.ArgumentException("The schema guid must not be empty.", nameof(guid));
-            }
             _guid = guid;
         }
 
+        /// <summary>
+        /// The stand-in keeps no access levels, vendor id or schema name: anyone reads and writes.
+        /// </summary>
         public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel)
         {
-            _readAccessLevel = readAccessLevel;
             return this;
         }
 
         public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel)
         {
-            _writeAccessLevel = writeAccessLevel;
             return this;
         }
 
         public SchemaBuilder SetVendorId(string vendorId)
         {
-            _vendorId = vendorId;
             return this;
         }
 
         public SchemaBuilder SetSchemaName(string schemaName)
         {
-            if (!IsValidName(schemaName))
-            {
-                throw new Exceptions.ArgumentException("The schema name is not a valid name.", nameof(schemaName));
-            }
-            _schemaName = schemaName;
             return this;
         }
 
@@ -235,49 +191,21 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         /// </summary>
         public Schema Finish()
         {
-            if (_finished)
-            {
-                throw new Exceptions.InvalidOperationException("The schema has already been finished.");
-            }
-            if (_schemaName == null)
-            {
-                throw new Exceptions.InvalidOperationException("The schema has no name.");
-            }
-            if ((_readAccessLevel == AccessLevel.Vendor || _writeAccessLevel == AccessLevel.Vendor) && string.IsNullOrEmpty(_vendorId))
-            {
-                throw new Exceptions.InvalidOperationException("A vendor access level needs a vendor id.");
-            }
             var fields = _fields.Select(f => new Field(f.Name, f.ValueType, f.ContainerType, f.SubSchemaGuid, f.Spec)).ToList();
-            var schema = new Schema(_guid, _schemaName, _readAccessLevel, _writeAccessLevel, _vendorId, fields);
+            var schema = new Schema(_guid, fields);
             Schema.Register(schema);
-            _finished = true;
             return schema;
         }
 
         private FieldBuilder AddField(string fieldName, Type fieldType, ContainerType containerType)
         {
-            if (!IsValidName(fieldName))
-            {
-                throw new Exceptions.ArgumentException("The field name is not a valid name.", nameof(fieldName));
-            }
-            if (_fields.Any(f => f.Name == fieldName))
-            {
-                throw new Exceptions.ArgumentException("The schema already has a field of that name.", nameof(fieldName));
-            }
-            if (fieldType == null || !_valueTypes.Contains(fieldType))
+            if (!_valueTypes.Contains(fieldType))
             {
                 throw new Exceptions.ArgumentException("The type is not a valid field type.", nameof(fieldType));
             }
             var builder = new FieldBuilder(fieldName, fieldType, containerType);
             _fields.Add(builder);
             return builder;
-        }
-
-        private static bool IsValidName(string name)
-        {
-            return !string.IsNullOrEmpty(name)
-                   && (char.IsLetter(name[0]) || name[0] == '_')
-                   && name.All(c => char.IsLetterOrDigit(c) || c == '_');
         }
     }
 
@@ -295,7 +223,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Entity(Schema schema)
         {
-            Schema = schema ?? throw new Exceptions.ArgumentNullException(nameof(schema));
+            Schema = schema;
         }
 
         public Schema Schema { get; }
@@ -316,12 +244,12 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public T Get<T>(string fieldName)
         {
-            return (T)GetValue(FieldByName(fieldName), typeof(T), null);
+            return (T)GetValue(Schema.GetField(fieldName), typeof(T), null);
         }
 
         public T Get<T>(Field field, ForgeTypeId unitTypeId)
         {
-            return (T)GetValue(field, typeof(T), unitTypeId ?? throw new Exceptions.ArgumentNullException(nameof(unitTypeId)));
+            return (T)GetValue(field, typeof(T), unitTypeId);
         }
 
         public void Set<T>(Field field, T value)
@@ -331,33 +259,22 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public void Set<T>(string fieldName, T value)
         {
-            SetValue(FieldByName(fieldName), typeof(T), value, null);
+            SetValue(Schema.GetField(fieldName), typeof(T), value, null);
         }
 
         public void Set<T>(Field field, T value, ForgeTypeId unitTypeId)
         {
-            SetValue(field, typeof(T), value, unitTypeId ?? throw new Exceptions.ArgumentNullException(nameof(unitTypeId)));
+            SetValue(field, typeof(T), value, unitTypeId);
         }
 
         internal Entity Copy()
         {
-            var copy = Schema == null ? new Entity() : new Entity(Schema);
+            var copy = new Entity(Schema);
             foreach (var pair in _values)
             {
                 copy._values[pair.Key] = CopyValue(pair.Value);
             }
             return copy;
-        }
-
-        private Field FieldByName(string fieldName)
-        {
-            EnsureValid();
-            var field = Schema.GetField(fieldName);
-            if (field == null)
-            {
-                throw new Exceptions.ArgumentException("The schema has no field named '" + fieldName + "'.", nameof(fieldName));
-            }
-            return field;
         }
 
         private object GetValue(Field field, Type type, ForgeTypeId unit)
@@ -378,19 +295,11 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private void SetValue(Field field, Type type, object value, ForgeTypeId unit)
         {
             CheckAccess(field, type, unit);
-            if (value == null)
-            {
-                throw new Exceptions.ArgumentNullException("value");
-            }
             if (field.ValueType == typeof(Entity))
             {
                 var entities = field.ContainerType == ContainerType.Array ? ((IList<Entity>)value).ToList() : new List<Entity> { (Entity)value };
                 foreach (var entity in entities)
                 {
-                    if (entity == null || !entity.IsValid())
-                    {
-                        throw new Exceptions.ArgumentException("An entity in the value is not valid.", nameof(value));
-                    }
                     if (field.SubSchemaGUID != Guid.Empty && entity.SchemaGUID != field.SubSchemaGUID)
                     {
                         throw new Exceptions.ArgumentException("An entity in the value is not of the field's sub-schema.", nameof(value));
@@ -406,15 +315,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         private void CheckAccess(Field field, Type type, ForgeTypeId unit)
         {
-            EnsureValid();
-            if (field == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(field));
-            }
-            if (field.Schema != Schema)
-            {
-                throw new Exceptions.ArgumentException("The field does not belong to the entity's schema.", nameof(field));
-            }
             if (type != field.AccessType)
             {
                 throw new Exceptions.ArgumentException(
@@ -439,14 +339,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             }
         }
 
-        private void EnsureValid()
-        {
-            if (Schema == null)
-            {
-                throw new Exceptions.InvalidOperationException("The entity is not valid.");
-            }
-        }
-
         private static object DefaultValue(Field field)
         {
             if (field.ContainerType == ContainerType.Array)
@@ -464,10 +356,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             if (field.ValueType == typeof(Entity))
             {
                 return new Entity();
-            }
-            if (field.ValueType == typeof(XYZ))
-            {
-                return new XYZ(0, 0, 0);
             }
             return Activator.CreateInstance(field.ValueType);
         }
@@ -509,10 +397,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public static DataStorage Create(Document document)
         {
-            if (document == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(document));
-            }
             document.EnsureModifiable();
             return document.AddElementInternal(new DataStorage(), null, string.Empty);
         }

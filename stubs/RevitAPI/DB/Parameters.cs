@@ -171,16 +171,6 @@ namespace Autodesk.Revit.DB
             return SetValue(StorageType.Double, value);
         }
 
-        public bool Set(int value)
-        {
-            return SetValue(StorageType.Integer, value);
-        }
-
-        public bool Set(ElementId value)
-        {
-            return SetValue(StorageType.ElementId, value);
-        }
-
         private bool SetValue(StorageType storageType, object value)
         {
             if (storageType != StorageType || IsReadOnly)

@@ -216,15 +216,6 @@ namespace Autodesk.Revit.DB
             return _sortGroupFields.Select(f => f.Copy()).ToList();
         }
 
-        public ScheduleSortGroupField GetSortGroupField(int index)
-        {
-            if (index < 0 || index >= _sortGroupFields.Count)
-            {
-                throw new Exceptions.ArgumentException("The index is outside the sort/group fields.", nameof(index));
-            }
-            return _sortGroupFields[index].Copy();
-        }
-
         public void SetSortGroupFields(IList<ScheduleSortGroupField> fields)
         {
             if (fields == null)

@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
     public enum ViewType
     {
         FloorPlan,
-        ThreeD,
         Legend,
         Schedule
     }

@@ -86,12 +86,7 @@ namespace Autodesk.Revit.UI
             }
             if (!_dockablePanes.TryGetValue(id, out var pane))
             {
-                if (!id.Equals(DockablePanes.BuiltInDockablePanes.PropertiesPalette))
-                {
-                    throw new Exceptions.InvalidOperationException("No dockable pane with this id is registered.");
-                }
-                pane = new DockablePane(true);
-                _dockablePanes[id] = pane;
+                throw new Exceptions.InvalidOperationException("No dockable pane with this id is registered.");
             }
             return pane;
         }
@@ -117,7 +112,7 @@ namespace Autodesk.Revit.UI
 
         internal DockablePaneProviderData RegisterDockablePane(DockablePaneId id, IDockablePaneProvider provider)
         {
-            if (_dockablePanes.ContainsKey(id) || id.Equals(DockablePanes.BuiltInDockablePanes.PropertiesPalette))
+            if (_dockablePanes.ContainsKey(id))
             {
                 throw new Exceptions.ArgumentException("A dockable pane with this id is already registered.", nameof(id));
             }
@@ -127,9 +122,9 @@ namespace Autodesk.Revit.UI
             return data;
         }
 
-        internal void RaiseSelectionChanged(Document document, ICollection<ElementId> selectedIds)
+        internal void RaiseSelectionChanged(Document document)
         {
-            SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(document, selectedIds));
+            SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(document));
         }
 
         internal UIDocument GetUIDocument(Document document)
@@ -262,22 +257,15 @@ namespace Autodesk.Revit.UI.Events
     public class SelectionChangedEventArgs : EventArgs
     {
         private readonly Document _document;
-        private readonly HashSet<ElementId> _selectedIds;
 
-        internal SelectionChangedEventArgs(Document document, ICollection<ElementId> selectedIds)
+        internal SelectionChangedEventArgs(Document document)
         {
             _document = document;
-            _selectedIds = new HashSet<ElementId>(selectedIds);
         }
 
         public Document GetDocument()
         {
             return _document;
-        }
-
-        public ISet<ElementId> GetSelectedElements()
-        {
-            return new HashSet<ElementId>(_selectedIds);
         }
     }
 }

@@ -18,18 +18,6 @@ namespace Autodesk.Revit.UI
 
         public AddInId ActiveAddInId { get; }
 
-        public event EventHandler<IdlingEventArgs> Idling
-        {
-            add
-            {
-                _uiApplication.Idling += value;
-            }
-            remove
-            {
-                _uiApplication.Idling -= value;
-            }
-        }
-
         public event EventHandler<SelectionChangedEventArgs> SelectionChanged
         {
             add
@@ -70,7 +58,7 @@ namespace Autodesk.Revit.UI
             {
                 throw new Exceptions.ArgumentException("A tab with this name already exists.", nameof(tabName));
             }
-            ComponentManager.Ribbon.Tabs.Add(new RibbonTab { Title = tabName, AutomationName = tabName });
+            ComponentManager.Ribbon.Tabs.Add(new RibbonTab { AutomationName = tabName });
         }
 
         /// <summary>
@@ -89,7 +77,7 @@ namespace Autodesk.Revit.UI
             }
             var windowsPanel = new Windows.RibbonPanel
             {
-                Source = new RibbonPanelSource { Title = panelName, AutomationName = panelName }
+                Source = new RibbonPanelSource { AutomationName = panelName }
             };
             tab.Panels.Add(windowsPanel);
             var panel = new RibbonPanel(panelName, windowsPanel);

@@ -43,12 +43,6 @@ namespace Autodesk.Revit.UI
         Floating
     }
 
-    public enum VisibilityMode
-    {
-        AlwaysVisible,
-        HideWhenNoDocument
-    }
-
     public class DockablePaneState
     {
         internal DockablePaneState()
@@ -85,8 +79,6 @@ namespace Autodesk.Revit.UI
         }
 
         public DockablePaneState InitialState { get; } = new DockablePaneState();
-
-        public VisibilityMode VisibilityMode { get; set; } = VisibilityMode.AlwaysVisible;
     }
 
     public interface IDockablePaneProvider

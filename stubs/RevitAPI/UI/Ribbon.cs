@@ -1,5 +1,5 @@
 // Stand-in for the host's API (in-memory): ribbon panels, buttons and the data they are made
-// from. They keep what they are given; a panel and its items are also shown in the
+// from. An item keeps its name, text and command; a panel and its items are also shown in the
 // Autodesk.Windows ribbon (ComponentManager.Ribbon). Images are WPF objects, kept as objects.
 using System;
 using System.Collections.Generic;
@@ -17,21 +17,13 @@ namespace Autodesk.Revit.UI
     {
         public ContextualHelp(ContextualHelpType helpType, string helpPath)
         {
-            HelpType = helpType;
-            HelpPath = helpPath;
         }
-
-        internal ContextualHelpType HelpType { get; }
-
-        internal string HelpPath { get; }
 
         public string HelpTopicUrl { get; set; }
     }
 
     public abstract class RibbonItemData
     {
-        private ContextualHelp _contextualHelp;
-
         internal RibbonItemData(string name, string text)
         {
             if (string.IsNullOrEmpty(name))
@@ -50,12 +42,12 @@ namespace Autodesk.Revit.UI
 
         public string LongDescription { get; set; }
 
+        /// <summary>
+        /// The stand-in shows no help, so the help is not kept.
+        /// </summary>
         public void SetContextualHelp(ContextualHelp contextualHelp)
         {
-            _contextualHelp = contextualHelp;
         }
-
-        internal ContextualHelp ContextualHelp => _contextualHelp;
     }
 
     public abstract class ButtonData : RibbonItemData
@@ -91,10 +83,6 @@ namespace Autodesk.Revit.UI
                 _largeImage = value;
             }
         }
-
-        internal object ImageObject => _image;
-
-        internal object LargeImageObject => _largeImage;
     }
 
     public class PushButtonData : ButtonData
@@ -102,11 +90,8 @@ namespace Autodesk.Revit.UI
         public PushButtonData(string name, string text, string assemblyName, string className)
             : base(name, text)
         {
-            AssemblyName = assemblyName;
             ClassName = className;
         }
-
-        public string AssemblyName { get; }
 
         public string ClassName { get; }
 
@@ -138,24 +123,15 @@ namespace Autodesk.Revit.UI
         {
             Name = data.Name;
             ItemText = data.Text;
-            ToolTip = data.ToolTip;
-            LongDescription = data.LongDescription;
-            ContextualHelp = data.ContextualHelp;
         }
 
         public string Name { get; }
 
         public string ItemText { get; set; }
 
-        public string ToolTip { get; }
-
-        public string LongDescription { get; }
-
         public bool Enabled { get; set; } = true;
 
         public bool Visible { get; set; } = true;
-
-        internal ContextualHelp ContextualHelp { get; }
 
         internal static RibbonItem Create(RibbonItemData data)
         {
@@ -175,19 +151,10 @@ namespace Autodesk.Revit.UI
 
     public abstract class RibbonButton : RibbonItem
     {
-        private object _image;
-        private object _largeImage;
-
         internal RibbonButton(ButtonData data)
             : base(data)
         {
-            _image = data.ImageObject;
-            _largeImage = data.LargeImageObject;
         }
-
-        public ImageSource Image => (ImageSource)_image;
-
-        public ImageSource LargeImage => (ImageSource)_largeImage;
     }
 
     public class PushButton : RibbonButton
@@ -195,12 +162,9 @@ namespace Autodesk.Revit.UI
         internal PushButton(PushButtonData data)
             : base(data)
         {
-            AssemblyName = data.AssemblyName;
             ClassName = data.ClassName;
             AvailabilityClassName = data.AvailabilityClassName;
         }
-
-        public string AssemblyName { get; }
 
         public string ClassName { get; }
 

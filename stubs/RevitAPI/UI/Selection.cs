@@ -56,7 +56,7 @@ namespace Autodesk.Revit.UI.Selection
         private void Change(List<Reference> references)
         {
             _uiDocument.Document.SelectedReferences = references;
-            _uiDocument.Application?.RaiseSelectionChanged(_uiDocument.Document, GetElementIds());
+            _uiDocument.Application?.RaiseSelectionChanged(_uiDocument.Document);
         }
     }
 

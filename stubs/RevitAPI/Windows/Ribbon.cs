@@ -23,7 +23,7 @@ namespace Autodesk.Windows
         {
             foreach (var name in new[] { "Архитектура", "Вставка", "Аннотации", "Вид", "Управление" })
             {
-                Tabs.Add(new RibbonTab { Title = name, AutomationName = name });
+                Tabs.Add(new RibbonTab { AutomationName = name });
             }
         }
 
@@ -48,8 +48,6 @@ namespace Autodesk.Windows
     public class RibbonTab
     {
         private bool _isActive;
-
-        public string Title { get; set; }
 
         public string AutomationName { get; set; }
 
@@ -105,8 +103,6 @@ namespace Autodesk.Windows
 
     public class RibbonPanelSource
     {
-        public string Title { get; set; }
-
         public string AutomationName { get; set; }
 
         public List<RibbonItem> Items { get; } = new List<RibbonItem>();
