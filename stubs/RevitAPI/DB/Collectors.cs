@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector(Document document)
         {
-            _document = document ?? throw new Exceptions.ArgumentNullException(nameof(document));
+            _document = document;
             _scope = () => _document.ElementsInternal;
         }
 
@@ -28,11 +28,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public FilteredElementCollector(Document document, ICollection<ElementId> elementIds)
         {
-            _document = document ?? throw new Exceptions.ArgumentNullException(nameof(document));
-            if (elementIds == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(elementIds));
-            }
+            _document = document;
             if (elementIds.Count == 0)
             {
                 throw new Exceptions.ArgumentException("The input element id collection is empty.", nameof(elementIds));
@@ -46,11 +42,8 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public FilteredElementCollector(Document document, ElementId viewId)
         {
-            _document = document ?? throw new Exceptions.ArgumentNullException(nameof(document));
-            if (!(document.GetElement(viewId) is View view))
-            {
-                throw new Exceptions.ArgumentException("The id is not the id of a view in the document.", nameof(viewId));
-            }
+            _document = document;
+            var view = (View)document.GetElement(viewId);
             _scope = () => _document.ElementsInternal.Where(view.Shows);
         }
 
@@ -78,10 +71,6 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector WherePasses(ElementFilter filter)
         {
-            if (filter == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(filter));
-            }
             _filters.Add(filter.Passes);
             return this;
         }
@@ -141,7 +130,7 @@ namespace Autodesk.Revit.DB
 
         public ElementClassFilter(Type type)
         {
-            _type = type ?? throw new Exceptions.ArgumentNullException(nameof(type));
+            _type = type;
         }
 
         internal override bool Passes(Element element)
@@ -183,7 +172,7 @@ namespace Autodesk.Revit.DB
 
         public ElementParameterFilter(FilterRule rule, bool inverted)
         {
-            _rule = rule ?? throw new Exceptions.ArgumentNullException(nameof(rule));
+            _rule = rule;
             _inverted = inverted;
         }
 
@@ -227,9 +216,9 @@ namespace Autodesk.Revit.DB
 
         public FilterStringRule(ParameterValueProvider valueProvider, FilterStringRuleEvaluator evaluator, string ruleString)
         {
-            _valueProvider = valueProvider ?? throw new Exceptions.ArgumentNullException(nameof(valueProvider));
-            _evaluator = evaluator ?? throw new Exceptions.ArgumentNullException(nameof(evaluator));
-            _ruleString = ruleString ?? throw new Exceptions.ArgumentNullException(nameof(ruleString));
+            _valueProvider = valueProvider;
+            _evaluator = evaluator;
+            _ruleString = ruleString;
         }
 
         internal override bool Passes(Element element)
@@ -250,7 +239,7 @@ namespace Autodesk.Revit.DB
 
         public ParameterValueProvider(ElementId parameterId)
         {
-            _parameterId = parameterId ?? throw new Exceptions.ArgumentNullException(nameof(parameterId));
+            _parameterId = parameterId;
         }
 
         internal Parameter GetParameter(Element element)

@@ -100,10 +100,6 @@ namespace Autodesk.Revit.DB
 
         internal T AddElementWithId<T>(T element, ElementId id, Category category, string name) where T : Element
         {
-            if (_elementsById.ContainsKey(id))
-            {
-                throw new Exceptions.ArgumentException("An element with this id is already in the document.", nameof(id));
-            }
             var uniqueId = Guid.NewGuid().ToString("D") + "-" + (id.Value & 0xFFFFFFFFL).ToString("x8");
             element.Attach(this, id, uniqueId);
             element.Category = category;

@@ -75,23 +75,11 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public Entity GetEntity(Schema schema)
         {
-            if (schema == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(schema));
-            }
             return _entities.TryGetValue(schema.GUID, out var entity) ? entity.Copy() : new Entity();
         }
 
         public void SetEntity(Entity entity)
         {
-            if (entity == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(entity));
-            }
-            if (!entity.IsValid())
-            {
-                throw new Exceptions.ArgumentException("The entity is not valid.", nameof(entity));
-            }
             Document.EnsureModifiable();
             var guid = entity.SchemaGUID;
             _entities.TryGetValue(guid, out var previous);
@@ -101,10 +89,6 @@ namespace Autodesk.Revit.DB
 
         public bool DeleteEntity(Schema schema)
         {
-            if (schema == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(schema));
-            }
             Document.EnsureModifiable();
             var guid = schema.GUID;
             if (!_entities.TryGetValue(guid, out var previous))

@@ -1,7 +1,6 @@
 // Stand-in for the host's API (in-memory): shared parameter files and definitions, parameter
 // bindings of a document, the creation helpers of the application.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

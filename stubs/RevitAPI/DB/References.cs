@@ -30,10 +30,6 @@ namespace Autodesk.Revit.DB
     {
         public Reference(Element element)
         {
-            if (element == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(element));
-            }
             ElementId = element.Id;
             LinkedElementId = ElementId.InvalidElementId;
         }
@@ -53,14 +49,6 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public Reference CreateLinkReference(RevitLinkInstance revitLinkInstance)
         {
-            if (revitLinkInstance == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(revitLinkInstance));
-            }
-            if (LinkedElementId != ElementId.InvalidElementId)
-            {
-                throw new Exceptions.InvalidOperationException("The reference is already a link reference.");
-            }
             return new Reference(revitLinkInstance.Id, ElementId);
         }
     }
@@ -73,10 +61,6 @@ namespace Autodesk.Revit.DB
         public static Guid GetExportId(Document document, ElementId elementId)
         {
             var element = document.GetElement(elementId);
-            if (element == null)
-            {
-                throw new Exceptions.ArgumentException("The element does not exist in the document.", nameof(elementId));
-            }
             using (var md5 = MD5.Create())
             {
                 var hash = md5.ComputeHash(Encoding.UTF8.GetBytes(document.DocumentGuid.ToString("N") + "/" + element.UniqueId));

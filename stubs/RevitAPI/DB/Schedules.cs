@@ -37,12 +37,7 @@ namespace Autodesk.Revit.DB
 
         public string GetCellText(SectionType sectionType, int row, int column)
         {
-            var body = BuildBody();
-            if (row < 0 || row >= body.Count || column < 0 || column >= Definition.VisibleFields.Count)
-            {
-                throw new Exceptions.ArgumentException("The row or column is outside the section.", nameof(row));
-            }
-            return body[row][column];
+            return BuildBody()[row][column];
         }
 
         /// <summary>
@@ -166,10 +161,6 @@ namespace Autodesk.Revit.DB
 
         public ScheduleField GetField(int index)
         {
-            if (index < 0 || index >= _fields.Count)
-            {
-                throw new Exceptions.ArgumentException("The index is outside the fields.", nameof(index));
-            }
             return _fields[index];
         }
 
@@ -195,10 +186,6 @@ namespace Autodesk.Revit.DB
 
         public ScheduleField AddField(SchedulableField schedulableField)
         {
-            if (schedulableField == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(schedulableField));
-            }
             var field = new ScheduleField(_schedule, new ScheduleFieldId(_nextFieldId), schedulableField);
             Modify(() =>
             {
@@ -218,14 +205,6 @@ namespace Autodesk.Revit.DB
 
         public void SetSortGroupFields(IList<ScheduleSortGroupField> fields)
         {
-            if (fields == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(fields));
-            }
-            if (fields.Any(f => FindField(f.FieldId) == null))
-            {
-                throw new Exceptions.ArgumentException("A sort/group field refers to a field the schedule does not have.", nameof(fields));
-            }
             var old = _sortGroupFields;
             var copies = fields.Select(f => f.Copy()).ToList();
             Modify(() => _sortGroupFields = copies, () => _sortGroupFields = old);
@@ -357,10 +336,6 @@ namespace Autodesk.Revit.DB
 
         public void SetFormatOptions(FormatOptions formatOptions)
         {
-            if (formatOptions == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(formatOptions));
-            }
             var old = _formatOptions;
             var copy = formatOptions.Copy();
             _schedule.Definition.Modify(() => _formatOptions = copy, () => _formatOptions = old);
@@ -444,7 +419,7 @@ namespace Autodesk.Revit.DB
     {
         public ScheduleSortGroupField(ScheduleFieldId fieldId)
         {
-            FieldId = fieldId ?? throw new Exceptions.ArgumentNullException(nameof(fieldId));
+            FieldId = fieldId;
         }
 
         public ScheduleFieldId FieldId { get; }
@@ -495,10 +470,6 @@ namespace Autodesk.Revit.DB
 
         public int GetColumnWidthInPixels(int column)
         {
-            if (column < 0 || column >= NumberOfColumns)
-            {
-                throw new Exceptions.ArgumentException("The column is outside the section.", nameof(column));
-            }
             return ColumnWidthInPixels;
         }
     }

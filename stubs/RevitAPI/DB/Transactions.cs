@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
 
         public Transaction(Document document, string name)
         {
-            _document = document ?? throw new Exceptions.ArgumentNullException(nameof(document));
+            _document = document;
             _name = name;
         }
 
@@ -44,10 +44,6 @@ namespace Autodesk.Revit.DB
             if (_status == TransactionStatus.Started)
             {
                 throw new Exceptions.InvalidOperationException("The transaction has already been started.");
-            }
-            if (string.IsNullOrEmpty(name))
-            {
-                throw new Exceptions.ArgumentException("A transaction must have a name.", nameof(name));
             }
             if (_document.OpenTransaction != null)
             {
@@ -122,7 +118,7 @@ namespace Autodesk.Revit.DB
 
         public TransactionGroup(Document document)
         {
-            _document = document ?? throw new Exceptions.ArgumentNullException(nameof(document));
+            _document = document;
         }
 
         public TransactionStatus Start()

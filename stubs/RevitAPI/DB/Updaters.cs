@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
 
         public UpdaterId(AddInId addInId, Guid updaterGuid)
         {
-            _addInId = addInId ?? throw new Exceptions.ArgumentNullException(nameof(addInId));
+            _addInId = addInId;
             _guid = updaterGuid;
         }
 
@@ -143,16 +143,7 @@ namespace Autodesk.Revit.DB
 
         public static void RegisterUpdater(IUpdater updater)
         {
-            if (updater == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(updater));
-            }
-            var id = updater.GetUpdaterId();
-            if (IsUpdaterRegistered(id))
-            {
-                throw new Exceptions.ArgumentException("An updater with this id is already registered.", nameof(updater));
-            }
-            _registrations.Add(new Registration(updater, id));
+            _registrations.Add(new Registration(updater, updater.GetUpdaterId()));
         }
 
         public static bool IsUpdaterRegistered(UpdaterId id)
@@ -167,14 +158,6 @@ namespace Autodesk.Revit.DB
 
         public static void AddTrigger(UpdaterId id, ElementFilter filter, ChangeType change)
         {
-            if (filter == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(filter));
-            }
-            if (change == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(change));
-            }
             Get(id).Triggers.Add((filter, change));
         }
 

@@ -1,7 +1,6 @@
 // Stand-in for the host's API (in-memory): views, what they show, and their temporary
 // hide/isolate mode.
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -40,14 +39,6 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public void HideElementsTemporary(ICollection<ElementId> elementIdSet)
         {
-            if (elementIdSet == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(elementIdSet));
-            }
-            if (IsTemplate)
-            {
-                throw new Exceptions.InvalidOperationException("A view template has no temporary view mode.");
-            }
             _temporaryHideIsolate = true;
             _temporarilyHidden.UnionWith(elementIdSet);
         }

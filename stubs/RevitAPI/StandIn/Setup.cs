@@ -35,12 +35,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public Category AddCategory(BuiltInCategory id, string name)
         {
-            var categoryId = new ElementId((long)id);
-            if (Settings.Categories.Find(categoryId) != null)
-            {
-                throw new ArgumentException("The document already has this category.", nameof(id));
-            }
-            var category = new Category(this, categoryId, name, null);
+            var category = new Category(this, new ElementId((long)id), name, null);
             Settings.Categories.Add(category);
             return category;
         }
@@ -50,14 +45,15 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public Category AddSubcategory(Category parent, string name)
         {
-            var category = new Category(this, new ElementId(_nextId++), name, parent ?? throw new ArgumentNullException(nameof(parent)));
+            var category = new Category(this, new ElementId(_nextId++), name, parent);
             Settings.Categories.Add(category);
             return category;
         }
 
         /// <summary>
         /// An element of the class T (Element itself, FamilyInstance, Wall, ...).
-        /// BuiltInCategory.INVALID gives no category. With a type, the element gets the type
+        /// BuiltInCategory.INVALID, or a category the document lacks, gives no category (add a
+        /// category of one's own first with AddCategory). With a type, the element gets the type
         /// parameter (and the family parameter, when the type has a family name). Inside an open
         /// transaction this counts as an addition.
         /// </summary>
@@ -163,8 +159,7 @@ namespace Autodesk.Revit.DB
             {
                 return null;
             }
-            return Category.GetCategory(this, category)
-                   ?? throw new ArgumentException("The document has no such category; add it with AddCategory.", nameof(category));
+            return Category.GetCategory(this, category);
         }
     }
 
@@ -306,7 +301,7 @@ namespace Autodesk.Revit.UI
         /// </summary>
         public UIApplication(Application application)
         {
-            Application = application ?? throw new ArgumentNullException(nameof(application));
+            Application = application;
             Current = this;
         }
 
@@ -343,7 +338,7 @@ namespace Autodesk.Revit.UI
     {
         public UIControlledApplication(UIApplication uiApplication, DB.AddInId addInId = null)
         {
-            _uiApplication = uiApplication ?? throw new ArgumentNullException(nameof(uiApplication));
+            _uiApplication = uiApplication;
             ControlledApplication = new ControlledApplication(uiApplication.Application);
             ActiveAddInId = addInId ?? new DB.AddInId(Guid.NewGuid());
         }

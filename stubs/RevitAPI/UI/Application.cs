@@ -68,22 +68,14 @@ namespace Autodesk.Revit.UI
         /// </summary>
         public UIDocument OpenAndActivateDocument(string fileName)
         {
-            var document = Application.DocumentList.FirstOrDefault(d => !string.IsNullOrEmpty(d.PathName)
-                                                                        && string.Equals(d.PathName, fileName, StringComparison.OrdinalIgnoreCase));
-            if (document == null)
-            {
-                throw new Exceptions.ArgumentException("No document with this path can be opened.", nameof(fileName));
-            }
+            var document = Application.DocumentList.First(d => !string.IsNullOrEmpty(d.PathName)
+                                                               && string.Equals(d.PathName, fileName, StringComparison.OrdinalIgnoreCase));
             Activate(GetUIDocument(document));
             return ActiveUIDocument;
         }
 
         public DockablePane GetDockablePane(DockablePaneId id)
         {
-            if (id == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(id));
-            }
             if (!_dockablePanes.TryGetValue(id, out var pane))
             {
                 throw new Exceptions.InvalidOperationException("No dockable pane with this id is registered.");
@@ -112,10 +104,6 @@ namespace Autodesk.Revit.UI
 
         internal DockablePaneProviderData RegisterDockablePane(DockablePaneId id, IDockablePaneProvider provider)
         {
-            if (_dockablePanes.ContainsKey(id))
-            {
-                throw new Exceptions.ArgumentException("A dockable pane with this id is already registered.", nameof(id));
-            }
             var data = new DockablePaneProviderData();
             provider.SetupDockablePane(data);
             _dockablePanes[id] = new DockablePane(true);
@@ -152,7 +140,7 @@ namespace Autodesk.Revit.UI
         internal UIDocument(UIApplication application, Document document)
         {
             Application = application;
-            Document = document ?? throw new Exceptions.ArgumentNullException(nameof(document));
+            Document = document;
             Selection = new Selection.Selection(this);
         }
 
@@ -193,7 +181,7 @@ namespace Autodesk.Revit.UI
 
         public static ExternalEvent Create(IExternalEventHandler handler)
         {
-            return new ExternalEvent(handler ?? throw new Exceptions.ArgumentNullException(nameof(handler)));
+            return new ExternalEvent(handler);
         }
 
         public ExternalEventRequest Raise()

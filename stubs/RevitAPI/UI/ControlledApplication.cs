@@ -50,10 +50,6 @@ namespace Autodesk.Revit.UI
         /// </summary>
         public void CreateRibbonTab(string tabName)
         {
-            if (string.IsNullOrEmpty(tabName))
-            {
-                throw new Exceptions.ArgumentException("The tab name is empty.", nameof(tabName));
-            }
             if (FindTab(tabName) != null)
             {
                 throw new Exceptions.ArgumentException("A tab with this name already exists.", nameof(tabName));
@@ -61,20 +57,9 @@ namespace Autodesk.Revit.UI
             ComponentManager.Ribbon.Tabs.Add(new RibbonTab { AutomationName = tabName });
         }
 
-        /// <summary>
-        /// Throws when the tab does not exist or already has a panel of that name.
-        /// </summary>
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             var tab = GetTab(tabName);
-            if (string.IsNullOrEmpty(panelName))
-            {
-                throw new Exceptions.ArgumentException("The panel name is empty.", nameof(panelName));
-            }
-            if (tab.Panels.Any(p => p.Source.AutomationName == panelName))
-            {
-                throw new Exceptions.ArgumentException("The tab already has a panel with this name.", nameof(panelName));
-            }
             var windowsPanel = new Windows.RibbonPanel
             {
                 Source = new RibbonPanelSource { AutomationName = panelName }
@@ -95,14 +80,6 @@ namespace Autodesk.Revit.UI
         /// </summary>
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
         {
-            if (id == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(id));
-            }
-            if (provider == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(provider));
-            }
             _uiApplication.RegisterDockablePane(id, provider);
         }
 
@@ -113,7 +90,7 @@ namespace Autodesk.Revit.UI
 
         private static RibbonTab GetTab(string tabName)
         {
-            return FindTab(tabName) ?? throw new Exceptions.ArgumentException("There is no tab with this name.", nameof(tabName));
+            return ComponentManager.Ribbon.Tabs.First(t => t.AutomationName == tabName);
         }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the host's API (in-memory): ribbon panels, buttons and the data they are made
 // from. An item keeps its name, text and command; a panel and its items are also shown in the
 // Autodesk.Windows ribbon (ComponentManager.Ribbon). Images are WPF objects, kept as objects.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media;
@@ -26,10 +25,6 @@ namespace Autodesk.Revit.UI
     {
         internal RibbonItemData(string name, string text)
         {
-            if (string.IsNullOrEmpty(name))
-            {
-                throw new Exceptions.ArgumentException("The item name is empty.", nameof(name));
-            }
             Name = name;
             Text = text;
         }
@@ -182,14 +177,6 @@ namespace Autodesk.Revit.UI
 
         public PushButton AddPushButton(PushButtonData buttonData)
         {
-            if (buttonData == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(buttonData));
-            }
-            if (_items.Any(i => i.Name == buttonData.Name))
-            {
-                throw new Exceptions.ArgumentException("An item with this name already exists.", nameof(buttonData));
-            }
             var button = new PushButton(buttonData);
             _items.Add(button);
             return button;
@@ -241,10 +228,6 @@ namespace Autodesk.Revit.UI
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
-            if (itemData == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(itemData));
-            }
             return Add(itemData);
         }
 
@@ -265,19 +248,11 @@ namespace Autodesk.Revit.UI
 
         private IList<RibbonItem> AddStacked(params RibbonItemData[] items)
         {
-            if (items.Any(i => i == null))
-            {
-                throw new Exceptions.ArgumentNullException("item");
-            }
             return items.Select(Add).ToList();
         }
 
         private RibbonItem Add(RibbonItemData itemData)
         {
-            if (_items.Any(i => i.Name == itemData.Name))
-            {
-                throw new Exceptions.ArgumentException("The panel already has an item with this name.", nameof(itemData));
-            }
             var item = RibbonItem.Create(itemData);
             _items.Add(item);
             _windowsPanel.Source.Items.Add(new Windows.RibbonItem { AutomationName = itemData.Text });

@@ -31,10 +31,6 @@ namespace Autodesk.Revit.UI.Selection
         /// </summary>
         public void SetElementIds(ICollection<ElementId> elementIds)
         {
-            if (elementIds == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(elementIds));
-            }
             var document = _uiDocument.Document;
             Change(elementIds.Select(document.GetElement).Where(e => e != null).Distinct().Select(e => new Reference(e)).ToList());
         }
@@ -46,10 +42,6 @@ namespace Autodesk.Revit.UI.Selection
 
         public void SetReferences(IList<Reference> references)
         {
-            if (references == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(references));
-            }
             Change(references.Where(r => r != null && _uiDocument.Document.GetElement(r.ElementId) != null).ToList());
         }
 
