@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector(Document document)
         {
-            _document = document ?? throw new Exceptions.ArgumentNullException(nameof(document));
+            _document = document;
             _scope = () => _document.ElementsInternal;
         }
 
@@ -28,11 +28,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public FilteredElementCollector(Document document, ICollection<ElementId> elementIds)
         {
-            _document = document ?? throw new Exceptions.ArgumentNullException(nameof(document));
-            if (elementIds == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(elementIds));
-            }
+            _document = document;
             if (elementIds.Count == 0)
             {
                 throw new Exceptions.ArgumentException("The input element id collection is empty.", nameof(elementIds));
@@ -46,11 +42,8 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public FilteredElementCollector(Document document, ElementId viewId)
         {
-            _document = document ?? throw new Exceptions.ArgumentNullException(nameof(document));
-            if (!(document.GetElement(viewId) is View view))
-            {
-                throw new Exceptions.ArgumentException("The id is not the id of a view in the document.", nameof(viewId));
-            }
+            _document = document;
+            var view = (View)document.GetElement(viewId);
             _scope = () => _document.ElementsInternal.Where(view.Shows);
         }
 
@@ -70,12 +63,6 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
-        public FilteredElementCollector WhereElementIsElementType()
-        {
-            _filters.Add(e => e is ElementType);
-            return this;
-        }
-
         public FilteredElementCollector WhereElementIsViewIndependent()
         {
             _filters.Add(e => e.OwnerViewId == ElementId.InvalidElementId);
@@ -84,10 +71,6 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector WherePasses(ElementFilter filter)
         {
-            if (filter == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(filter));
-            }
             _filters.Add(filter.Passes);
             return this;
         }
@@ -100,11 +83,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> ToElementIds()
         {
             return Evaluate().Select(e => e.Id).ToList();
-        }
-
-        public Element FirstElement()
-        {
-            return Evaluate().FirstOrDefault();
         }
 
         public IEnumerator<Element> GetEnumerator()
@@ -143,21 +121,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ElementMulticategoryFilter : ElementFilter
-    {
-        private readonly HashSet<ElementId> _categoryIds;
-
-        public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories)
-        {
-            _categoryIds = new HashSet<ElementId>(categories.Select(c => new ElementId((long)c)));
-        }
-
-        internal override bool Passes(Element element)
-        {
-            return element.Category != null && _categoryIds.Contains(element.Category.Id);
-        }
-    }
-
     /// <summary>
     /// Passes elements of the class or of a class derived from it.
     /// </summary>
@@ -167,50 +130,12 @@ namespace Autodesk.Revit.DB
 
         public ElementClassFilter(Type type)
         {
-            _type = type ?? throw new Exceptions.ArgumentNullException(nameof(type));
+            _type = type;
         }
 
         internal override bool Passes(Element element)
         {
             return _type.IsInstanceOfType(element);
-        }
-    }
-
-    public class LogicalOrFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> _filters;
-
-        public LogicalOrFilter(ElementFilter filter1, ElementFilter filter2)
-        {
-            _filters = new List<ElementFilter>
-            {
-                filter1 ?? throw new Exceptions.ArgumentNullException(nameof(filter1)),
-                filter2 ?? throw new Exceptions.ArgumentNullException(nameof(filter2))
-            };
-        }
-
-        internal override bool Passes(Element element)
-        {
-            return _filters.Any(f => f.Passes(element));
-        }
-    }
-
-    public class LogicalAndFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> _filters;
-
-        public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2)
-        {
-            _filters = new List<ElementFilter>
-            {
-                filter1 ?? throw new Exceptions.ArgumentNullException(nameof(filter1)),
-                filter2 ?? throw new Exceptions.ArgumentNullException(nameof(filter2))
-            };
-        }
-
-        internal override bool Passes(Element element)
-        {
-            return _filters.All(f => f.Passes(element));
         }
     }
 
@@ -247,7 +172,7 @@ namespace Autodesk.Revit.DB
 
         public ElementParameterFilter(FilterRule rule, bool inverted)
         {
-            _rule = rule ?? throw new Exceptions.ArgumentNullException(nameof(rule));
+            _rule = rule;
             _inverted = inverted;
         }
 
@@ -291,9 +216,9 @@ namespace Autodesk.Revit.DB
 
         public FilterStringRule(ParameterValueProvider valueProvider, FilterStringRuleEvaluator evaluator, string ruleString)
         {
-            _valueProvider = valueProvider ?? throw new Exceptions.ArgumentNullException(nameof(valueProvider));
-            _evaluator = evaluator ?? throw new Exceptions.ArgumentNullException(nameof(evaluator));
-            _ruleString = ruleString ?? throw new Exceptions.ArgumentNullException(nameof(ruleString));
+            _valueProvider = valueProvider;
+            _evaluator = evaluator;
+            _ruleString = ruleString;
         }
 
         internal override bool Passes(Element element)
@@ -314,7 +239,7 @@ namespace Autodesk.Revit.DB
 
         public ParameterValueProvider(ElementId parameterId)
         {
-            _parameterId = parameterId ?? throw new Exceptions.ArgumentNullException(nameof(parameterId));
+            _parameterId = parameterId;
         }
 
         internal Parameter GetParameter(Element element)

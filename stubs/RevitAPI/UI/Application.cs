@@ -56,7 +56,10 @@ namespace Autodesk.Revit.UI
 
         public UIDocument ActiveUIDocument { get; private set; }
 
-        public IntPtr MainWindowHandle { get; internal set; }
+        /// <summary>
+        /// The stand-in has no main window: IntPtr.Zero.
+        /// </summary>
+        public IntPtr MainWindowHandle { get; }
 
         public event EventHandler<IdlingEventArgs> Idling;
 
@@ -65,30 +68,17 @@ namespace Autodesk.Revit.UI
         /// </summary>
         public UIDocument OpenAndActivateDocument(string fileName)
         {
-            var document = Application.DocumentList.FirstOrDefault(d => !string.IsNullOrEmpty(d.PathName)
-                                                                        && string.Equals(d.PathName, fileName, StringComparison.OrdinalIgnoreCase));
-            if (document == null)
-            {
-                throw new Exceptions.ArgumentException("No document with this path can be opened.", nameof(fileName));
-            }
+            var document = Application.DocumentList.First(d => !string.IsNullOrEmpty(d.PathName)
+                                                               && string.Equals(d.PathName, fileName, StringComparison.OrdinalIgnoreCase));
             Activate(GetUIDocument(document));
             return ActiveUIDocument;
         }
 
         public DockablePane GetDockablePane(DockablePaneId id)
         {
-            if (id == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(id));
-            }
             if (!_dockablePanes.TryGetValue(id, out var pane))
             {
-                if (!id.Equals(DockablePanes.BuiltInDockablePanes.PropertiesPalette))
-                {
-                    throw new Exceptions.InvalidOperationException("No dockable pane with this id is registered.");
-                }
-                pane = new DockablePane(true);
-                _dockablePanes[id] = pane;
+                throw new Exceptions.InvalidOperationException("No dockable pane with this id is registered.");
             }
             return pane;
         }
@@ -114,24 +104,15 @@ namespace Autodesk.Revit.UI
 
         internal DockablePaneProviderData RegisterDockablePane(DockablePaneId id, IDockablePaneProvider provider)
         {
-            if (_dockablePanes.ContainsKey(id) || id.Equals(DockablePanes.BuiltInDockablePanes.PropertiesPalette))
-            {
-                throw new Exceptions.ArgumentException("A dockable pane with this id is already registered.", nameof(id));
-            }
             var data = new DockablePaneProviderData();
             provider.SetupDockablePane(data);
             _dockablePanes[id] = new DockablePane(true);
             return data;
         }
 
-        internal void RaiseSelectionChanged(Document document, ICollection<ElementId> selectedIds)
+        internal void RaiseSelectionChanged(Document document)
         {
-            SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(document, selectedIds));
-        }
-
-        internal void RaiseIdlingEvent()
-        {
-            Idling?.Invoke(this, new IdlingEventArgs());
+            SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(document));
         }
 
         internal UIDocument GetUIDocument(Document document)
@@ -159,7 +140,7 @@ namespace Autodesk.Revit.UI
         internal UIDocument(UIApplication application, Document document)
         {
             Application = application;
-            Document = document ?? throw new Exceptions.ArgumentNullException(nameof(document));
+            Document = document;
             Selection = new Selection.Selection(this);
         }
 
@@ -172,20 +153,10 @@ namespace Autodesk.Revit.UI
         public View ActiveView => Document.ActiveView;
 
         /// <summary>
-        /// Zooms to the elements; the stand-in remembers what it was asked to show.
+        /// Zooms to the elements; the stand-in has no screen and does nothing.
         /// </summary>
         public void ShowElements(ICollection<ElementId> elementIds)
         {
-            if (elementIds == null)
-            {
-                throw new Exceptions.ArgumentNullException(nameof(elementIds));
-            }
-            var existing = elementIds.Where(id => Document.GetElement(id) != null).ToList();
-            if (existing.Count == 0)
-            {
-                throw new Exceptions.ArgumentException("None of the elements can be shown.", nameof(elementIds));
-            }
-            ShownElementIds = existing;
         }
     }
 
@@ -210,7 +181,7 @@ namespace Autodesk.Revit.UI
 
         public static ExternalEvent Create(IExternalEventHandler handler)
         {
-            return new ExternalEvent(handler ?? throw new Exceptions.ArgumentNullException(nameof(handler)));
+            return new ExternalEvent(handler);
         }
 
         public ExternalEventRequest Raise()
@@ -237,16 +208,12 @@ namespace Autodesk.Revit.UI
     }
 
     /// <summary>
-    /// The stand-in has no screen; a shown dialog is written to the console and remembered.
+    /// The stand-in has no screen; a shown dialog is written to the console.
     /// </summary>
     public static partial class TaskDialog
     {
         public static TaskDialogResult Show(string title, string mainInstruction)
         {
-            lock (_shown)
-            {
-                _shown.Add(title + ": " + mainInstruction);
-            }
             Console.WriteLine("[TaskDialog] " + title + ": " + mainInstruction);
             return TaskDialogResult.Close;
         }
@@ -278,22 +245,15 @@ namespace Autodesk.Revit.UI.Events
     public class SelectionChangedEventArgs : EventArgs
     {
         private readonly Document _document;
-        private readonly HashSet<ElementId> _selectedIds;
 
-        internal SelectionChangedEventArgs(Document document, ICollection<ElementId> selectedIds)
+        internal SelectionChangedEventArgs(Document document)
         {
             _document = document;
-            _selectedIds = new HashSet<ElementId>(selectedIds);
         }
 
         public Document GetDocument()
         {
             return _document;
-        }
-
-        public ISet<ElementId> GetSelectedElements()
-        {
-            return new HashSet<ElementId>(_selectedIds);
         }
     }
 }
