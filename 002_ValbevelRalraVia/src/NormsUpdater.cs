@@ -75,14 +75,11 @@ namespace Valbevel.RalraVia
                 return;
             }
 
-            // IsIgnored clears IsNewlyAdded when the element has other than one norm.
-            var isNewlyAdded = normsElement.IsNewlyAdded;
             if (normsElement.IsIgnored)
             {
                 return;
             }
 
-            normsElement.IsNewlyAdded = isNewlyAdded;
             setFlags(normsElement);
             element.SetEntity(normsElement.CreateExtensibleStorage());
         }

@@ -39,7 +39,7 @@ namespace Valbevel.RalraVia
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Ошибка обработки результата", "Не удалось обработать файл " + ResultFilePath + ":\n" + ex.Message);
+                MessageBox.Show("Не удалось обработать файл " + ResultFilePath + ":\n" + ex.Message, "Ошибка обработки результата");
             }
         }
 

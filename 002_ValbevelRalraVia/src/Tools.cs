@@ -445,12 +445,22 @@ namespace Valbevel.RalraVia
                 return null;
             }
 
-            // The HBITMAP from GetHbitmap is a GDI handle; WPF copies it into a BitmapSource.
-            return Imaging.CreateBitmapSourceFromHBitmap(
-                              bitmap.GetHbitmap(),
-                              IntPtr.Zero,
-                              Int32Rect.Empty,
-                              BitmapSizeOptions.FromEmptyOptions());
+            // The HBITMAP from GetHbitmap is a GDI handle; WPF copies it into a BitmapSource, so
+            // the handle and the bitmap are released afterwards.
+            IntPtr hBitmap = bitmap.GetHbitmap();
+            try
+            {
+                return Imaging.CreateBitmapSourceFromHBitmap(
+                                  hBitmap,
+                                  IntPtr.Zero,
+                                  Int32Rect.Empty,
+                                  BitmapSizeOptions.FromEmptyOptions());
+            }
+            finally
+            {
+                Helper.DeleteObject(hBitmap);
+                bitmap.Dispose();
+            }
         }
 
         /// <summary>

@@ -994,6 +994,11 @@ namespace Valbevel.RalraVia
                 if (skipIgnoredLayers && !result)
                 {
                     nodeElements.RemoveChild(elemNode);
+                    // A removed node is not copied for later instances of the link either.
+                    if (_linkedNodes.TryGetValue(element.Document.Title, out var linkedNodes))
+                    {
+                        linkedNodes.Remove(elemNode);
+                    }
                     return;
                 }
             }

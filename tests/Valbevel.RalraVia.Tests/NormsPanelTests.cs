@@ -64,6 +64,16 @@ namespace Valbevel.RalraVia.Tests
                 Assert.Equal("ГЭСН08-02-001-02 Кладка стен", Assert.Single(layer.Norms).FullName);
                 Assert.Equal("Толщина", Assert.Single(layer.Params).Name);
                 Assert.True(vm.HaveElementNorms && vm.HaveLayerNorms);
+
+                // A layer the wall type no longer has is shown without its structure.
+                vm.Update(new ObservableCollection<NormsElement> { new NormsElement
+                {
+                    ParentElementId = wall.UniqueId,
+                    Norms = new List<NormModel> { StoredNormsTests.Norm(3, layerId: 5) },
+                    Params = new List<NormsParameter>(),
+                    Layers = new List<NormsElementLayer> { new NormsElementLayer { LayerId = 5, MaterialName = "Гипс", Params = new List<NormsParameter>() } }
+                } }, null, doc);
+                Assert.Equal("", Assert.Single(vm.LayersNorms).ElementInfo);
             }
         }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Valbevel.Common5d.Norms.Proxy;
 using Valbevel.RalraVia.ComandAvailabilities;
 using Valbevel.RalraVia.Enumerations;
 using Valbevel.RalraVia.Holders;
@@ -12,6 +13,7 @@ using Valbevel.RalraVia.Model;
 using Valbevel.RalraVia.ViewModels;
 using Xunit;
 using static Valbevel.RalraVia.Tests.StoredNormsTests;
+using CommonNorms = Valbevel.Common5d.Norms;
 
 namespace Valbevel.RalraVia.Tests
 {
@@ -84,6 +86,21 @@ namespace Valbevel.RalraVia.Tests
             Assert.Equal(Ids(without, emptyEntity), Ids(SelectionModel.SelectElementsNorms(_uiDoc, false)));
             Assert.True(new HaveNorms().IsCommandAvailable(_uiApp, null));
             Assert.True(new NotHaveNorms().IsCommandAvailable(_uiApp, null));
+
+            // With linked files exported, an unloaded link with norms for its elements counts as lacking norms.
+            var unloaded = _doc.AddLink(null, "Выгруженная связь");
+            var linkNorms = WithNorms();
+            linkNorms.SaveNormsElementProxy(new List<NormsElementProxy> { new NormsElementProxy(new CommonNorms.Element { Id = unloaded.UniqueId + "#стена" }) });
+            Store(unloaded, linkNorms);
+            SettingsHolder.UploadLinkedFiles = true;
+            try
+            {
+                Assert.Equal(Ids(without, emptyEntity, unloaded), Ids(SelectionModel.SelectElementsNorms(_uiDoc, false)));
+            }
+            finally
+            {
+                SettingsHolder.UploadLinkedFiles = false;
+            }
         }
 
         [Fact]
@@ -179,9 +196,10 @@ namespace Valbevel.RalraVia.Tests
             var linkDoc = new Document("Связь");
             var linked = linkDoc.AddElement<Wall>(BuiltInCategory.OST_Walls, "Стена связи");
             var link = _doc.AddLink(linkDoc, "Связь");
+            var unloaded = _doc.AddLink(null, "Выгруженная связь");
             var wall = Wall("Стена");
             var path = Path.Combine(_plugin.Root, "5DSmetaElements.lst");
-            File.WriteAllText(path, string.Join("\r", wall.UniqueId, link.UniqueId + "#" + linked.UniqueId, "чужой-элемент", "", "  "));
+            File.WriteAllText(path, string.Join("\r", unloaded.UniqueId + "#" + linked.UniqueId, wall.UniqueId, link.UniqueId + "#" + linked.UniqueId, "чужой-элемент", "", "  "));
 
             var method = typeof(SelectionModel).Assembly.GetType("Valbevel.RalraVia.Utils.SelectionUtils").GetMethod("GetReferencesFromFile");
             var args = new object[] { path, _doc, null, null };
@@ -189,7 +207,7 @@ namespace Valbevel.RalraVia.Tests
             var linkedReference = Assert.Single((List<Reference>)args[2]);
 
             Assert.Equal(Ids(wall, link), Ids(references.Select(r => r.ElementId)));
-            Assert.Equal(Ids(wall, link), Ids((List<ElementId>)args[3]));
+            Assert.Equal(Ids(unloaded, wall, link), Ids((List<ElementId>)args[3]));
             Assert.Equal(link.Id, linkedReference.ElementId);
             Assert.Equal(linked.Id, linkedReference.LinkedElementId);
         }

@@ -57,6 +57,9 @@ namespace Valbevel.RalraVia.Tests
             Assert.Equal("ТЧ-1", norm.Corrections[0].Code);
             Assert.Equal(3, read.Colors);
             Assert.Null(doc.AddElement(BuiltInCategory.OST_Walls, "Без норм").GetNormsElement());
+            // The same norms in other numbers are not equal.
+            Assert.NotEqual(new NormsElement { Norms = new List<NormModel> { Norm(1), Norm(1), Norm(2) } },
+                new NormsElement { Norms = new List<NormModel> { Norm(1), Norm(2), Norm(2) } });
         }
 
         [Fact]
@@ -101,15 +104,23 @@ namespace Valbevel.RalraVia.Tests
             Assert.True(updated.NeedToResetNorms);
             Assert.Equal("Элемент, к которому привязаны сметные нормы был изменён", updated.Norms[0].Resources[0].ErrorInfo);
 
-            // A changed user parameter forces new norms only when no formula refers to it.
+            // A changed user parameter forces new norms only when a formula refers to it.
             var withParam = new NormsElement
             {
                 Norms = new List<NormModel> { Norm(1, "{Высота}*2") },
-                Params = new List<NormsParameter> { new NormsParameter { Name = "Высота", IsChanged = true } }
+                Params = new List<NormsParameter> { new NormsParameter { Name = "Ширина", IsChanged = true } }
             };
             Assert.False(withParam.HaveChangedParams);
-            withParam.Params.Add(new NormsParameter { Name = "Ширина", IsChanged = true });
+            withParam.Params.Add(new NormsParameter { Name = "Высота", IsChanged = true });
             Assert.True(withParam.HaveChangedParams);
+            Assert.Contains(withParam, new HashSet<NormsElement> { withParam });
+            var layerParamOnly = new NormsElement
+            {
+                Norms = new List<NormModel> { Norm(1) },
+                Layers = new List<NormsElementLayer> { new NormsElementLayer { LayerId = 0, Params = new List<NormsParameter> { new NormsParameter { Name = "Толщина", IsChanged = true } } } }
+            };
+            Assert.False(layerParamOnly.NeedToResetNorms);
+            Assert.False(new NormsElement { SubElementsNorms = new List<string> { "<Elements />" } }.NeedToResetNorms);
 
             var exported = new NormsElement { IsChanged = true, IsExported = true };
             Assert.False(exported.IsChanged);
@@ -130,6 +141,11 @@ namespace Valbevel.RalraVia.Tests
             doc.UpdateElementExportDate();
             doc.SetNeedReExportFlag(true);
             Assert.True(doc.IsNeedReExport());
+
+            // The norms version is kept also when it is set before any settings version.
+            doc.SetNormsVersion(3);
+            doc.SetNormsVersion(4);
+            Assert.Equal(4, doc.GetNormsVersion());
         }
     }
 }

@@ -71,7 +71,7 @@ namespace Valbevel.RalraVia.Model
 
             var bytes = entity.Get<IList<byte>>(schema.GetField(_binaryDataFieldName));
             if (!(BinaryToObject(bytes) is NormCorrection corr))
-                throw new Exception("Attempt to create NormCorrection from invalid binary data");
+                return false;
 
             // POCO copy
             CopyFrom(corr);

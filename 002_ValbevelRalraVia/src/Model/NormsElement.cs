@@ -86,9 +86,8 @@ namespace Valbevel.RalraVia.Model
 		public bool IsIgnored {
 			get {
 				// IsIgnored is true only when the single remaining norm is the ignored-element
-				// marker. Reading it with any other count also clears IsNewlyAdded.
+				// marker.
 				if (Norms == null || Norms.Count != 1) {
-					IsNewlyAdded = false;
 					return false;
 				}
 				return Norms[0].IsIgnoredElement;
@@ -156,7 +155,8 @@ namespace Valbevel.RalraVia.Model
 		public bool HaveInvalidNorms {
 			get {
 				if (HasNorms) {
-					return Norms.Any(nrm => !nrm.IsValidValue);
+					// Proxy norms alone make HasNorms true while Norms is null.
+					return Norms?.Any(nrm => !nrm.IsValidValue) == true;
 				}
 				return false;
 			}
@@ -170,7 +170,8 @@ namespace Valbevel.RalraVia.Model
 				// An element changed in the model always forces recalculation, whatever its
 				// parameters are.
 				if (IsUpdated) return true;
-				if (!HasUserParams) return false;
+				// Layer parameters alone make HasUserParams true while Params is null.
+				if (!HasUserParams || Params == null || Norms == null) return false;
 
 				var changedParamsName = Params.Where(p => p.IsChanged).Select(p => p.Name).ToList();
 				if (!changedParamsName.Any()) return false;
@@ -178,21 +179,19 @@ namespace Valbevel.RalraVia.Model
 				foreach (var norm in Norms) {
 					foreach(string param in FindParamsInFormula(norm.Formula)) {
 						// Each match looks like "{a|b}". The outer braces are stripped, and every
-						// name separated by '|' is looked up. A changed parameter counts as
-						// covered as soon as any formula in any norm refers to it.
+						// name separated by '|' is looked up. The result is true as soon as any
+						// formula in any norm refers to a changed parameter.
 						foreach (string paramName in param.Remove(param.Length - 1).Remove(0, 1).Split('|')) {
 							NormsParameter parameter = FindUserParameter(paramName, norm.LayerId);
 							if (parameter != null && changedParamsName.FindIndex(p => p == parameter.Name) >= 0) {
-								changedParamsName.Remove(parameter.Name);
+								return true;
 							}
 						}
 					}
 				}
 
-				// The result is true only when some changed parameter is not referenced by any
-				// formula. Parameters that formulas do use are removed from the list above, so
-				// changing them alone yields false here.
-				return changedParamsName.Any();
+				// Changed parameters that no formula refers to do not force recalculation.
+				return false;
 			}
 		}
 
@@ -418,7 +417,7 @@ namespace Valbevel.RalraVia.Model
 		}
 
 		public override int GetHashCode() {
-			return ParentElementId.GetHashCode() ^ Layers.GetListElementsHashCode() ^ Norms.GetListElementsHashCode() ^ Params.GetListElementsHashCode() ^ IsExported.GetHashCode() ^ IsChanged.GetHashCode() ^ IsUpdated.GetHashCode() ^ IsNewlyAdded.GetHashCode();
+			return ParentElementId.GetHashCode() ^ Layers.GetListElementsHashCode() ^ Norms.GetListElementsHashCode() ^ Params.GetListElementsHashCode();
 		}
 
 		public override bool Equals(object obj) {
@@ -554,8 +553,8 @@ namespace Valbevel.RalraVia.Model
 		/// Проверка на равенство свойств объекта NormsElement
 		/// </summary>
 		protected static bool CheckEquality(NormsElement first, NormsElement second) {
-			// The flags and Colors are not compared, while GetHashCode includes the flags but not
-			// StringParams or EstimateNo. EstimateNo is compared ignoring case.
+			// The flags and Colors are not compared, and GetHashCode leaves out StringParams and
+			// EstimateNo as well. EstimateNo is compared ignoring case.
 			if(first.ParentElementId != second.ParentElementId) {
 				return false;
 			}

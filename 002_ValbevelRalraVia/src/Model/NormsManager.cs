@@ -152,8 +152,8 @@ namespace Valbevel.RalraVia.Model
 			_uiApp = uiApp;
 
 			_handler = new SmetaViewModeHandler();
-			// A new handler and event are made on every start; earlier ones are replaced without
-			// being disposed.
+			// A new handler and event are made on every start; the earlier event is disposed.
+			_externalEvent?.Dispose();
 			_externalEvent = ExternalEvent.Create(_handler);
 
 			bool bRes = false;
@@ -165,6 +165,7 @@ namespace Valbevel.RalraVia.Model
 
 				string tempPath = RegistryTools.GetTempPathFromRegistry();
 
+				_idsWatcher?.Dispose();
 				_idsWatcher = new FileSystemWatcher(tempPath, "*.ids")
 				{
 					EnableRaisingEvents = true,
@@ -222,6 +223,7 @@ namespace Valbevel.RalraVia.Model
 			{
 				ExternalApplication.Instance.UpdateUI(Instance._uiApp.ActiveUIDocument.Document);
 			});
+			Reset();
 		}
 
 			/// <summary>
@@ -311,10 +313,9 @@ namespace Valbevel.RalraVia.Model
 				_uiApp.Idling += UIControlledApplicationIdling;
 			}
 
-			_modePanel.Visible = viewMode;
-
 			SafeRibbonAccess(() =>
 			{
+				_modePanel.Visible = viewMode;
 				UpdateRibbonForViewMode(viewMode);
 			});
 		}

@@ -151,7 +151,7 @@ namespace Valbevel.RalraVia.Model
         public override int GetHashCode()
         {
             // Uses the same members as CheckEquality, so equal parameters hash alike.
-            return Name.GetHashCode() ^ NormUnitType.GetHashCode() ^ Value.GetHashCode() ^ NormUnit.GetHashCode();
+            return (Name?.GetHashCode() ?? 0) ^ NormUnitType.GetHashCode() ^ Value.GetHashCode() ^ (NormUnit?.GetHashCode() ?? 0);
         }
 
         public override bool Equals(object obj)

@@ -226,9 +226,11 @@ namespace Valbevel.RalraVia.Model
                                     // The link document is collected through the same physical
                                     // element rules as the host, so the count changes with the
                                     // same settings that shape the host selection.
-                                    int linkedElementsCount = SelectAllPhysicalElementIds(linkInstance.GetLinkDocument()).Count;
+                                    var linkDocument = linkInstance.GetLinkDocument();
+                                    int linkedElementsCount = linkDocument == null ? -1 : SelectAllPhysicalElementIds(linkDocument).Count;
                                     // A null proxy makes the right side null, which never equals
-                                    // an int, so such a link instance is always reported.
+                                    // an int, and an unloaded link counts -1, so such a link
+                                    // instance is always reported.
                                     if (linkedElementsCount != proxyElements?.Count)
                                     {
                                         res.Add(elem.Id);

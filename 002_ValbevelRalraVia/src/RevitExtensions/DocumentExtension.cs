@@ -662,9 +662,9 @@ namespace Valbevel.RalraVia.RevitExtensions
 
             foreach (var element in docElements)
             {
-                // The storage is located only through the settings version schema.
-                // GetVersionEntity then reads either schema from that element, so norms and
-                // settings versions must share one element.
+                // The storage is located through either version schema, whichever was set
+                // first. GetVersionEntity then reads either schema from that element, so norms
+                // and settings versions share one element.
                 var schema = NormsVersionInfo.GetOrCreateSchema(true);
                 if (schema == null)
                 {
@@ -672,7 +672,8 @@ namespace Valbevel.RalraVia.RevitExtensions
                 }
 
                 var entity = element.GetEntity(schema);
-                if (entity != null && entity.IsValid())
+                var normsEntity = element.GetEntity(NormsVersionInfo.GetOrCreateSchema(false));
+                if ((entity != null && entity.IsValid()) || (normsEntity != null && normsEntity.IsValid()))
                 {
                     return element;
                 }

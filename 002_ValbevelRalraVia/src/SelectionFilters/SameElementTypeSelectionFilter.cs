@@ -27,7 +27,7 @@ namespace Valbevel.RalraVia.SelectionFilters
         {
             // The base element itself is rejected, so only other elements of the same type can be
             // picked.
-            if (elem == _sourceElement) return false;
+            if (elem.Id == _sourceElement.Id) return false;
 
             // An element without a category yields null and never matches, because the base
             // element must have one.

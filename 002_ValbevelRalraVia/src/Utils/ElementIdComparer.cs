@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Autodesk.Revit.DB;
 
 namespace Valbevel.RalraVia.Utils
@@ -5,7 +6,7 @@ namespace Valbevel.RalraVia.Utils
     /// <summary>
     /// Compares elements by UniqueId, so two instances of the same element count as equal.
     /// </summary>
-    public class ElementIdComparer
+    public class ElementIdComparer : IEqualityComparer<Element>
     {
         public bool Equals(Element x, Element y)
         {

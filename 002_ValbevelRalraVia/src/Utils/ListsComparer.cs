@@ -19,9 +19,8 @@ namespace Valbevel.RalraVia.Utils
                 return false;
             }
 
-            // Checks only that each item of first is in second; duplicates are not counted, so
-            // [a,a,b] and [a,b,b] are equal.
-            return first.All(second.Contains);
+            // Order is ignored but duplicates are counted, so [a,a,b] and [a,b,b] are not equal.
+            return first.All(item => first.Count(x => Equals(x, item)) == second.Count(x => Equals(x, item)));
         }
 
         public static int GetListElementsHashCode<T>(this IList<T>? list)

@@ -198,7 +198,9 @@ namespace Valbevel.RalraVia.Utils
 					t.Start("Upgrade Norms Schema");
 
 					int elementCounter = 0;
-					foreach (Element element in _currentCollector)
+					// The elements are taken out of the collector first, since their entities are
+					// deleted and set inside the loop.
+					foreach (Element element in _currentCollector.ToElements())
 					{
 						if (progressDialog != null)
 						{

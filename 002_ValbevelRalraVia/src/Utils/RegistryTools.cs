@@ -55,7 +55,7 @@ namespace Valbevel.RalraVia.Utils
         {
             // Throws when the key is absent, so every caller of the path helpers must expect an
             // exception, not only an empty result.
-            var key = Registry.CurrentUser.OpenSubKey(@"Software\Valbevel\5D Смета");
+            using var key = Registry.CurrentUser.OpenSubKey(@"Software\Valbevel\5D Смета");
 
             if (null == key)
             {
@@ -73,7 +73,7 @@ namespace Valbevel.RalraVia.Utils
         public static bool CheckIfFirstRun()
         {
             // Opened writable because the first call records the marker value below.
-            var key = Registry.CurrentUser.OpenSubKey(@"Software\Valbevel\5D Смета", true);
+            using var key = Registry.CurrentUser.OpenSubKey(@"Software\Valbevel\5D Смета", true);
 
             if (key == null)
             {

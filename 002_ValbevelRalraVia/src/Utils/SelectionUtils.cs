@@ -86,10 +86,9 @@ namespace Valbevel.RalraVia.Utils
                                     continue;
                                 }
 
-                                // The last part is used, so any middle parts are ignored;
-                                // GetLinkDocument can give null for an unloaded link, and that
-                                // lands in the catch and stops reading the file.
-                                var element2 = revitLinkInstance.GetLinkDocument().GetElement(ids.Last());
+                                // The last part is used, so any middle parts are ignored; the
+                                // line is skipped when the link is unloaded.
+                                var element2 = revitLinkInstance.GetLinkDocument()?.GetElement(ids.Last());
 
                                 if (element2 == null)
                                 {

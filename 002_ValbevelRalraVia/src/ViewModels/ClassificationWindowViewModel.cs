@@ -167,12 +167,14 @@ namespace Valbevel.RalraVia.ViewModels
 				return;
 
 			// Items is cleared first so that resetting the category and name filter does not walk
-			// the old tree; the tree is rebuilt only when the new path differs from the current
-			// one.
+			// the old tree; the tree is then rebuilt, also when the same file is picked again.
 			Items = null;
 			SelectedCategory = Categories.FirstOrDefault();
 			NameFilter = string.Empty;
-			Classificator = openFileDialog.FileName;
+			if (Classificator == openFileDialog.FileName)
+				UpdateClassification();
+			else
+				Classificator = openFileDialog.FileName;
 		}
 
 		/// <summary>
@@ -279,7 +281,8 @@ namespace Valbevel.RalraVia.ViewModels
 		/// </summary>
 		private void UpdateClassificationItems(ObservableCollection<ClassificationItemViewModel> classificationTree)
 		{
-			var selectedClassificationItem = string.Empty;
+			// Null selects nothing; the empty key selects the "no set" entry.
+			string selectedClassificationItem = null;
 			if (_revitElementClassificationKeys.Count == 1)
 			{
 				selectedClassificationItem = _revitElementClassificationKeys.First();
@@ -300,8 +303,7 @@ namespace Valbevel.RalraVia.ViewModels
 				{
 					ls.Add(s + @" - ???");
 				}
-				if (!string.IsNullOrEmpty(selectedClassificationItem))
-					selectedClassificationItem = string.Empty;
+				selectedClassificationItem = null;
 			}
 			RevitElementsClassification = ls;
 			SelectedRevitElementsClassification = RevitElementsClassification.FirstOrDefault();

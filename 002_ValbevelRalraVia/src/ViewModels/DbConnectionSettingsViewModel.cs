@@ -283,10 +283,14 @@ namespace Valbevel.RalraVia.ViewModels
 			};
 			backgroundWorker.RunWorkerCompleted += (sender, e) =>
 			{
-				foreach (var serverName in (string[])e.Result)
-				{
-					_msSqlServers.Add(serverName);
-				}
+				// A failed discovery leaves the list empty; reading e.Result would rethrow.
+				if (e.Error != null)
+					Logger.ErrorException(@"Sql servers enumeration error", e.Error);
+				else
+					foreach (var serverName in (string[])e.Result)
+					{
+						_msSqlServers.Add(serverName);
+					}
 				ServersLoading = false;
 			};
 			backgroundWorker.RunWorkerAsync();

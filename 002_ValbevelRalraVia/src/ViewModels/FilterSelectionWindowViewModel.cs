@@ -844,6 +844,7 @@ namespace Valbevel.RalraVia.ViewModels
             // still in effect. It is then reapplied below, so the user's view looks the same after
             // this method as before it.
             var originalActiveView = _revitDoc.ActiveView;
+            var wasIsolated = SelectionModel.isRequiredView(originalActiveView) && originalActiveView.IsTemporaryHideIsolateActive();
             var originalViewScopeCollector = new FilteredElementCollector(_revitDoc, originalActiveView.Id);
             var originalAllScopeIds = originalViewScopeCollector
                                         .WhereElementIsNotElementType()
@@ -857,9 +858,11 @@ namespace Valbevel.RalraVia.ViewModels
                                                 .WhereElementIsViewIndependent()
                                                 .ToElementIds();
 
-            // Restores the isolation captured above. This must come after the collector on line
-            // 762, or the collected scope would again be limited to the isolated elements.
-            SelectionModel.SetIsolateElements(_revitDoc, originalAllScopeIds, ActiveViewOnly);
+            // Restores the isolation captured above, if there was one. This must come after the
+            // collector above, or the collected scope would again be limited to the isolated
+            // elements.
+            if (wasIsolated)
+                SelectionModel.SetIsolateElements(_revitDoc, originalAllScopeIds, ActiveViewOnly);
 
             var idsLookup = new HashSet<ElementId>(activeViewViewSpecificIds);
             _activeViewScopeCache[activeViewId] = idsLookup;

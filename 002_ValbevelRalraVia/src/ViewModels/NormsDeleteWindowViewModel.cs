@@ -230,11 +230,11 @@ namespace Valbevel.RalraVia.ViewModels
             if(MessageBox.Show(text, caption, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;
 
-            // Clears the list object in place rather than swapping in a new one, so anything else
+            // Clears the filter result in place rather than swapping in a new one, so anything else
             // holding the same collection, such as the cache passed to the dialog, is emptied too.
-            // In quick selection this empties the all-norms list.
-            var emptyIds = ElementIds;
-            emptyIds.Clear();
+            // The all-norms list of quick selection is kept.
+            var emptyIds = _filteredElementIds;
+            emptyIds?.Clear();
 
             _filtersDict = null;
             OnPropertyChanged("AppliedFiltersString");

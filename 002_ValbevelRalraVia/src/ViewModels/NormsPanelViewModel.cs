@@ -109,9 +109,10 @@ namespace Valbevel.RalraVia.ViewModels
             {
                 if (elements?.Count > 1 || normProxies?.Count > 1)
                 {
-                    // The count prefers elements. If elements is null it falls back to proxies; at
-                    // this point at least one of the two collections has more than one item.
-                    ElementDescription = $"Выбрано элементов с нормами: {elements?.Count ?? normProxies.Count}";
+                    // The count prefers elements. If elements is null or empty it falls back to
+                    // proxies; at this point at least one of the two collections has more than one
+                    // item.
+                    ElementDescription = $"Выбрано элементов с нормами: {(elements?.Count > 0 ? elements.Count : normProxies.Count)}";
                 }
                 else
                 {
@@ -294,8 +295,8 @@ namespace Valbevel.RalraVia.ViewModels
             {
                 foreach (Layer layer in element.Layers)
                 {
-                    // Two layers with unparsable ids both map to -1, and the second Add then
-                    // throws.
+                    // Two layers with unparsable ids both map to -1; the later one's parameters
+                    // are kept for that key.
                     int layerId = int.TryParse(layer.LayerId, out int parsedId) ? parsedId : -1;
                     ObservableCollection<NormsParameterViewModel> lprmsVms = new ObservableCollection<NormsParameterViewModel>();
                     foreach (Parameter prm in layer.Parameters)
@@ -307,7 +308,7 @@ namespace Valbevel.RalraVia.ViewModels
                         lprmsVms.Add(paramVm);
                     }
 
-                    layerParamsVms.Add(layerId, lprmsVms);
+                    layerParamsVms[layerId] = lprmsVms;
                 }
             }
 
@@ -341,7 +342,7 @@ namespace Valbevel.RalraVia.ViewModels
             _elementNorms = new NormsProxyViewModel(normsVms, paramsVms);
 
             _layersNorms = new ObservableCollection<NormsProxyViewModel>();
-            if (layerNormsVms.Count > 0 || layerParamsVms.Count > 0)
+            if ((layerNormsVms.Count > 0 || layerParamsVms.Count > 0) && element.Layers != null)
             {
                 foreach (Layer lay in element.Layers)
                 {
@@ -391,7 +392,8 @@ namespace Valbevel.RalraVia.ViewModels
 
         /// <summary>
         /// Builds "function: material: width mm" from the host's compound structure. Returns an
-        /// empty string when the parent has no host attributes or no compound structure.
+        /// empty string when the parent has no host attributes, no compound structure or no
+        /// layer of that id.
         /// </summary>
         private string GetLayerInfo(string parentElementId, NormsElementLayer elementLayer)
         {
@@ -408,9 +410,11 @@ namespace Valbevel.RalraVia.ViewModels
                 return string.Empty;
             }
 
-            // FirstOrDefault can return null here if no compound layer has this id, and that null
-            // is passed on to the width and function lookups.
             CompoundStructureLayer compLayer = compound.GetLayers().FirstOrDefault(l => l.LayerId == elementLayer.LayerId);
+            if (compLayer == null)
+            {
+                return string.Empty;
+            }
             double compLayerWidth = GetLayerWidthInMm(compLayer);
             string funcName = GetFunctionName(compLayer.Function);
             string info = $"{funcName}: {elementLayer.MaterialName}: {compLayerWidth} мм";

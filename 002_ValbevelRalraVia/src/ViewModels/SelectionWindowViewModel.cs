@@ -298,9 +298,8 @@ namespace Valbevel.RalraVia.ViewModels
             var changed = SelectionModel.GetNeededToResetNormsElementIds(_revitDoc);
             var added = SelectionModel.GetAddedElementIds(_revitDoc);
 
-            // Concat does not remove duplicates, so an element that is both changed and added
-            // appears twice and counts twice.
-            return changed.Concat(added).ToList();
+            // An element that is both changed and added appears once.
+            return changed.Concat(added).Distinct().ToList();
         }
         #endregion
 

@@ -314,6 +314,7 @@ namespace Valbevel.RalraVia.ViewModels
         {
           Category category = Category.GetCategory(_revitDoc, cat);
           CategorySettings newCategory = new CategorySettings(cat, category.FullName(), new List<ParameterEnableSettings>());
+          newCategory.PropertyChanged += OnCategorySettingsChanged;
           CategoriesSettings.Add(newCategory);
         }
         else if (categorySettings != null && !isMEPEnabled)

@@ -68,11 +68,11 @@ namespace Valbevel.RalraVia.XmlInterop
 
             schedule.SetGuidField(paramGuid);
             bool created;
-            // The transaction runs only when the Guid field was newly created; an existing field
-            // leaves the schedule layout as it is.
+            // The transaction runs when the Guid field is newly created or the headers are shown;
+            // an existing field in a schedule without headers leaves the layout as it is.
             var guidField = schedule.AddFieldToSchedule("Guid", out created);
 
-            if (created)
+            if (created || schedule.Definition.ShowHeaders)
             {
                 using (Transaction trans = new Transaction(schedule.Document, "AddField"))
                 {
@@ -90,7 +90,8 @@ namespace Valbevel.RalraVia.XmlInterop
                         schedule.Definition.ShowHeaders = false;
                     }
 
-                    schedule.Definition.AddField(guidField);
+                    if (created)
+                        schedule.Definition.AddField(guidField);
                     trans.Commit();
                 }
 
@@ -103,12 +104,13 @@ namespace Valbevel.RalraVia.XmlInterop
 
         public static void CreateScheduleSection(ViewSchedule schedule, XmlNode rootNode, Document doc)
         {
+            XmlNode? specNode = null;
             try
             {
                 using (Transaction trans = new Transaction(doc, "CollectData"))
                 {
                     trans.Start();
-                    XmlNode? specNode = rootNode.AddNode("Specification");
+                    specNode = rootNode.AddNode("Specification");
                     specNode.AddAttribute("Name", schedule.Name);
 
                     CreateSpecColumnsSection(doc, schedule, specNode);
@@ -120,6 +122,9 @@ namespace Valbevel.RalraVia.XmlInterop
             }
             catch (Exception ex)
             {
+                // A partly filled Specification node is not left in the export.
+                if (specNode != null)
+                    rootNode.RemoveChild(specNode);
                 Logger.Debug($"Failed to create specification node for {schedule?.Name}: {ex.Message}");
             }
         }
@@ -162,6 +167,7 @@ namespace Valbevel.RalraVia.XmlInterop
             // Numbering starts at 1 and counts only visible columns and hidden grouping fields,
             // matching the body-table columns.
             int revitColumnIndex = 1;
+            int measuredColumnIndex = 0;
             for (int i = 0; i < fieldCount; i++)
             {
                 ScheduleField field = schedule.Definition.GetField(i);
@@ -195,10 +201,11 @@ namespace Valbevel.RalraVia.XmlInterop
                     colNode.AddAttribute("Sum", 1);
                 }
 
-                // Width is looked up by visible column position; a column beyond the measured
-                // widths gets 0. Example: the third exported column reads index 2.
-                int width = revitColumnIndex <= columnsWidthInPixels.Count
-                            ? columnsWidthInPixels[revitColumnIndex - 1] : 0;
+                // Widths were measured while hidden grouping fields were still hidden, so they are
+                // looked up by the position among the columns visible then; a hidden grouping
+                // column, or one beyond the measured widths, gets 0.
+                int width = !field.IsHidden && measuredColumnIndex < columnsWidthInPixels.Count
+                            ? columnsWidthInPixels[measuredColumnIndex++] : 0;
                 colNode.AddAttribute("Width", width);
 
                 if (groupIndex >= 0)
@@ -291,9 +298,8 @@ namespace Valbevel.RalraVia.XmlInterop
                         int mappedColumnIndex = fieldIndexMap[j];
                         string text = schedule.GetCellText(SectionType.Body, i, mappedColumnIndex);
                         sb.Append(text);
-                        // The separator is skipped only after the last field overall; if that
-                        // field is not exported, the row ends with a separator.
-                        if (j != schedule.Definition.GetFieldCount() - 1)
+                        // The separator is skipped only after the last exported column.
+                        if (mappedColumnIndex != columnIndex - 1)
                         {
                             sb.Append("¦");
                         }
