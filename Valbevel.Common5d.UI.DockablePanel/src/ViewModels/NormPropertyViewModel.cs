@@ -1,5 +1,3 @@
-using System.Windows.Controls;
-
 namespace Valbevel.Common5d.UI.DockablePanel.ViewModels
 {
     public class NormPropertyViewModel

@@ -1,5 +1,3 @@
-using Valbevel.Common5d.UI.DockablePanel.ViewModels;
-using Valbevel.CommonUI.Mvvm;
 using System.Windows.Controls;
 
 namespace Valbevel.Common5d.UI.DockablePanel.Views
