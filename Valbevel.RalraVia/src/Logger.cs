@@ -1,4 +1,3 @@
-using Valbevel.Common;
 using Valbevel.Common.Logging;
 using Valbevel.RalraVia.Utils;
 using System;

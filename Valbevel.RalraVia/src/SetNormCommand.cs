@@ -3,7 +3,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Valbevel.RalraVia.Utils;
 using Valbevel.RalraVia.Model;
-using Valbevel.RalraVia.RevitExtensions;
 
 namespace Valbevel.RalraVia
 {

@@ -1,7 +1,6 @@
 using System;
 using Valbevel.RalraVia.Model;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.DB;
 using System.Windows;
 
 namespace Valbevel.RalraVia

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Windows;
 using System.Xml;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;

@@ -10,7 +10,7 @@ using Utils;
 internal static class XmlFileCreator
 {
     public static XmlDocument? CreateXmlDocument(
-        Autodesk.Revit.DB.Document revitDoc)
+        Document revitDoc)
     {
         var xmlDocument = new XmlDocument();
         // The declaration names windows-1251, so whatever writes this document must use the same

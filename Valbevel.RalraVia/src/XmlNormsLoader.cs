@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Xml;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using Valbevel.Common.Xml;
 using Valbevel.Common5d.Norms.Proxy;
 using Valbevel.RalraVia.Model;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Autodesk.Revit.DB.ExtensibleStorage;
-using Valbevel.Common;
 using Valbevel.Common.Xml;
 using Valbevel.Common5d.Norms.Proxy;
 using Valbevel.RalraVia.Utils;

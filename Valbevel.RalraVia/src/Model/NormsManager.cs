@@ -12,12 +12,8 @@ using System.IO;
 using System.Linq;
 // Когда надо показать приложение 5Д - используется этот класс для работы с ним
 
-using System.Threading;
-using System.Timers;
 using System.Windows;
-using System.Windows.Forms;
 using System.Windows.Media;
-using System.Windows.Threading;
 
 namespace Valbevel.RalraVia.Model
 {

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Valbevel.RalraVia.Utils;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Valbevel.RalraVia.Holders;
-using Autodesk.Revit.ApplicationServices;
 
 
 namespace Valbevel.RalraVia.RevitExtensions

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Selection;
 using Valbevel.RalraVia.Model;
-using Valbevel.RalraVia.RevitExtensions;
 
 namespace Valbevel.RalraVia.SelectionFilters
 {

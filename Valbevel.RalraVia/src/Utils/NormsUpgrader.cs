@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Collections.Generic;
 using System.Linq;
 using Valbevel.RalraVia.RevitExtensions;
 using Valbevel.RalraVia.Windows;

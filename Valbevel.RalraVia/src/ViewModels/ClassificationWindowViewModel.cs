@@ -1,7 +1,5 @@
 using Autodesk.Revit.DB;
 using Valbevel.CommonUI.Mvvm;
-using Valbevel.RalraVia.Model;
-using Valbevel.RalraVia.Properties;
 using Valbevel.RalraVia.RevitExtensions;
 using Microsoft.Win32;
 using System;
@@ -10,7 +8,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Windows.Input;
-using Serilog;
 
 namespace Valbevel.RalraVia.ViewModels
 {

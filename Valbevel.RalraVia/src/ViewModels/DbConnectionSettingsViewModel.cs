@@ -15,7 +15,6 @@ using Valbevel.Common5d.Infrastructure.Enums;
 using Valbevel.Common5d.Infrastructure.Utils;
 using Valbevel.CommonUI.Mvvm;
 using Microsoft.SqlServer.Management.Smo;
-using Serilog;
 
 namespace Valbevel.RalraVia.ViewModels
 {

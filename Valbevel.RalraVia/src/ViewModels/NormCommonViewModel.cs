@@ -1,6 +1,5 @@
 using Valbevel.Common5d.Norms;
 using Valbevel.Common5d.UI.DockablePanel.ViewModels;
-using Valbevel.Common5d.UI.DockablePanel.Views;
 using Valbevel.CommonUI.Mvvm;
 using System.Windows.Input;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows.Input;
 using Valbevel.CommonUI.Mvvm;
-using Valbevel.Common5d.Norms.Proxy;
 using Valbevel.Common5d.UI.DockablePanel.ViewModels;
 
 namespace Valbevel.RalraVia.ViewModels

@@ -4,7 +4,6 @@ using System;
 using System.Windows.Input;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using System.Runtime.CompilerServices;
 using Valbevel.RalraVia.Model;
 using System.Collections.ObjectModel;
 using Valbevel.CommonUI.Mvvm;

@@ -1,5 +1,4 @@
 using Valbevel.CommonUI.Mvvm;
-using Valbevel.RalraVia.Model;
 
 namespace Valbevel.RalraVia.ViewModels
 {

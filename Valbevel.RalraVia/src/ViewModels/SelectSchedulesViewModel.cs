@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Windows;
 using System.Windows.Input;
 using Autodesk.Revit.DB;
 using Valbevel.CommonUI.Mvvm;

@@ -12,7 +12,6 @@ using Valbevel.RalraVia.Holders;
 using Valbevel.RalraVia.Model;
 using Valbevel.RalraVia.RevitExtensions;
 using Valbevel.RalraVia.VMProxy;
-using Settings = Valbevel.RalraVia.Settings;
 
 namespace Valbevel.RalraVia.ViewModels
 {

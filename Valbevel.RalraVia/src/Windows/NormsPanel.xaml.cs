@@ -1,7 +1,6 @@
 using Autodesk.Revit.UI;
 using Valbevel.RalraVia.ViewModels;
 using System;
-using System.Windows;
 using System.Windows.Controls;
 
 namespace Valbevel.RalraVia.Windows

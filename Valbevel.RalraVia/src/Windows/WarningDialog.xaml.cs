@@ -1,5 +1,4 @@
 using System.Windows;
-using Valbevel.RalraVia.Utils;
 
 namespace Valbevel.RalraVia.Windows
 {
