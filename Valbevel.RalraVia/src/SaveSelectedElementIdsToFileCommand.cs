@@ -22,7 +22,6 @@ namespace Valbevel.RalraVia
         {
             UIApplication uiApp = commandData?.Application;
             UIDocument uiDoc = uiApp?.ActiveUIDocument;
-            Autodesk.Revit.ApplicationServices.Application app = uiApp?.Application;
             Document doc = uiDoc?.Document;
             var res = Result.Failed;
             var rm = new System.Resources.ResourceManager(GetType());
@@ -63,10 +62,10 @@ namespace Valbevel.RalraVia
                 uniqueIds = uniqueIds.Concat(exceptionList);
                 // Entries are joined with a bare carriage return (char 13), so a reader must split
                 // on CR, not CRLF.
-                var sourceList = String.Join($"{((char) 13).ToString()}", uniqueIds);
+                var sourceList = String.Join("\r", uniqueIds);
 
                 // Fixed name in the user temp folder, so each save overwrites the previous list.
-                var path = Path.Combine(Path.GetTempPath(), $"5DSmetaElements.lst");
+                var path = Path.Combine(Path.GetTempPath(), "5DSmetaElements.lst");
                 File.WriteAllText(path, sourceList);
                 // The count covers host and linked entries together: 3 selected elements plus 2
                 // linked picks reports 5.

@@ -18,7 +18,6 @@ namespace Valbevel.RalraVia
         {
             UIApplication uiApp = commandData?.Application;
             UIDocument uiDoc = uiApp?.ActiveUIDocument;
-            Autodesk.Revit.ApplicationServices.Application app = uiApp?.Application;
             Document doc = uiDoc?.Document;
 
             // Уже запущен процесс задания норм?

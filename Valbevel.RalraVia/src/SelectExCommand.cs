@@ -18,7 +18,6 @@ namespace Valbevel.RalraVia
         {
             UIApplication uiApp = commandData?.Application;
             UIDocument uiDoc = uiApp?.ActiveUIDocument;
-            Autodesk.Revit.ApplicationServices.Application app = uiApp?.Application;
             Document doc = uiDoc?.Document;
 
             // Commands are locked only while the modal filter window is open and unlocked as soon

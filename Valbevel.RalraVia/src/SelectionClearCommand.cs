@@ -15,8 +15,6 @@ namespace Valbevel.RalraVia
         {
             UIApplication uiApp = commandData?.Application;
             UIDocument uiDoc = uiApp?.ActiveUIDocument;
-            Autodesk.Revit.ApplicationServices.Application app = uiApp?.Application;
-            Document doc = uiDoc?.Document;
             var rm = new System.Resources.ResourceManager(GetType());
             try
             {

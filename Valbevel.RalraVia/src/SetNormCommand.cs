@@ -10,21 +10,15 @@ namespace Valbevel.RalraVia
     internal sealed class SetNormCommand : IExternalCommand
     {
         /// <summary>
-        /// Hold the Revit context of the current run only; every Execute overwrites them.
+        /// Holds the Revit context of the current run only; every Execute overwrites it.
         /// </summary>
         private UIApplication _ui_app;
-        private UIDocument _ui_doc;
-        private Autodesk.Revit.ApplicationServices.Application _app;
-        private Document _doc;
 
         Result IExternalCommand.Execute(ExternalCommandData commandData,
                                         ref string message,
                                         ElementSet elements)
         {
             _ui_app = commandData?.Application;
-            _ui_doc = _ui_app?.ActiveUIDocument;
-            _app = _ui_app?.Application;
-            _doc = _ui_doc?.Document;
 
             // локальная версия. запуск процесса 5D не требуется
 

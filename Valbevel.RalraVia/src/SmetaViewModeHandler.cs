@@ -13,8 +13,6 @@ namespace Valbevel.RalraVia
     {
         #region Properties
 
-        private UIApplication _uiApp;
-
         public string ResultFilePath { get; set; }
 
         #endregion // Properties.
@@ -30,7 +28,6 @@ namespace Valbevel.RalraVia
         {
             try
             {
-                _uiApp = uiApp;
                 // OnStartViewMode must run before ShowElements; an exception from either is shown
                 // to the user instead of reaching Revit.
                 NormsManager.Instance.OnStartViewMode();

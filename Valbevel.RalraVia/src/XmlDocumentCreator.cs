@@ -47,7 +47,6 @@ namespace Valbevel.RalraVia
         
         private XmlDocument _resultXmlDoc;
 
-        private HashSet<BuiltInCategory> _materialCategories = new HashSet<BuiltInCategory>();
         private Dictionary<string, HashSet<string>> _elementIdCache;
         private Dictionary<string, List<XmlNode>> _linkedNodes = new Dictionary<string, List<XmlNode>>();
         private Dictionary<string, XmlNode> _xmlNodesCacheForRvtLinks;
@@ -416,8 +415,7 @@ namespace Valbevel.RalraVia
             groups = groups.Except(emptyGroups);
             var assemblies = all.Where(e => e is AssemblyInstance);
             all = all.Except(assemblies);
-            var result = emptyGroups.Concat(groups).Concat(assemblies).Concat(all);
-            return result;
+            return emptyGroups.Concat(groups).Concat(assemblies).Concat(all);
         }
 
         /// <summary>

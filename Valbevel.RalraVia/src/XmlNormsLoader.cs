@@ -560,7 +560,7 @@ namespace Valbevel.RalraVia
                         continue;
                     }
                     
-                    var instanceIsComplected = el is FamilyInstance instance;
+                    var isFamilyInstance = el is FamilyInstance;
 
                     node.TryGetAttributeValue("ParentId", out string complexId);
                     if (!string.IsNullOrWhiteSpace(complexId))
@@ -575,7 +575,7 @@ namespace Valbevel.RalraVia
                     {
                         // A top-level instance with sub-components starts a cluster. Its children
                         // are collected by ParentId in the passes that follow.
-                        if (instanceIsComplected && ((FamilyInstance)el).GetSubComponentIds().Count > 0)
+                        if (isFamilyInstance && ((FamilyInstance)el).GetSubComponentIds().Count > 0)
                         {
                             if (!smallClusters.ContainsKey(string.Empty))
                             {
@@ -755,7 +755,7 @@ namespace Valbevel.RalraVia
                 }
                 layer.MaterialName = materialName;
 
-                layer.Params = GetParamsFromParamsNode(node, elementUniqueId, getOnlyUserParams, out var stringParams, out var estimateNo);
+                layer.Params = GetParamsFromParamsNode(node, elementUniqueId, getOnlyUserParams, out _, out _);
 
                 // Добавляем слой специально в конец для удобства построения иерархии слоёв с родительскими слоями
                 layers.Add(layer);
@@ -1272,11 +1272,8 @@ namespace Valbevel.RalraVia
                 return normsParams;
             }
 
-            var paramIndex = 0u;
             foreach (XmlNode nodeParam in nodeParams.ChildNodes)
             {
-                paramIndex++;
-
                 if (nodeParam.NodeType != XmlNodeType.Element)
                 {
                     continue;

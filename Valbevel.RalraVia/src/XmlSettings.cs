@@ -451,15 +451,13 @@ namespace Valbevel.RalraVia
         public string GetFileXmlPath()
         {
             string xmlFileName = String.Format("{0}.xml", _fileXmlName);
-            string path = Path.Combine(RegistryTools.GetDataPathFromRegistry(), xmlFileName);
-            return path;
+            return Path.Combine(RegistryTools.GetDataPathFromRegistry(), xmlFileName);
         }
 
         public string GetDisabledXmlFilePath()
         {
             string xmlFileName = String.Format("{0}.xml", _disabledXmlName);
-            string path = Path.Combine(RegistryTools.GetDataPathFromRegistry(), xmlFileName);
-            return path;
+            return Path.Combine(RegistryTools.GetDataPathFromRegistry(), xmlFileName);
         }
 
         /// <summary>

@@ -445,7 +445,6 @@ namespace Valbevel.RalraVia.Model
 			}
 			else
 			{
-				bRes = true;
 				Logger.Info("NormsSetter.RunWaitExternalApp", string.Format("Работа с модулем назначения сметных норм прервана для просмотра элементов в Revit"));
 			}
 		}

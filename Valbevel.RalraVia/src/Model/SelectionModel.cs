@@ -657,8 +657,7 @@ namespace Valbevel.RalraVia.Model
             if (!selection.Any())
                 return new List<ElementId>();
 
-            var elementIds = FilterPhysicalElementIds(uidoc?.Document, selection);
-            return elementIds.ToList();
+            return FilterPhysicalElementIds(uidoc?.Document, selection).ToList();
         }
 
         public static ICollection<Reference> GetExistReferenceSelectionElementIds(UIDocument uidoc)
@@ -798,8 +797,7 @@ namespace Valbevel.RalraVia.Model
             ExtensibleStorageFilter filter = new(NormsSchemaRepository.GetSchemaGuid());
             // A FilteredElementCollector can be iterated once; each caller takes a fresh one from
             // this method.
-            FilteredElementCollector collector = new FilteredElementCollector(revitDoc, elementIds).WherePasses(filter);
-            return collector;
+            return new FilteredElementCollector(revitDoc, elementIds).WherePasses(filter);
         }
         #endregion Private
     }

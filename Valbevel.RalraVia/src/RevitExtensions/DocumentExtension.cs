@@ -491,8 +491,7 @@ namespace Valbevel.RalraVia.RevitExtensions
                 return -1;
             }
 
-            var docVersionInfo = new NormsVersionInfo(entity);
-            return docVersionInfo.Version;
+            return new NormsVersionInfo(entity).Version;
         }
 
         public static void SetSettingsVersion(this Autodesk.Revit.DB.Document document, int version)
@@ -515,8 +514,7 @@ namespace Valbevel.RalraVia.RevitExtensions
                 return -1;
             }
 
-            var docVersionInfo = new NormsVersionInfo(entity);
-            return docVersionInfo.Version;
+            return new NormsVersionInfo(entity).Version;
         }
 
         public static void SetNormsVersion(this Autodesk.Revit.DB.Document document, int version)
@@ -728,11 +726,9 @@ namespace Valbevel.RalraVia.RevitExtensions
         private static string CreateProjectLevelGUID(Autodesk.Revit.DB.Document document)
         {
             // Create Export Project GUID
-            var projectInfoIds = new ElementId(-16L);
-            var prjGuid = ExportUtils.GetExportId(document, projectInfoIds);
-            var projectGUID = ConvertToIFCGuid(prjGuid);
-
-            return projectGUID;
+            var projectInfoId = new ElementId(-16L);
+            var prjGuid = ExportUtils.GetExportId(document, projectInfoId);
+            return ConvertToIFCGuid(prjGuid);
         }
 
         private static string s_ConversionTable_2X = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz_$";
@@ -748,12 +744,12 @@ namespace Valbevel.RalraVia.RevitExtensions
             // Guid.ToByteArray stores the first three fields little-endian, so bytes are reordered
             // here to rebuild the value in big-endian order before cutting it into 24-bit groups.
             // num[0] takes only the top 8 bits, which fit in the 2 leading characters.
-            num[0] = ((ulong)bytes[3]);
-            num[1] = ((ulong)bytes[2] * 65536) + ((ulong)bytes[1] * 256) + (ulong)bytes[0];
-            num[2] = ((ulong)bytes[5] * 65536) + ((ulong)bytes[4] * 256) + (ulong)bytes[7];
-            num[3] = ((ulong)bytes[6] * 65536) + ((ulong)bytes[8] * 256) + (ulong)bytes[9];
-            num[4] = ((ulong)bytes[10] * 65536) + ((ulong)bytes[11] * 256) + (ulong)bytes[12];
-            num[5] = ((ulong)bytes[13] * 65536) + ((ulong)bytes[14] * 256) + (ulong)bytes[15];
+            num[0] = bytes[3];
+            num[1] = ((ulong)bytes[2] * 65536) + ((ulong)bytes[1] * 256) + bytes[0];
+            num[2] = ((ulong)bytes[5] * 65536) + ((ulong)bytes[4] * 256) + bytes[7];
+            num[3] = ((ulong)bytes[6] * 65536) + ((ulong)bytes[8] * 256) + bytes[9];
+            num[4] = ((ulong)bytes[10] * 65536) + ((ulong)bytes[11] * 256) + bytes[12];
+            num[5] = ((ulong)bytes[13] * 65536) + ((ulong)bytes[14] * 256) + bytes[15];
 
             var chArray = new char[22];
             var index = 0;

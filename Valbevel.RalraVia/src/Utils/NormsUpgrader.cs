@@ -232,7 +232,7 @@ namespace Valbevel.RalraVia.Utils
 						element.SetEntity(upgradedEntity);
 					}
 
-					Logger.Debug($"Обновление норм выполнено успешно");
+					Logger.Debug("Обновление норм выполнено успешно");
 
 					if (progressDialog != null && progressDialog.ProcessCancelled)
 					{

@@ -62,8 +62,7 @@ namespace Valbevel.RalraVia.Utils
                 throw new Exception("Не установлено расположение плагина в реестре!");
             }
 
-            var path = key.GetValue("Plugin") as string;
-            return path;
+            return key.GetValue("Plugin") as string;
         }
 
         /// <summary>

@@ -233,8 +233,7 @@ namespace Valbevel.RalraVia.ViewModels
             // Clears the filter result in place rather than swapping in a new one, so anything else
             // holding the same collection, such as the cache passed to the dialog, is emptied too.
             // The all-norms list of quick selection is kept.
-            var emptyIds = _filteredElementIds;
-            emptyIds?.Clear();
+            _filteredElementIds?.Clear();
 
             _filtersDict = null;
             OnPropertyChanged("AppliedFiltersString");

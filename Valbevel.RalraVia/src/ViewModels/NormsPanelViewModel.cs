@@ -23,7 +23,6 @@ namespace Valbevel.RalraVia.ViewModels
     public class NormsPanelViewModel : ObservableObject
     {
         private ObservableCollection<NormsElement> _elements;
-        private List<NormsElementProxy> _normElementsProxies;
         private NormsProxyViewModel _elementNorms;
         private ObservableCollection<NormsProxyViewModel> _layersNorms;
         private string _elementDescription;
@@ -95,7 +94,6 @@ namespace Valbevel.RalraVia.ViewModels
         {
             _revitDoc = revitDoc;
             _elements = elements;
-            _normElementsProxies = normProxies;
             // Clears the previous selection first, so a multi-select or empty selection never
             // keeps showing stale norms from an earlier single element.
             _elementNorms.Reset();
@@ -416,8 +414,7 @@ namespace Valbevel.RalraVia.ViewModels
             }
             double compLayerWidth = GetLayerWidthInMm(compLayer);
             string funcName = GetFunctionName(compLayer.Function);
-            string info = $"{funcName}: {elementLayer.MaterialName}: {compLayerWidth} мм";
-            return info;
+            return $"{funcName}: {elementLayer.MaterialName}: {compLayerWidth} мм";
         }
 
         /// <summary>
@@ -438,8 +435,7 @@ namespace Valbevel.RalraVia.ViewModels
         {
             // Revit stores lengths in internal units (feet). Rounding to 8 places trims float
             // noise; for example, 0.656168 ft gives 200.00000 mm, shown as 200.
-            double width = Math.Round(UnitUtils.ConvertFromInternalUnits(lay.Width, UnitTypeId.Millimeters), 8);
-            return width;
+            return Math.Round(UnitUtils.ConvertFromInternalUnits(lay.Width, UnitTypeId.Millimeters), 8);
         }
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace Valbevel.RalraVia.Windows
         {
             if (sender is TreeViewItem t)
             {
-                if (t.DataContext is ClassificationItemViewModel item)
+                if (t.DataContext is ClassificationItemViewModel)
                 {
                     // A double-click confirms only when OK is enabled, so a double-click can never
                     // accept a choice the OK button would refuse.

@@ -42,7 +42,7 @@ namespace Valbevel.RalraVia.Windows
         {
             CurrentStatus = message;
             // StepCount must be non-zero; with 100 steps, step 25 gives 25 percent.
-            Percent = (double)currentStep / (double)StepCount * 100;
+            Percent = (double)currentStep / StepCount * 100;
 
             // Runs the update at Background priority, letting the UI repaint while the caller
             // keeps working on this thread.
