@@ -303,13 +303,13 @@ namespace Valbevel.RalraVia
                     // versions that carry the proxy's norms, colours and user parameters.
                     if (rvtLinkProxy != null)
                     {
-                        var layersCount = rvtLinkProxy.Elements?.Count;
-                        if (layersCount > 0)
+                        var proxyElementsCount = rvtLinkProxy.Elements?.Count;
+                        if (proxyElementsCount > 0)
                         {
                             foreach (var proxy in rvtLinkProxy.Elements!)
                             {
-                                var cloned = proxy.Id.Split('#');
-                                var key = string.Join("#", cloned.Skip(1));
+                                var idParts = proxy.Id.Split('#');
+                                var key = string.Join("#", idParts.Skip(1));
                                 if (_xmlNodesCacheForRvtLinks.ContainsKey(key))
                                 {
                                     var node = _xmlNodesCacheForRvtLinks[key];
@@ -340,10 +340,10 @@ namespace Valbevel.RalraVia
             // применяем параметры 5d
             var newXmlNode = CreateTargetNodeWithProxyNorms(proxy5d, clonedNode);
             clonedNode = nodeElements.OwnerDocument.ImportNode(newXmlNode, true);
-            var attrDate = clonedNode.Attributes["xmlns:xsd"];
-            if (attrDate != null) clonedNode.Attributes.Remove(attrDate);
-            var attrInstance = clonedNode.Attributes["xmlns:xsi"];
-            if (attrInstance != null) clonedNode.Attributes.Remove(attrInstance);
+            var xsdAttr = clonedNode.Attributes["xmlns:xsd"];
+            if (xsdAttr != null) clonedNode.Attributes.Remove(xsdAttr);
+            var xsiAttr = clonedNode.Attributes["xmlns:xsi"];
+            if (xsiAttr != null) clonedNode.Attributes.Remove(xsiAttr);
             return clonedNode;
         }
 
@@ -458,13 +458,13 @@ namespace Valbevel.RalraVia
                 var wallElem = element as Wall;
                 if (wallElem.IsStackedWall)
                 {
-                    var memberIds = wallElem.GetStackedWallMemberIds().Select(mId => element.Document.GetElement(mId)).ToList();
+                    var members = wallElem.GetStackedWallMemberIds().Select(mId => element.Document.GetElement(mId)).ToList();
 
-                    foreach (var memberId in memberIds)
+                    foreach (var member in members)
                     {
                         // Stacked-wall parts are written directly, without recursion, so nested
                         // subcomponents inside them are not walked here.
-                        ProcessElement(memberId, nodeElements, skipIgnoredLayers, parentLinkInstId);
+                        ProcessElement(member, nodeElements, skipIgnoredLayers, parentLinkInstId);
                     }
                 }
             }
@@ -1002,10 +1002,10 @@ namespace Valbevel.RalraVia
             // Only linked elements have a '#' in their Id, so only they are cached. Add throws if
             // the same key shows up twice, for example the same linked element reached again
             // through a second, non-cached walk.
-            var mass = elementUniqueId.Split('#');
-            if (mass.Length > 1)
+            var idParts = elementUniqueId.Split('#');
+            if (idParts.Length > 1)
             {
-                string key = string.Join("#", mass.Skip(1));
+                string key = string.Join("#", idParts.Skip(1));
                 _xmlNodesCacheForRvtLinks.Add(key, elemNode);
             }
         }
@@ -1488,31 +1488,31 @@ namespace Valbevel.RalraVia
         /// Only positive costs are written, rounded to 2 decimals. For example 12.345 is written as
         /// 12.35, and a zero cost is left out.
         /// </summary>
-        private static void AddCostsInfoToXmlNode(CostInfo costs, XmlNode xmlnNode)
+        private static void AddCostsInfoToXmlNode(CostInfo costs, XmlNode xmlNode)
         {
             if (costs.Direct > 0)
             {
-                xmlnNode.AddAttribute("CostDirect", Math.Round(costs.Direct, 2));
+                xmlNode.AddAttribute("CostDirect", Math.Round(costs.Direct, 2));
             }
 
             if (costs.Salary > 0)
             {
-                xmlnNode.AddAttribute("CostSalary", Math.Round(costs.Salary, 2));
+                xmlNode.AddAttribute("CostSalary", Math.Round(costs.Salary, 2));
             }
 
             if (costs.Machine > 0)
             {
-                xmlnNode.AddAttribute("CostMachine", Math.Round(costs.Machine, 2));
+                xmlNode.AddAttribute("CostMachine", Math.Round(costs.Machine, 2));
             }
 
             if (costs.Machinist > 0)
             {
-                xmlnNode.AddAttribute("CostMachinist", Math.Round(costs.Machinist, 2));
+                xmlNode.AddAttribute("CostMachinist", Math.Round(costs.Machinist, 2));
             }
 
             if (costs.Material > 0)
             {
-                xmlnNode.AddAttribute("CostMaterial", Math.Round(costs.Material, 2));
+                xmlNode.AddAttribute("CostMaterial", Math.Round(costs.Material, 2));
             }
         }
 

@@ -1124,55 +1124,55 @@ namespace Valbevel.RalraVia
                     continue;
                 }
 
-                var norm = new NormCorrection();
+                var correction = new NormCorrection();
 
                 node.TryGetAttributeValue("Code", out string code);
-                norm.Code = code ?? string.Empty;
+                correction.Code = code ?? string.Empty;
 
                 node.TryGetAttributeValue("Name", out string name);
-                norm.Name = name ?? string.Empty;
+                correction.Name = name ?? string.Empty;
 
                 node.TryGetAttributeValue("Reason", out string reason);
-                norm.Reason = reason ?? string.Empty;
+                correction.Reason = reason ?? string.Empty;
 
                 // Missing or unparsable coefficients default to 1.0, so they leave a value
                 // unchanged. Costs below default to 0.0 instead.
-                norm.Salary = node.TryGetAttributeValue("Salary", out string salaryStr) &&
+                correction.Salary = node.TryGetAttributeValue("Salary", out string salaryStr) &&
                     salaryStr.ToDouble(out double salary)
                     ? salary
                     : 1.0;
 
-                norm.Machine = node.TryGetAttributeValue("Machine", out string machineStr) &&
+                correction.Machine = node.TryGetAttributeValue("Machine", out string machineStr) &&
                     machineStr.ToDouble(out double machine)
                     ? machine
                     : 1.0;
 
-                norm.Machinist = node.TryGetAttributeValue("Machinist", out string machinistStr) &&
+                correction.Machinist = node.TryGetAttributeValue("Machinist", out string machinistStr) &&
                     machinistStr.ToDouble(out double machinist)
                     ? machinist
                     : 1.0;
 
-                norm.Material = node.TryGetAttributeValue("Material", out string materialStr) &&
+                correction.Material = node.TryGetAttributeValue("Material", out string materialStr) &&
                     materialStr.ToDouble(out double material)
                     ? material
                     : 1.0;
 
-                norm.Labor = node.TryGetAttributeValue("Labor", out string laborStr) &&
+                correction.Labor = node.TryGetAttributeValue("Labor", out string laborStr) &&
                     laborStr.ToDouble(out double labor)
                     ? labor
                     : 1.0;
 
-                norm.LaborMachinist = node.TryGetAttributeValue("LaborMachinist", out string laborMachinistStr) &&
+                correction.LaborMachinist = node.TryGetAttributeValue("LaborMachinist", out string laborMachinistStr) &&
                     laborMachinistStr.ToDouble(out double laborMachinist)
                     ? laborMachinist
                     : 1.0;
 
                 if (node.TryGetAttributeValue("ToVolume", out string toVolumeStr) && int.TryParse(toVolumeStr, out int toVolume))
                 {
-                    norm.ToVolume = toVolume;
+                    correction.ToVolume = toVolume;
                 }
 
-                correctionList.Add(norm);
+                correctionList.Add(correction);
             }
 
             return correctionList;
@@ -1203,7 +1203,7 @@ namespace Valbevel.RalraVia
 
         private NormsParameter GetNormsParameterFromNode(XmlNode nodeParam, string elementUniqueId)
         {
-            var norm = new NormsParameter();
+            var parameter = new NormsParameter();
 
             if (!nodeParam.TryGetAttributeValue("Name", out string name))
             {
@@ -1212,7 +1212,7 @@ namespace Valbevel.RalraVia
                     $"Не удалось получить название пользовательского параметра для элемента {elementUniqueId}");
                 return null;
             }
-            norm.Name = name;
+            parameter.Name = name;
 
             if (!nodeParam.TryGetAttributeValue("Value", out double value))
             {
@@ -1221,18 +1221,18 @@ namespace Valbevel.RalraVia
                     $"Не удалось значение пользовательского параметра {name} для элемента {elementUniqueId}");
                 return null;
             }
-            norm.Value = value;
+            parameter.Value = value;
 
             nodeParam.TryGetAttributeValue("Unit", out string unit);
-            norm.NormUnit = unit ?? string.Empty;
+            parameter.NormUnit = unit ?? string.Empty;
 
-            return norm;
+            return parameter;
         }
 
 
         private NormsStringParameter GetNormsStringParameterFromNode(XmlNode nodeParam, string elementUniqueId)
         {
-            var norm = new NormsStringParameter();
+            var parameter = new NormsStringParameter();
 
             if (!nodeParam.TryGetAttributeValue("Name", out string name))
             {
@@ -1241,7 +1241,7 @@ namespace Valbevel.RalraVia
                     $"Не удалось получить название пользовательского параметра для элемента {elementUniqueId}");
                 return null;
             }
-            norm.Name = name;
+            parameter.Name = name;
 
             if (!nodeParam.TryGetAttributeValue("Value", out string value))
             {
@@ -1250,9 +1250,9 @@ namespace Valbevel.RalraVia
                     $"Не удалось значение пользовательского параметра {name} для элемента {elementUniqueId}");
                 return null;
             }
-            norm.Value = value;
+            parameter.Value = value;
 
-            return norm;
+            return parameter;
         }
 
 
@@ -1335,34 +1335,34 @@ namespace Valbevel.RalraVia
         {
             var schema = NormsElement.GetOrCreateSchema(-1);
             var entity = element.GetEntity(schema);
-            bool IsChanged = true;
+            bool isChanged = true;
             if (entity is not null && entity.IsValid())
             {
                 var elementNorm = new NormsElement(entity);
                 if (elementNorm.Equals(normsElement))
                 {
                     Logger.Debug($"Норма, привязанная к элементу с Id {element.Id} совпадает с нормой, полученной с сервера");
-                    IsChanged = false;
+                    isChanged = false;
                 }
 
                 if (elementNorm.IsUpdated || normsElement.IsUpdated)
                 {
                     normsElement.IsUpdated = false;
-                    IsChanged = true;
+                    isChanged = true;
                 }
 
                 if (elementNorm.IsExported)
                 {
                     normsElement.IsExported = true;
                     normsElement.IsChanged = true;
-                    IsChanged = true;
+                    isChanged = true;
                 }
 
                 if (elementNorm.HasUserParams)
                 {
                     if (elementNorm.Params.Any(p => p.IsChanged))
                     {
-                        IsChanged = true;
+                        isChanged = true;
                     }
                 }
             }
@@ -1376,7 +1376,7 @@ namespace Valbevel.RalraVia
                 }
             }
 
-            if (!IsChanged)
+            if (!isChanged)
             {
                 return;
             }

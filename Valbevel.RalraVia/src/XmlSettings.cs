@@ -291,17 +291,17 @@ namespace Valbevel.RalraVia
         {
             XmlNode? nodeDoc = xmlDoc.SelectSingleNode(_nodeSettingsName);
 
-            XmlNode nodeMep = nodeDoc.SelectSingleNode(_nodeLinkedFilesName);
-            if (nodeMep == null)
+            XmlNode nodeFiles = nodeDoc.SelectSingleNode(_nodeLinkedFilesName);
+            if (nodeFiles == null)
             {
-                nodeMep = nodeDoc.AddNode(_nodeLinkedFilesName);
+                nodeFiles = nodeDoc.AddNode(_nodeLinkedFilesName);
             }
             else
             {
-                nodeMep.RemoveAll();
+                nodeFiles.RemoveAll();
             }
 
-            nodeMep.AddAttribute(_attSystemUpload, SettingsHolder.UploadLinkedFiles);
+            nodeFiles.AddAttribute(_attSystemUpload, SettingsHolder.UploadLinkedFiles);
         }
 
         public Dictionary<BuiltInCategory, List<string>> LoadDisabledParametersFromXml(XmlDocument xmlDoc)

@@ -28,11 +28,11 @@ namespace Valbevel.RalraVia.XmlInterop
                 transGroup.Start();
                 try
                 {
-                    Guid uniqueId = doc.CreateNewProjectParameterT("Guid", GroupTypeId.Text);
+                    Guid paramGuid = doc.CreateNewProjectParameterT("Guid", GroupTypeId.Text);
 
                     foreach (ViewSchedule? schedule in viewSchedules)
                     {
-                        if (!PrepareSchedule(schedule, uniqueId))
+                        if (!PrepareSchedule(schedule, paramGuid))
                             continue;
 
                         CreateScheduleSection(schedule, specsNode, doc);
@@ -145,12 +145,12 @@ namespace Valbevel.RalraVia.XmlInterop
 
         private static List<int> GetColumnsWidthInPixels(ViewSchedule schedule)
         {
-            var headerSectionData = schedule.GetTableData().GetSectionData(SectionType.Body);
+            var bodySectionData = schedule.GetTableData().GetSectionData(SectionType.Body);
 
             List<int> widths = new List<int>();
-            for (int i = 0; i < headerSectionData.NumberOfColumns; i++)
+            for (int i = 0; i < bodySectionData.NumberOfColumns; i++)
             {
-                widths.Add(headerSectionData.GetColumnWidthInPixels(i));
+                widths.Add(bodySectionData.GetColumnWidthInPixels(i));
             }
 
             return widths;
