@@ -47,7 +47,7 @@ namespace Valbevel.RalraVia.ViewModels
 			_revitCategories = document.Settings.Categories;
 			// The element keys must be read before Classificator is set, since the setter rebuilds
 			// the tree and matches it against these keys.
-			_revitElementClassificationKeys = GetClasstificatorValuesFromElements(selectedElements);
+			_revitElementClassificationKeys = GetClassificatorValuesFromElements(selectedElements);
 
 			Classificator = classificatorPath;
 
@@ -224,7 +224,7 @@ namespace Valbevel.RalraVia.ViewModels
 		/// the parameter counted as an empty string. The list is empty when the document has no
 		/// parameter GUID.
 		/// </summary>
-		private List<string> GetClasstificatorValuesFromElements(IEnumerable<Element> elements)
+		private List<string> GetClassificatorValuesFromElements(IEnumerable<Element> elements)
 		{
 			var result = new List<string>();
 			if (elements == null || !elements.Any())
@@ -312,23 +312,23 @@ namespace Valbevel.RalraVia.ViewModels
 			}
 		}
 
-		private IEnumerable<ClassificationItemViewModel> ReadVmClassification(string classificatorName)
+		private IEnumerable<ClassificationItemViewModel> ReadVmClassification(string classificatorPath)
 		{
-			return ReadClassification(classificatorName).Select(i => new ClassificationItemViewModel(i, _revitCategories));
+			return ReadClassification(classificatorPath).Select(i => new ClassificationItemViewModel(i, _revitCategories));
 		}
 
 		/// <summary>
 		/// A missing file or any read error gives an empty list, so the window opens with only the
 		/// "no set" entry.
 		/// </summary>
-		private static List<ClassificationItem> ReadClassification(string classificatorName)
+		private static List<ClassificationItem> ReadClassification(string classificatorPath)
 		{
 			var classification = new List<ClassificationItem>();
-			if (!File.Exists(classificatorName))
+			if (!File.Exists(classificatorPath))
 				return classification;
 			try
 			{
-				using (FileStream stream = File.OpenRead(classificatorName))
+				using (FileStream stream = File.OpenRead(classificatorPath))
 				{
 					using (StreamReader reader = new StreamReader(stream))
 					{

@@ -186,10 +186,10 @@ namespace Valbevel.RalraVia.ViewModels
 		{
 			if (string.IsNullOrWhiteSpace(connectionString))
 				return;
-			var commands = connectionString.Split(';');
-			foreach (var command in commands)
+			var pairs = connectionString.Split(';');
+			foreach (var pair in pairs)
 			{
-				var split = command.Split('=');
+				var split = pair.Split('=');
 				if (split.Length != 2)
 					continue;
 				switch (split[0].Trim().ToLower())

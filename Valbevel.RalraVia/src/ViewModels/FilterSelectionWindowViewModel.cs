@@ -149,7 +149,7 @@ namespace Valbevel.RalraVia.ViewModels
             SelectSpecCommand = new RelayCommand(o => OnSelectSpecCommand());
             // When filters are passed in, their chosen values are applied at once. Without them,
             // only the base mode set and the non-dropdown filters are used.
-            SelectElements(!(_filtersDict != null));
+            SelectElements(_filtersDict == null);
         }
 
         public ObservableCollection<SelectionFilter> FilterCollection => _filtersCollection ?? (_filtersCollection = CreateFilterCollection());
@@ -568,13 +568,13 @@ namespace Valbevel.RalraVia.ViewModels
                 return new SelectionFilter(_familyFilter);
             }
 
-            var params_names = new FilteredElementCollector(_revitDoc, allElementIds)
+            var familyNames = new FilteredElementCollector(_revitDoc, allElementIds)
                                             .OfCategory(_categoryDict[categoryName])
                                             .Select(e => e.get_Parameter(BuiltInParameter.ELEM_FAMILY_PARAM).AsValueString())
                                             .Distinct()
                                             .OrderBy(e => e)
                                             .ToList();
-            return new SelectionFilter(_familyFilter, params_names);
+            return new SelectionFilter(_familyFilter, familyNames);
         }
 
         private SelectionFilter GetFamilyTypeFilter(string familyName = null)
@@ -592,14 +592,14 @@ namespace Valbevel.RalraVia.ViewModels
                 return new SelectionFilter(_familyTypeFilter);
             }
 
-            var params_names = new FilteredElementCollector(_revitDoc, allElementIds)
+            var familyTypeNames = new FilteredElementCollector(_revitDoc, allElementIds)
                                             .OfCategory(_categoryDict[categoryName])
                                             .Where(e => e.get_Parameter(BuiltInParameter.ELEM_FAMILY_PARAM).AsValueString() == familyName)
                                             .Select(e => e.get_Parameter(BuiltInParameter.ELEM_TYPE_PARAM).AsValueString())
                                             .Distinct()
                                             .OrderBy(e => e)
                                             .ToList();
-            return new SelectionFilter(_familyTypeFilter, params_names);
+            return new SelectionFilter(_familyTypeFilter, familyTypeNames);
         }
 
         private SelectionFilter GetLevelFilter()
@@ -853,7 +853,7 @@ namespace Valbevel.RalraVia.ViewModels
             // element the view can show, not only the isolated ones.
             SelectionModel.CancelIsolateElements(_revitDoc, ActiveViewOnly);
 
-            var activeViewViewSpecificIds = new FilteredElementCollector(_revitDoc, activeViewId)
+            var viewIndependentIdsInActiveView = new FilteredElementCollector(_revitDoc, activeViewId)
                                                 .WhereElementIsNotElementType()
                                                 .WhereElementIsViewIndependent()
                                                 .ToElementIds();
@@ -864,7 +864,7 @@ namespace Valbevel.RalraVia.ViewModels
             if (wasIsolated)
                 SelectionModel.SetIsolateElements(_revitDoc, originalAllScopeIds, ActiveViewOnly);
 
-            var idsLookup = new HashSet<ElementId>(activeViewViewSpecificIds);
+            var idsLookup = new HashSet<ElementId>(viewIndependentIdsInActiveView);
             _activeViewScopeCache[activeViewId] = idsLookup;
 
             return idsLookup;

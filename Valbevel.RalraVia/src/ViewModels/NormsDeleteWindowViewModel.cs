@@ -35,13 +35,13 @@ namespace Valbevel.RalraVia.ViewModels
         /// Mode the filter dialog last returned; only shown in AppliedFiltersString, it never
         /// drives a selection here.
         /// </summary>
-        private SelectionMode _filtersSelctionMode;
+        private SelectionMode _filtersSelectionMode;
 
         //удаляемые элементы по последним применимым фильтрам
         private Dictionary<SelectionMode, ICollection<ElementId>> _elementsCache;
 
         private bool _needToDeleteEstimateNo;
-        public bool _needToDeleteClassificatorProperty;
+        public bool _needToDeleteClassificatorParameter;
         private bool _needToDeleteSections;
 
         public NormsDeleteWindowViewModel(Document revitDoc)
@@ -50,7 +50,7 @@ namespace Valbevel.RalraVia.ViewModels
 
             SelectByFiltersCommand = new RelayCommand(o => OnSelectByFiltersCommand());
 
-            DeleteFiltersSelectionCommand = new RelayCommand(o => OnDeleteFiletrsSelectionCommand(),
+            DeleteFiltersSelectionCommand = new RelayCommand(o => OnDeleteFiltersSelectionCommand(),
                 o => CanDeleteFiltersSelection());
 
             // Only the SelectWith entry exists, so the filter dialog can only cache and work with
@@ -115,11 +115,11 @@ namespace Valbevel.RalraVia.ViewModels
         {
             get
             {
-                return _needToDeleteClassificatorProperty;
+                return _needToDeleteClassificatorParameter;
             }
             set
             {
-                Set(ref _needToDeleteClassificatorProperty, value);
+                Set(ref _needToDeleteClassificatorParameter, value);
             }
         }
 
@@ -177,7 +177,7 @@ namespace Valbevel.RalraVia.ViewModels
                     return filtersString;
 
                 var sb = new StringBuilder();
-                sb.AppendLine("Режим: " + _filtersSelctionMode.GetDescription());
+                sb.AppendLine("Режим: " + _filtersSelectionMode.GetDescription());
                 foreach (var filter in _filtersDict)
                 {
                     if (filter.Value.SelectedValue != SelectionFilter.EmptyValue)
@@ -214,12 +214,12 @@ namespace Valbevel.RalraVia.ViewModels
             {
                 ElementIds = filterVM.ElementIds;
                 _filtersDict = filterVM.FiltersDictionary;
-                _filtersSelctionMode = filterVM.SelectedSelectionMode;
+                _filtersSelectionMode = filterVM.SelectedSelectionMode;
                 OnPropertyChanged("AppliedFiltersString");
             }
         }
 
-        private void OnDeleteFiletrsSelectionCommand()
+        private void OnDeleteFiltersSelectionCommand()
         {
             if (_filtersDict == null)
                 return;

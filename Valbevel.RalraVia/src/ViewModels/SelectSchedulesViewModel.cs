@@ -176,7 +176,7 @@ namespace Valbevel.RalraVia.ViewModels
             // example, ticking row 2 and then Shift-clicking row 5 sets rows 2 to 5 to ticked.
             if (_expandedSelectionMode && _lastCheckedIndex >= 0 && index != _lastCheckedIndex)
             {
-                var falg = Schedules[_lastCheckedIndex].IsChecked;
+                var targetState = Schedules[_lastCheckedIndex].IsChecked;
 
                 var minIndex = Math.Min(_lastCheckedIndex, index);
                 var maxIndex = Math.Max(_lastCheckedIndex, index);
@@ -185,7 +185,7 @@ namespace Valbevel.RalraVia.ViewModels
                     // The handler is detached while a row is set, so setting it does not start
                     // another range fill; the clicked row is set again to the same state.
                     Schedules[i].PropertyChanged -= OnSchedulePropertyChanged;
-                    Schedules[i].IsChecked = falg;
+                    Schedules[i].IsChecked = targetState;
                     Schedules[i].PropertyChanged += OnSchedulePropertyChanged;
                 }
             }

@@ -37,7 +37,7 @@ namespace Valbevel.RalraVia.ViewModels
 
         private Dictionary<string, SelectionFilter> _filtersDict;
 
-        private SelectionMode _filtersSelctionMode;
+        private SelectionMode _filtersSelectionMode;
 
         private bool _activeViewOnly;
 
@@ -50,7 +50,7 @@ namespace Valbevel.RalraVia.ViewModels
 
             SelectByFiltersCommand = new RelayCommand(o => OnSelectByFiltersCommand());
 
-            DeleteFiltersSelectionCommand = new RelayCommand(o => OnDeleteFiletrsSelectionCommand(),
+            DeleteFiltersSelectionCommand = new RelayCommand(o => OnDeleteFiltersSelectionCommand(),
                 o => CanDeleteFiltersSelection());
 
 
@@ -139,7 +139,7 @@ namespace Valbevel.RalraVia.ViewModels
                     return filtersString;
 
                 var sb = new StringBuilder();                
-                sb.AppendLine("Режим: " + _filtersSelctionMode.GetDescription());
+                sb.AppendLine("Режим: " + _filtersSelectionMode.GetDescription());
                 foreach (var filter in _filtersDict)
                 {
                     if(filter.Value.SelectedValue != SelectionFilter.EmptyValue)
@@ -172,7 +172,7 @@ namespace Valbevel.RalraVia.ViewModels
         {
             // A fresh filter session starts from the current quick mode, and later sessions start
             // from the mode of the last applied filters.
-            var selectionMode = _filtersDict == null ? _selectionMode : _filtersSelctionMode;
+            var selectionMode = _filtersDict == null ? _selectionMode : _filtersSelectionMode;
             var filterVM = new FilterSelectionWindowViewModel(_revitDoc, _elementsCache, selectionMode, _filtersDict,
                 _activeViewOnly);
 
@@ -183,19 +183,19 @@ namespace Valbevel.RalraVia.ViewModels
             {
                 ElementIds = filterVM.ElementIds;
                 _filtersDict = filterVM.FiltersDictionary;
-                _filtersSelctionMode = filterVM.SelectedSelectionMode;
+                _filtersSelectionMode = filterVM.SelectedSelectionMode;
                 _activeViewOnly = filterVM.ActiveViewOnly;
                 
                 // Keeps the quick mode in line with the filter result. The setter runs
                 // SelectElements, which does nothing while filter selection is active.
-                if (_filtersSelctionMode != _selectionMode)
-                    SelectedSelectionMode = _filtersSelctionMode;
+                if (_filtersSelectionMode != _selectionMode)
+                    SelectedSelectionMode = _filtersSelectionMode;
                 
                 OnPropertyChanged("AppliedFiltersString");
             }
         }
 
-        private void OnDeleteFiletrsSelectionCommand()
+        private void OnDeleteFiltersSelectionCommand()
         {
             if (_filtersDict == null)
                 return;

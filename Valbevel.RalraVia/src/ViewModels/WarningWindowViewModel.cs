@@ -16,14 +16,14 @@ namespace Valbevel.RalraVia.ViewModels
         public WarningWindowViewModel(Document revitDoc, bool isReexport)
         {
             Warnings = new ObservableCollection<WarningViewModel>();
-            var elementsWithNorms = SelectionModel.GetNeededToResetNormsElementIds(revitDoc);
+            var neededToResetNormsIds = SelectionModel.GetNeededToResetNormsElementIds(revitDoc);
             
             if (isReexport)
             {
                 Title = "Изменения, которые требуют повторной выгрузки сметных норм в сметную программу:";
                 // Elements still needing norms are excluded here, so they appear only in the
                 // add/update window and never in the re-export list.
-                var changedIds = SelectionModel.GetChangedElementIds(revitDoc).Except(elementsWithNorms);
+                var changedIds = SelectionModel.GetChangedElementIds(revitDoc).Except(neededToResetNormsIds);
 
                 // These queries are deferred, so each Count() and Select re-runs GetElement for
                 // every id.
@@ -87,11 +87,11 @@ namespace Valbevel.RalraVia.ViewModels
 
             // The same id can fall in several of these groups, since the three conditions are
             // checked separately.
-            var withoutNormsIds = elementsWithNorms.Where(id => !revitDoc.GetElement(id).GetNormsElement().HasNorms);
+            var withoutNormsIds = neededToResetNormsIds.Where(id => !revitDoc.GetElement(id).GetNormsElement().HasNorms);
 
-            var invalidNormsIds = elementsWithNorms.Where(id => revitDoc.GetElement(id).GetNormsElement().HaveInvalidNorms);
+            var invalidNormsIds = neededToResetNormsIds.Where(id => revitDoc.GetElement(id).GetNormsElement().HaveInvalidNorms);
 
-            var changedParamElementIds = elementsWithNorms.Where(id => revitDoc.GetElement(id).GetNormsElement().HaveChangedParams);
+            var changedParamElementIds = neededToResetNormsIds.Where(id => revitDoc.GetElement(id).GetNormsElement().HaveChangedParams);
 
             var addedElementIds = SelectionModel.GetAddedElementIds(revitDoc);
 
