@@ -31,7 +31,7 @@ namespace Valbevel.RalraVia
         /// not ask the host to create the same tab again.
         /// </summary>
         private static Dictionary<string, string> tabs_dict = new Dictionary<string, string>();
-        public static string ModelPanelName => _modePanelName;
+        public static string ModePanelName => _modePanelName;
         public static string ViewPanelName => _viewModePanelName;
 
         /// <summary>

@@ -379,15 +379,15 @@ namespace Valbevel.RalraVia.Model
 				schemaBuilder.SetVendorId("VALBEVEL");
 				schemaBuilder.SetSchemaName("NormElement");
 				schemaBuilder.AddSimpleField("ParentElementId", typeof(string)).SetDocumentation("Id элемента");
-				FieldBuilder fieldBuilder = schemaBuilder.AddArrayField("Norms", typeof(Entity));
-				fieldBuilder.SetSubSchemaGUID(NormsSchemaRepository.GetSchemaGuid(typeof(NormModel), version));
-				fieldBuilder.SetDocumentation("Сметные нормы");
-				FieldBuilder fieldBuilder2 = schemaBuilder.AddArrayField("Params", typeof(Entity));
-				fieldBuilder2.SetSubSchemaGUID(NormsSchemaRepository.GetSchemaGuid(typeof(NormsParameter), version));
-				fieldBuilder2.SetDocumentation("Пользовательские параметры");
-				FieldBuilder fieldBuilder3 = schemaBuilder.AddArrayField("Layers", typeof(Entity));
-				fieldBuilder3.SetSubSchemaGUID(NormsSchemaRepository.GetSchemaGuid(typeof(NormsElementLayer), version));
-				fieldBuilder3.SetDocumentation("Слои");
+				FieldBuilder normsField = schemaBuilder.AddArrayField("Norms", typeof(Entity));
+				normsField.SetSubSchemaGUID(NormsSchemaRepository.GetSchemaGuid(typeof(NormModel), version));
+				normsField.SetDocumentation("Сметные нормы");
+				FieldBuilder paramsField = schemaBuilder.AddArrayField("Params", typeof(Entity));
+				paramsField.SetSubSchemaGUID(NormsSchemaRepository.GetSchemaGuid(typeof(NormsParameter), version));
+				paramsField.SetDocumentation("Пользовательские параметры");
+				FieldBuilder layersField = schemaBuilder.AddArrayField("Layers", typeof(Entity));
+				layersField.SetSubSchemaGUID(NormsSchemaRepository.GetSchemaGuid(typeof(NormsElementLayer), version));
+				layersField.SetDocumentation("Слои");
 				schemaBuilder.AddSimpleField("IsExported", typeof(bool)).SetDocumentation("Признак экспорта элемента в сметную программу");
 				schemaBuilder.AddSimpleField("IsChanged", typeof(bool)).SetDocumentation("Признак изменнённой сметной нормы");
 				schemaBuilder.AddSimpleField("IsUpdated", typeof(bool)).SetDocumentation("Признак того, что элемент был изменён в среде Revit");
@@ -395,9 +395,9 @@ namespace Valbevel.RalraVia.Model
 				// These version thresholds must match the ones in UpdateFromExtensibleStorage.
 				// Reading a field the schema lacks would fail.
 				if (version > 3) {
-					FieldBuilder fieldBuilder4 = schemaBuilder.AddArrayField("StringParams", typeof(Entity));
-					fieldBuilder4.SetSubSchemaGUID(NormsSchemaRepository.GetSchemaGuid(typeof(NormsStringParameter), version));
-					fieldBuilder4.SetDocumentation("Пользовательские параметры (строковые)");
+					FieldBuilder stringParamsField = schemaBuilder.AddArrayField("StringParams", typeof(Entity));
+					stringParamsField.SetSubSchemaGUID(NormsSchemaRepository.GetSchemaGuid(typeof(NormsStringParameter), version));
+					stringParamsField.SetDocumentation("Пользовательские параметры (строковые)");
 				}
 				if (version > 7) {
 					schemaBuilder.AddSimpleField("EstimateNo", typeof(string)).SetDocumentation("Смета №");
@@ -466,16 +466,16 @@ namespace Valbevel.RalraVia.Model
 			while (true) {
 				// The scan starts after the previous '}'. An unclosed '{' ends the search, and
 				// nested braces are not handled.
-				int signIndex = formulaString.IndexOf('{', index);
-				if (signIndex < 0) {
+				int openIndex = formulaString.IndexOf('{', index);
+				if (openIndex < 0) {
 					break;
 				}
-				int closeIndex = formulaString.IndexOf('}', signIndex);
+				int closeIndex = formulaString.IndexOf('}', openIndex);
 				if (closeIndex < 0) {
 					break;
 				}
 				index = closeIndex + 1;
-				findedParamsString.Add(formulaString.Substring(signIndex, index - signIndex));
+				findedParamsString.Add(formulaString.Substring(openIndex, index - openIndex));
 			}
 
 			return findedParamsString;
@@ -498,10 +498,10 @@ namespace Valbevel.RalraVia.Model
 				}
 				string xml = sb.ToString();
 				if (!string.IsNullOrWhiteSpace(xml)) {
-					List<NormsElementProxy> nepx =
+					List<NormsElementProxy> proxies =
 						XmlUtils.DeserializeFromXml<List<NormsElementProxy>>(xml);
-					if (nepx != null) {
-						return new NormsElementProxyEx(nepx);
+					if (proxies != null) {
+						return new NormsElementProxyEx(proxies);
 					}
 				}
 			}

@@ -268,8 +268,8 @@ namespace Valbevel.RalraVia.Model
 					{
 						foreach (Autodesk.Windows.RibbonPanel ribbonPanel in tab.Panels)
 						{
-							// The model panel is always hidden here, in both modes.
-							if (Tools.ModelPanelName == ribbonPanel.Source.AutomationName)
+							// The mode panel is always hidden here, in both modes.
+							if (Tools.ModePanelName == ribbonPanel.Source.AutomationName)
 								ribbonPanel.IsVisible = false;
 							else if (ribbonPanel.Source.AutomationName != _modePanel.Name)
 							{
@@ -367,7 +367,7 @@ namespace Valbevel.RalraVia.Model
 		public void ShowElements()
 		{
 			bool bRes = false;
-			bool bWasDialog = false;
+			bool bHaveElementsToShow = false;
 
 			IntPtr hWnd = _uiApp.MainWindowHandle;
 			// The external application is signalled only when Revit has no main window; if that
@@ -392,7 +392,7 @@ namespace Valbevel.RalraVia.Model
 				RemoveIdsTemp(fileIdsPath);
 				if (idsCollection.Count > 0)
 				{
-					bWasDialog = true;
+					bHaveElementsToShow = true;
 				}
 				else
 				{
@@ -402,7 +402,7 @@ namespace Valbevel.RalraVia.Model
 				}
 			}
 
-			if (bWasDialog)
+			if (bHaveElementsToShow)
 			{
 				// References are preferred when both lists are non-empty, so sub-objects can be
 				// selected; otherwise whole elements are selected by id.
@@ -439,7 +439,7 @@ namespace Valbevel.RalraVia.Model
 				Helper.SetForegroundWindow(hWnd);
 			}
 
-			if (!bWasDialog)
+			if (!bHaveElementsToShow)
 			{
 				Logger.Info("NormsSetter.RunWaitExternalApp", string.Format("Работа с модулем назначения сметных норм завершена. Код выхода {0}", bRes));
 			}

@@ -51,24 +51,24 @@ namespace Valbevel.RalraVia.Model
         /// </summary>
         public Entity CreateExtensibleStorage()
         {
-            var oStorage = GetOrCreateSchema();
-            if (oStorage == null)
+            var schema = GetOrCreateSchema();
+            if (schema == null)
             {
                 return null;
             }
 
-            var oEntity = new Entity(oStorage);
+            var oEntity = new Entity(schema);
 
-            var fieldName = oStorage.GetField("Name");
+            var fieldName = schema.GetField("Name");
             oEntity.Set(fieldName, Name);
               
-            var fieldValue = oStorage.GetField("Value");
+            var fieldValue = schema.GetField("Value");
             oEntity.SetCustomDouble(fieldValue, Value);
 
-            var fieldNormUnit = oStorage.GetField("NormUnit");
+            var fieldNormUnit = schema.GetField("NormUnit");
             oEntity.Set(fieldNormUnit, NormUnit);
 
-            var fieldIsChanged = oStorage.GetField("IsChanged");
+            var fieldIsChanged = schema.GetField("IsChanged");
             oEntity.Set(fieldIsChanged, IsChanged);
             return oEntity;
         }
@@ -88,18 +88,18 @@ namespace Valbevel.RalraVia.Model
             }
             // Reads with the schema of the entity's own version, so entries saved under an older
             // schema still load.
-            var oStorage = GetOrCreateSchema(version);
-            if (oStorage is null)
+            var schema = GetOrCreateSchema(version);
+            if (schema is null)
             {
                 return false;
             }
 
-            Name = entity.Get<string>(oStorage.GetField("Name"));
-            Value = entity.GetCustomDouble(oStorage.GetField("Value"));
-            NormUnit = entity.Get<string>(oStorage.GetField("NormUnit"));
+            Name = entity.Get<string>(schema.GetField("Name"));
+            Value = entity.GetCustomDouble(schema.GetField("Value"));
+            NormUnit = entity.Get<string>(schema.GetField("NormUnit"));
             // The unit type is not stored; it is rebuilt from the unit text each time.
             NormUnitType = UnitTypeConverter.GetUnitTypeFromUnitString(NormUnit);
-            IsChanged = entity.Get<bool>(oStorage.GetField("IsChanged"));
+            IsChanged = entity.Get<bool>(schema.GetField("IsChanged"));
 
             return true;
         }

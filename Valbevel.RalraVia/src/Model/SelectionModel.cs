@@ -82,7 +82,7 @@ namespace Valbevel.RalraVia.Model
         public static void ViewHideElementsTemporary(Document doc, ICollection<ElementId> coll, RevitView view)
         {
             // Templates, legends and views already in temporary hide/isolate mode are skipped.
-            if (!isRequiredView(view) || view.IsTemporaryHideIsolateActive())
+            if (!IsRequiredView(view) || view.IsTemporaryHideIsolateActive())
                 return;
             FilteredElementCollector filterView = new FilteredElementCollector(doc, view.Id);
             // Isolation works by temporarily hiding every view-independent instance visible in the
@@ -98,7 +98,7 @@ namespace Valbevel.RalraVia.Model
                 t.Start();
                 if (activeViewOnly)
                 {
-                    if (isRequiredView(doc.ActiveView) && doc.ActiveView.IsTemporaryHideIsolateActive())
+                    if (IsRequiredView(doc.ActiveView) && doc.ActiveView.IsTemporaryHideIsolateActive())
                         doc.ActiveView.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate);
                 }
                 else
@@ -106,7 +106,7 @@ namespace Valbevel.RalraVia.Model
                     FilteredElementCollector colls = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Views);
                     foreach (RevitView view in colls)
                     {
-                        if (isRequiredView(view) && view.IsTemporaryHideIsolateActive())
+                        if (IsRequiredView(view) && view.IsTemporaryHideIsolateActive())
                             view.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate);
                     }
                 }
@@ -124,7 +124,7 @@ namespace Valbevel.RalraVia.Model
 
             foreach (RevitView view in colls)
             {
-                if (isRequiredView(view) && view.IsTemporaryHideIsolateActive())
+                if (IsRequiredView(view) && view.IsTemporaryHideIsolateActive())
                     return true;
             }
 
@@ -135,7 +135,7 @@ namespace Valbevel.RalraVia.Model
         /// Only views that are not templates and not legends take part in isolation; null is
         /// rejected.
         /// </summary>
-        public static bool isRequiredView(RevitView view)
+        public static bool IsRequiredView(RevitView view)
         {
             if (view != null && !view.IsTemplate && view.ViewType != ViewType.Legend)
                 return true;
@@ -375,10 +375,10 @@ namespace Valbevel.RalraVia.Model
         /// <summary>
         /// Проверка наличия элементов документа с заданными параметрами
         /// </summary>
-        public static bool HaveElementsNorms(Document revitDoc, bool includeIgnoredElemnts = false)
+        public static bool HaveElementsNorms(Document revitDoc, bool includeIgnoredElements = false)
         {
             ICollection<ElementId> elementIds = SelectAllPhysicalElementIds(revitDoc);
-            return HaveElementsNorms(revitDoc, elementIds, includeIgnoredElemnts);
+            return HaveElementsNorms(revitDoc, elementIds, includeIgnoredElements);
         }
 
         /// <summary>
@@ -557,8 +557,8 @@ namespace Valbevel.RalraVia.Model
                 }
                 // MEP curves add their own system when its kind is enabled; a curve with no system
                 // is skipped because CanUploadMepSystem returns false for null.
-                if (element is MEPCurve conduit && CanUploadMepSystem(conduit.MEPSystem))
-                    returnElementIds.Add(conduit.MEPSystem.Id);
+                if (element is MEPCurve mepCurve && CanUploadMepSystem(mepCurve.MEPSystem))
+                    returnElementIds.Add(mepCurve.MEPSystem.Id);
             }
             return returnElementIds;
         }
@@ -567,14 +567,14 @@ namespace Valbevel.RalraVia.Model
         /// A system is uploadable only when its kind (electrical, mechanical or piping) is switched
         /// on in LinkedSystemsSettings.
         /// </summary>
-        private static bool CanUploadMepSystem(MEPSystem mepElement)
+        private static bool CanUploadMepSystem(MEPSystem mepSystem)
         {
-            if (mepElement == null)
+            if (mepSystem == null)
                 return false;
 
-            bool canElectrical = SettingsHolder.LinkedSystemsSettings[MepSystems.Electrical] && mepElement is ElectricalSystem;
-            bool canMech = SettingsHolder.LinkedSystemsSettings[MepSystems.Mechanical] && mepElement is MechanicalSystem;
-            bool canPiping = SettingsHolder.LinkedSystemsSettings[MepSystems.Piping] && mepElement is PipingSystem;
+            bool canElectrical = SettingsHolder.LinkedSystemsSettings[MepSystems.Electrical] && mepSystem is ElectricalSystem;
+            bool canMech = SettingsHolder.LinkedSystemsSettings[MepSystems.Mechanical] && mepSystem is MechanicalSystem;
+            bool canPiping = SettingsHolder.LinkedSystemsSettings[MepSystems.Piping] && mepSystem is PipingSystem;
 
             return (canElectrical || canMech || canPiping);
         }

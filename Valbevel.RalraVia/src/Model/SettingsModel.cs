@@ -145,12 +145,12 @@ namespace Valbevel.RalraVia.Model
 		/// </summary>
 		public Entity CreateExtensibleStorage()
 		{
-			Schema orCreateSchema = GetOrCreateSchema();
-			if (orCreateSchema == null)
+			Schema schema = GetOrCreateSchema();
+			if (schema == null)
 			{
 				return null;
 			}
-			Entity entity = new Entity(orCreateSchema);
+			Entity entity = new Entity(schema);
 			entity.Set("DocumentId", DocumentId);
 			entity.Set("NeedReExport", NeedReExport);
 			if (LastExportDate.HasValue)
@@ -186,46 +186,46 @@ namespace Valbevel.RalraVia.Model
 			{
 				return false;
 			}
-			Schema orCreateSchema = GetOrCreateSchema(version);
-			if (orCreateSchema == null)
+			Schema schema = GetOrCreateSchema(version);
+			if (schema == null)
 			{
 				return false;
 			}
-			DocumentId = entity.Get<string>(orCreateSchema.GetField("DocumentId"));
-			string text = entity.Get<string>(orCreateSchema.GetField("LastExportDate"));
-			if (!string.IsNullOrEmpty(text))
+			DocumentId = entity.Get<string>(schema.GetField("DocumentId"));
+			string lastExportDateText = entity.Get<string>(schema.GetField("LastExportDate"));
+			if (!string.IsNullOrEmpty(lastExportDateText))
 			{
-				LastExportDate = DateTime.ParseExact(text, _dateTimeFormatString, CultureInfo.InvariantCulture);
+				LastExportDate = DateTime.ParseExact(lastExportDateText, _dateTimeFormatString, CultureInfo.InvariantCulture);
 			}
 			// Read after LastExportDate because assigning the date resets the flag, and setting
 			// the flag is ignored while no date is set.
-			NeedReExport = entity.Get<bool>(orCreateSchema.GetField("NeedReExport"));
+			NeedReExport = entity.Get<bool>(schema.GetField("NeedReExport"));
 			if (version > 1)
 			{
-				NormBase = entity.Get<string>(orCreateSchema.GetField("NormBase"));
+				NormBase = entity.Get<string>(schema.GetField("NormBase"));
 			}
 			if (version > 2)
 			{
-				BaseDate = entity.Get<string>(orCreateSchema.GetField("BaseDate"));
-				PriceDate = entity.Get<string>(orCreateSchema.GetField("PriceDate"));
+				BaseDate = entity.Get<string>(schema.GetField("BaseDate"));
+				PriceDate = entity.Get<string>(schema.GetField("PriceDate"));
 			}
 			if (version > 3)
 			{
-				Sections = entity.Get<string>(orCreateSchema.GetField("Sections"));
+				Sections = entity.Get<string>(schema.GetField("Sections"));
 			}
 			if (version > 4)
 			{
-				ClassificatorParameterGuid = entity.Get<string>(orCreateSchema.GetField("ClassificatorParameterGuid"));
-				ClassificatorParameterName = entity.Get<string>(orCreateSchema.GetField("ClassificatorParameterName"));
+				ClassificatorParameterGuid = entity.Get<string>(schema.GetField("ClassificatorParameterGuid"));
+				ClassificatorParameterName = entity.Get<string>(schema.GetField("ClassificatorParameterName"));
 			}
 			if (version > 5)
 			{
-				SchedulesForExportIds = entity.Get<IList<string>>(orCreateSchema.GetField("SchedulesForExportIds"));
+				SchedulesForExportIds = entity.Get<IList<string>>(schema.GetField("SchedulesForExportIds"));
 			}
 			// An empty stored name is turned into null, and a failed read also leaves null.
 			if (version > 6)
 			{
-				var legalNameField = orCreateSchema.GetField("LegalName");
+				var legalNameField = schema.GetField("LegalName");
 				if (legalNameField != null && entity.IsValidObject)
 				{
 					try

@@ -844,7 +844,7 @@ namespace Valbevel.RalraVia.ViewModels
             // still in effect. It is then reapplied below, so the user's view looks the same after
             // this method as before it.
             var originalActiveView = _revitDoc.ActiveView;
-            var wasIsolated = SelectionModel.isRequiredView(originalActiveView) && originalActiveView.IsTemporaryHideIsolateActive();
+            var wasIsolated = SelectionModel.IsRequiredView(originalActiveView) && originalActiveView.IsTemporaryHideIsolateActive();
             var originalViewScopeCollector = new FilteredElementCollector(_revitDoc, originalActiveView.Id);
             var originalAllScopeIds = originalViewScopeCollector
                                         .WhereElementIsNotElementType()
