@@ -29,11 +29,11 @@ namespace Valbevel.RalraVia
             {
                 // список дополнительных строк:
                 // IDмодели #UID элемента
-                var exceptionList = new List<string>();
+                var linkedElementEntries = new List<string>();
                 // Linked-model picks are saved as "link instance UniqueId#element UniqueId", so
                 // each can be found again through its link instance.
-                var rlinks = SelectionModel.GetExistReferenceSelectionElementIds(uiDoc);
-                foreach (var link in rlinks)
+                var linkReferences = SelectionModel.GetExistReferenceSelectionElementIds(uiDoc);
+                foreach (var link in linkReferences)
                 {
                     var linkInstance = doc.GetElement(link) as RevitLinkInstance;
                     // References whose host element is not a link instance are skipped rather than
@@ -46,20 +46,20 @@ namespace Valbevel.RalraVia
                     var element = linkInstance.GetLinkDocument().GetElement(link.LinkedElementId);
                     // IDModel #Unique ID
                     var str = linkInstance.UniqueId + "#" + element.UniqueId;
-                    exceptionList.Add(str);
+                    linkedElementEntries.Add(str);
                 }
 
                 var elementIds = SelectionModel.GetExistSelectionElementIds(uiDoc);
                 // Nothing to save only when both host and linked picks are empty; either list
                 // alone is enough.
-                if (elementIds.Count == 0 && exceptionList.Count == 0)
+                if (elementIds.Count == 0 && linkedElementEntries.Count == 0)
                 {
                     TaskDialog.Show("Список элементов", "Необходимо выбрать элементы для сохранения.");
                     return Result.Cancelled;
                 }
 
                 var uniqueIds = elementIds.Select(id => doc.GetElement(id).UniqueId);
-                uniqueIds = uniqueIds.Concat(exceptionList);
+                uniqueIds = uniqueIds.Concat(linkedElementEntries);
                 // Entries are joined with a bare carriage return (char 13), so a reader must split
                 // on CR, not CRLF.
                 var sourceList = String.Join("\r", uniqueIds);

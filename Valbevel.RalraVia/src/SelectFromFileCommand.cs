@@ -28,9 +28,9 @@ namespace Valbevel.RalraVia
                 // Cancelled.
                 if (dialog.ShowDialog() == true)
                 {
-                    // Besides the references, errorByLinks and elementIds come back through out
+                    // Besides the references, linkedReferences and elementIds come back through out
                     // parameters.
-                    var references = SelectionUtils.GetReferencesFromFile(dialog.FileName, doc, out var errorByLinks, out var elementIds);
+                    var references = SelectionUtils.GetReferencesFromFile(dialog.FileName, doc, out var linkedReferences, out var elementIds);
 
                     // Only the references decide whether anything was found; a file whose ids
                     // belong to another project yields none.
@@ -42,9 +42,9 @@ namespace Valbevel.RalraVia
                         return Result.Cancelled;
                     }
                     
-                    // With any errorByLinks entries the selection is set from the references;
+                    // With any linkedReferences entries the selection is set from the references;
                     // otherwise from element ids alone.
-                    if (errorByLinks.Count > 0)
+                    if (linkedReferences.Count > 0)
                     {
                         uiDoc.Selection.SetReferences(references);
                     }

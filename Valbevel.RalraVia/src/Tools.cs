@@ -96,12 +96,12 @@ namespace Valbevel.RalraVia
             bool autonomusMode = RegistryTools.IsAutonomusMode();
 
             var ribbonWarningPanel = GetOrCreatePanel(_warningPanelName, tabName, uic_app);
-            var bsChangedButtonData = new PulldownButtonData("ChangeWarningPulldown", "Необходимо\nпереназначение норм");
+            var changeWarningButtonData = new PulldownButtonData("ChangeWarningPulldown", "Необходимо\nпереназначение норм");
             // Both warning pulldowns reuse the image of SelectChangedWCommand, resolved with the
             // same fallback to the default resources.
             var bitmap = GetResourceImage(typeof(SelectChangedWCommand), default_resources_type, "_Button_image");
-            bsChangedButtonData.LargeImage = bitmap;
-            var pbChangeWarning = ribbonWarningPanel.AddItem(bsChangedButtonData) as PulldownButton;
+            changeWarningButtonData.LargeImage = bitmap;
+            var pbChangeWarning = ribbonWarningPanel.AddItem(changeWarningButtonData) as PulldownButton;
             ExternalApplication.ChangeWarningPulldown = pbChangeWarning;
             var reexportButtonData = new PulldownButtonData("ReexportWarningPulldown", "Необходима\nповторная выгрузка");
             var reexportLargeImage = GetResourceImage(typeof(SelectChangedWCommand), default_resources_type, "_Button_image");
@@ -115,10 +115,10 @@ namespace Valbevel.RalraVia
             // Every IExternalCommand in the assembly is grouped by its resource panel name and the
             // groups are processed in key order. A command with no panel name in either resource
             // set gets a null key and forms its own group.
-            foreach (var panels in asm.GetTypes().Where(n => n.GetInterface(cmd_interface_name) != null).GroupBy(c => GetResourceString(c, default_resources_type, "_Ribbon_panel_name"))
+            foreach (var panel_group in asm.GetTypes().Where(n => n.GetInterface(cmd_interface_name) != null).GroupBy(c => GetResourceString(c, default_resources_type, "_Ribbon_panel_name"))
                 .OrderBy(g => g.Key))
             {
-                var panel_cmds = panels.ToList();
+                var panel_cmds = panel_group.ToList();
                 // A missing or non-numeric _Button_position parses to 0, so such commands sort
                 // first. OrderBy is stable, so ties keep the order returned by GetTypes.
                 var pcs = panel_cmds.OrderBy(cmd => { int.TryParse(GetResourceString(cmd, default_resources_type, "_Button_position"), out int order); return order; })
@@ -136,16 +136,16 @@ namespace Valbevel.RalraVia
                         {
                             if (!autonomusMode)
                             {
-                                var sbcd = CreateButtonData(cmd, default_resources_type);
-                                pbChangeWarning.AddPushButton(sbcd);
+                                var button_data = CreateButtonData(cmd, default_resources_type);
+                                pbChangeWarning.AddPushButton(button_data);
                             }
                         }
                         else if (cmd.Equals(typeof(NormsExportWCommand)) || cmd.Equals(typeof(ReportNormsExportWCommand)))
                         {
                             if (!autonomusMode)
                             {
-                                var sbcd = CreateButtonData(cmd, default_resources_type);
-                                var push_button = pbReexportWarning.AddPushButton(sbcd);
+                                var button_data = CreateButtonData(cmd, default_resources_type);
+                                var push_button = pbReexportWarning.AddPushButton(button_data);
                                 if (cmd.Equals(typeof(NormsExportWCommand)))
                                 {
                                     ExternalApplication.NormsExportWButton = push_button;
@@ -227,12 +227,12 @@ namespace Valbevel.RalraVia
                     if (auto_loc_controls.Count > 3)
                     {
                         var sbd = new SplitButtonData("SelectionExSplitButton", "Расширенный выбор");
-                        var pushButtonsCount = auto_loc_controls.Select(cmd => CreateButtonData(cmd, default_resources_type)).ToList();
-                        var push_button = ribbon_panel.AddStackedItems(sbd, pushButtonsCount.Last()).First() as SplitButton;
-                        push_button.IsSynchronizedWithCurrentItem = true;
-                        for (int i = 0; i < pushButtonsCount.Count - 1; i++)
+                        var splitButtonItems = auto_loc_controls.Select(cmd => CreateButtonData(cmd, default_resources_type)).ToList();
+                        var split_button = ribbon_panel.AddStackedItems(sbd, splitButtonItems.Last()).First() as SplitButton;
+                        split_button.IsSynchronizedWithCurrentItem = true;
+                        for (int i = 0; i < splitButtonItems.Count - 1; i++)
                         {
-                            push_button.AddPushButton(pushButtonsCount[i]);
+                            split_button.AddPushButton(splitButtonItems[i]);
                         }
                     }
                     else
@@ -366,8 +366,8 @@ namespace Valbevel.RalraVia
 
         private static PushButton AddButtonToPanel(Type cmd_type, Type default_resources_type, RibbonPanel panel)
         {
-            PushButtonData sbcd = CreateButtonData(cmd_type, default_resources_type);
-            return panel.AddItem(sbcd) as PushButton;
+            PushButtonData button_data = CreateButtonData(cmd_type, default_resources_type);
+            return panel.AddItem(button_data) as PushButton;
         }
 
         /// <summary>

@@ -81,27 +81,27 @@ namespace Valbevel.RalraVia.Help
 			args.Handled = true;
 		}
 
-		private static string FindFilename(DependencyObject sender)
+		private static string FindFilename(DependencyObject element)
 		{
-			if (sender != null)
+			if (element != null)
 			{
-				var filename = GetFilename(sender);
+				var filename = GetFilename(element);
 				if (!string.IsNullOrEmpty(filename))
 					return filename;
 
-				return FindFilename(VisualTreeHelper.GetParent(sender));
+				return FindFilename(VisualTreeHelper.GetParent(element));
 			}
 			return null;
 		}
 
-		private static int? FindTopicId(DependencyObject sender)
+		private static int? FindTopicId(DependencyObject element)
 		{
-			if (sender != null)
+			if (element != null)
 			{
-				var topicId = GetTopicId(sender);
+				var topicId = GetTopicId(element);
 				// Searches up the visual tree, so a TopicId on a container applies to its children
 				// unless a child sets its own.
-				return topicId.HasValue ? topicId : FindTopicId(VisualTreeHelper.GetParent(sender));
+				return topicId.HasValue ? topicId : FindTopicId(VisualTreeHelper.GetParent(element));
 			}
 			return null;
 		}

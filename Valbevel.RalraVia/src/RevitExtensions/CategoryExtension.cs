@@ -35,11 +35,11 @@ namespace Valbevel.RalraVia.RevitExtensions
             // Parent names are prefixed level by level, e.g. a subcategory "B" under "A" gives "A:
             // B".
             var name = category.Name;
-            var currenternCategory = category;
-            while (currenternCategory.Parent != null)
+            var currentCategory = category;
+            while (currentCategory.Parent != null)
             {
-                currenternCategory = currenternCategory.Parent;
-                name = $"{currenternCategory.Name}: {name}";
+                currentCategory = currentCategory.Parent;
+                name = $"{currentCategory.Name}: {name}";
             }
             return name;
         }

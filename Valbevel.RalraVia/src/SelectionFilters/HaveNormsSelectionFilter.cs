@@ -9,7 +9,7 @@ namespace Valbevel.RalraVia.SelectionFilters
     {
         public bool AllowElement(Element elem)
         {
-            // The element is tested alone; the final argument passed as false is kept as given.
+            // The element is tested alone; ignored elements do not count.
             if (SelectionModel.HaveElementsNorms(elem.Document, new List<ElementId> { elem.Id }, false))
             {
                 return true;

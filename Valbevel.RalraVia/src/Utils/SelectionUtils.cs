@@ -25,8 +25,8 @@ namespace Valbevel.RalraVia.Utils
                     {
                         if (!string.IsNullOrWhiteSpace(sLine))
                         {
-                            var run = sLine.Split('#').First();
-                            uIds.Add(run);
+                            var uniqueId = sLine.Split('#').First();
+                            uIds.Add(uniqueId);
                         }
                     }
                 }
@@ -88,14 +88,14 @@ namespace Valbevel.RalraVia.Utils
 
                                 // The last part is used, so any middle parts are ignored; the
                                 // line is skipped when the link is unloaded.
-                                var element2 = revitLinkInstance.GetLinkDocument()?.GetElement(ids.Last());
+                                var linkedElement = revitLinkInstance.GetLinkDocument()?.GetElement(ids.Last());
 
-                                if (element2 == null)
+                                if (linkedElement == null)
                                 {
                                     continue;
                                 }
 
-                                var reference = new Reference(element2);
+                                var reference = new Reference(linkedElement);
 
                                 // The link reference goes into both lists, so the first list holds
                                 // elements of this model and of linked models together.

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Valbevel.Common;
 
 namespace Valbevel.RalraVia.Utils
 {
@@ -41,11 +42,11 @@ namespace Valbevel.RalraVia.Utils
                 return string.Empty;
             // Prefers the first non-empty valid symbol and falls back to the unit's full label
             // when there is none.
-            var localedString = GetLocalAbbreviation(typeId);
-            if (string.IsNullOrEmpty(localedString))
+            var abbreviation = GetLocalAbbreviation(typeId);
+            if (string.IsNullOrEmpty(abbreviation))
                 return LabelUtils.GetLabelForUnit(typeId);
 
-            return localedString;
+            return abbreviation;
         }
 
 
@@ -55,11 +56,11 @@ namespace Valbevel.RalraVia.Utils
 
         private static string GetLocalAbbreviation(ForgeTypeId typeId)
         {
-            var localedString = string.Empty;
+            var abbreviation = string.Empty;
 
             var validSymbols = FormatOptions.GetValidSymbols(typeId);
             if (validSymbols.Count == 0)
-                return localedString;
+                return abbreviation;
 
             foreach (var unitSymbol in validSymbols)
             {
@@ -68,11 +69,11 @@ namespace Valbevel.RalraVia.Utils
 
                 // Superscripts are turned into plain digits and the text lowercased, so that,
                 // e.g., "m²" matches the "м2" style used elsewhere.
-                localedString = LabelUtils.GetLabelForSymbol(unitSymbol).Replace("²", "2").Replace("³", "3").ToLower();
+                abbreviation = LabelUtils.GetLabelForSymbol(unitSymbol).Replace("²", "2").Replace("³", "3").ToLower();
                 break;
             }
 
-            return localedString;
+            return abbreviation;
         }
 
         /// <summary>
@@ -228,7 +229,7 @@ namespace Valbevel.RalraVia.Utils
             if (specTypeId == SpecTypeId.String.Text ||
                 specTypeId == SpecTypeId.String.MultilineText ||
                 specTypeId == SpecTypeId.String.Url)
-                return "Text";
+                return UnitTypeNames.Text;
 
             return ConvertSpecTypeIdToTypeString(specTypeId);
         }

@@ -82,7 +82,7 @@ namespace Valbevel.RalraVia.Windows
         private delegate void ProgressBarDelegate();
 
         /// <summary>
-        /// Required by DispatchedPriority.Background usage
+        /// Required by DispatcherPriority.Background usage
         /// </summary>
         private void DoEvents()
         {

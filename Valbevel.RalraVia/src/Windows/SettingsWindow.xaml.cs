@@ -24,13 +24,13 @@ namespace Valbevel.RalraVia.Windows
             // without asking.
             if (DataContext is SettingsWindowViewModel vm)
             {
-                var unselectedTemplates = vm.GetUncheckedScheduleNames();
-                if (unselectedTemplates.Any())
+                var uncheckedScheduleNames = vm.GetUncheckedScheduleNames();
+                if (uncheckedScheduleNames.Any())
                 {
                     // One name reads as singular, several add the count, e.g. "спецификаций (3):".
-                    bool single = unselectedTemplates.Count == 1;
-                    string headerText = $"Была отменена выгрузка {(single ? "спецификации " : $"спецификаций ({unselectedTemplates.Count}):")}";
-                    string namesText = string.Join("\n", unselectedTemplates);
+                    bool single = uncheckedScheduleNames.Count == 1;
+                    string headerText = $"Была отменена выгрузка {(single ? "спецификации " : $"спецификаций ({uncheckedScheduleNames.Count}):")}";
+                    string namesText = string.Join("\n", uncheckedScheduleNames);
 
                     var msg = new WarningDialog
                     {
